@@ -1,0 +1,12 @@
+namespace HardwareConnector.EFTNetsBaxi
+{
+    public enum ResponseType
+    {
+        Transaction,
+        Open,
+        Close,
+        GetLastResult,
+        Administration,
+        DisplayUpdate
+    }
+}

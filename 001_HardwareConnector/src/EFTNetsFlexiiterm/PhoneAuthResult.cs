@@ -1,0 +1,9 @@
+namespace HardwareConnector.EFTNetsFlexiiterm
+{
+    public enum PhoneAuthResult
+    {
+        Cancel,
+        Skip,
+        Input
+    }
+}

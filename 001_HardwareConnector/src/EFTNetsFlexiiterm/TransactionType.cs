@@ -1,0 +1,12 @@
+namespace HardwareConnector.EFTNetsFlexiiterm
+{
+    /// <summary>
+    /// Whether the transaction is forced online, forced offline, or neither.
+    /// </summary>
+    public enum TransactionType
+    {
+        NotForced,
+        ForcedOnline,
+        ForcedOffline
+    }
+}

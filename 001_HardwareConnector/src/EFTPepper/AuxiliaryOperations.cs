@@ -1,0 +1,11 @@
+namespace HardwareConnector.EFTPepper
+{
+    public enum AuxiliaryOperations
+    {
+        BeginAuxiliary,
+        PerformOperation,
+        Success,
+        Failure,
+        AuxiliaryComplete
+    }
+}

@@ -1,0 +1,8 @@
+namespace HardwareConnector.EFTPepper
+{
+    public enum EndWorkshiftOperations
+    {
+        BeginEndWorkshift,
+        AbortEndWorkshift
+    }
+}

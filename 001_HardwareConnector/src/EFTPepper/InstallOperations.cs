@@ -1,0 +1,12 @@
+namespace HardwareConnector.EFTPepper
+{
+    public enum InstallOperations
+    {
+        Unknown,
+        BeginInstall,
+        PrepareForInstall,
+        InstallPepper,
+        PostInstallSteps,
+        OperationComplete
+    }
+}

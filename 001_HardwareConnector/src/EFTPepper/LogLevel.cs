@@ -1,0 +1,8 @@
+namespace HardwareConnector.EFTPepper
+{
+    public enum LogLevel
+    {
+        Normal,
+        Verbose
+    }
+}

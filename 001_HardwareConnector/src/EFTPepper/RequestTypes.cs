@@ -1,0 +1,13 @@
+namespace HardwareConnector.EFTPepper
+{
+    public enum RequestTypes
+    {
+        VerifyHwcConnection,
+        StartWorkshift,
+        EndWorkshift,
+        Transaction,
+        AuxiliaryOperation,
+        InstallPepper,
+        UpdateDisplay
+    }
+}

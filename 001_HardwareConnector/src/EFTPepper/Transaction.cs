@@ -1,0 +1,354 @@
+using Newtonsoft.Json.Linq;
+using PepperAssembly;
+using Serilog;
+
+namespace HardwareConnector.EFTPepper
+{
+    public class Transaction
+    {
+        #region Public Methods
+        public void TransmitEftTransaction(RequestEnvelope request, ISocketResponseManager socketResponseManager)
+        {
+            _socketResponseManager = socketResponseManager;
+            _logLevel = request.LogLevel;
+            var response = PrepareResponse(ResponseTypes.TransactionComplete, "EftTrx");
+            try
+            {
+                if (CheckPepperInstance(ref response))
+                {
+                    RegisterCallbacks();
+                    PerformTransaction(request, ref response);
+                }
+            }
+            catch (Exception ex)
+            {
+                SetErrorResponse(request, ref response, ex);
+            }
+            UnregisterCallbacks();
+            SendOperationResponse(response);
+        }
+
+        public void Commit(RequestEnvelope request)
+        {
+            var response = PrepareResponse(ResponseTypes.CommitComplete, "EftCommit");
+            try
+            {
+                if (CheckPepperInstance(ref response))
+                {
+                    var eftUtilityResult = _pepper.EftUtility(new EftUtilityParam((byte)PepperEftUtilityCommitParam.O_COMMIT));
+                    response.ResultCode = eftUtilityResult.getResultCode();
+                }
+            }
+            catch (Exception ex)
+            {
+                SetErrorResponse(request, ref response, ex);
+            }
+
+            SendOperationResponse("Commit", response);
+        }
+
+        public void AbortTransaction(RequestEnvelope request)
+        {
+            var response = PrepareResponse(ResponseTypes.AbortComplete, "EftAbort");
+            try
+            {
+                var eftUtilityResult = _pepper?.EftUtility(new EftUtilityParam((byte)PepperEftUtilityCommitParam.O_ABORT));
+                response.ResultCode = eftUtilityResult?.getResultCode() ?? ResponseCodes.PEPPPER_NOT_LOADED;
+            }
+            catch (Exception ex)
+            {
+                SetErrorResponse(request, ref response, ex);
+            }
+
+            SendOperationResponse("AbortRequest", response);
+        }
+
+        public void TellerResponse(RequestEnvelope request)
+        {
+            var response = PrepareResponse(ResponseTypes.TellerRequestComplete, "TellerResponse");
+            var registerCallback = PepperInstance.Instance.GetPepperCallback();
+
+            var inputSelectionEvent = new InputSelectionCompletedEventArgs()
+            {
+                XmlResponse = request.TellerResponse.Type switch
+                {
+                    TellerInputType.StringPad => request.TellerResponse.StringPad.ResponseAsXml(),
+                    TellerInputType.NumPad => request.TellerResponse.NumPad.ResponseAsXml(),
+                    TellerInputType.OptionMenu => request.TellerResponse.OptionMenu.ResponseAsXml(),
+                    _ => ""
+                }
+            };
+
+            VerboseLog("Callback [TellerResponse]: " + inputSelectionEvent.XmlResponse);
+
+            try
+            {
+                registerCallback.TellerResponse(inputSelectionEvent);
+                response.ResultCode = ResponseCodes.SUCCESS;
+            }
+            catch (Exception ex)
+            {
+                SetErrorResponse(request, ref response, ex);
+            }
+
+            SendOperationResponse("TellerResponse", response);
+        }
+        #endregion
+        #region Private Methods
+        private void VerboseLog(string message)
+        {
+            if (_logLevel == LogLevel.Verbose)
+            {
+                Serilog.Log.Information(message);
+            }
+        }
+        private static ResponseEnvelope PrepareResponse(ResponseTypes type, string operationName)
+        {
+            return new ResponseEnvelope()
+            {
+                Type = type,
+                LastOperation = operationName,
+                TransactionResponse = new TransactionResponse()
+                {
+                    TrxResult = new TrxResult()
+                }
+            };
+        }
+
+        private void SendOperationResponse(ResponseEnvelope response) => SendOperationResponse("Response", response);
+
+        private void UpdateDisplay(string message)
+        {
+            var display = new Display() { Message = message };
+            VerboseLog(
+                $"Update: {JObject.FromObject(display).ToString(Newtonsoft.Json.Formatting.None)}");
+            _socketResponseManager?.InvokeSocket(JObject.FromObject(display));
+        }
+
+        private void SendOperationResponse(string context, ResponseEnvelope response)
+        {
+            VerboseLog($"{context}: {JObject.FromObject(response).ToString(Newtonsoft.Json.Formatting.None)}");
+            _socketResponseManager.InvokeSocket(JObject.FromObject(response));
+        }
+
+        private static void SetErrorResponse(RequestEnvelope request, ref ResponseEnvelope response, Exception ex)
+        {
+            Log.Error($"Request: {JObject.FromObject(request).ToString(Newtonsoft.Json.Formatting.None)}");
+            Log.Error($"Response: {JObject.FromObject(response).ToString(Newtonsoft.Json.Formatting.None)}");
+            Log.Error(ex, $"Caught exception from Transaction: {ex.Message}");
+            response.Type = ResponseTypes.TransactionComplete;
+            response.ResultCode = ResponseCodes.SYSTEM_ERROR;
+            response.ResultString = ex.ToString();
+            response.Message = ex.Message;
+            response.TransactionResponse ??= new TransactionResponse()
+            {
+                TrxResult = new TrxResult()
+            };
+        }
+
+        private bool CheckPepperInstance(ref ResponseEnvelope response)
+        {
+            if (_pepper != null)
+            {
+                return true;
+            }
+
+            response.ResultCode = ResponseCodes.TERMINAL_CANNOT_BE_OPENED;
+            response.ResultString = "Terminal must be opened before handling transactions.";
+            response.Message = "Terminal must be opened before handling transactions.";
+            response.TransactionResponse = new TransactionResponse()
+            {
+                TrxResult = new TrxResult()
+            };
+            response.LastOperation = "GetPepperInstance";
+            Log.Information($"Operation [{response.LastOperation}]: returned with result code: {response.ResultCode}");
+
+            return false;
+        }
+
+        private void RegisterCallbacks()
+        {
+            var registerCallback = PepperInstance.Instance.GetPepperCallback();
+            if (registerCallback != null)
+            {
+                registerCallback.RaiseOutputTicketEvent += Callback_RaiseOutputTicketEvent;
+                registerCallback.RaiseDisplayTextEvent += Callback_RaiseDisplayTextEvent;
+                registerCallback.RaiseInputSelectionEvent += Callback_RaiseInputSelectionEvent;
+            }
+        }
+
+        private void UnregisterCallbacks()
+        {
+            var registerCallback = PepperInstance.Instance.GetPepperCallback();
+            if (registerCallback != null)
+            {
+                registerCallback.RaiseOutputTicketEvent -= Callback_RaiseOutputTicketEvent;
+                registerCallback.RaiseDisplayTextEvent -= Callback_RaiseDisplayTextEvent;
+                registerCallback.RaiseInputSelectionEvent -= Callback_RaiseInputSelectionEvent;
+            }
+        }
+
+        private void Callback_RaiseOutputTicketEvent(object sender, OutputTicketEventArgs e)
+        {
+            try
+            {
+                var outputTicketEvent = new PepperXmlTicket();
+                var receipt = outputTicketEvent.ParseXmlData(e.XmlRequest);
+                if (outputTicketEvent.ReceiptType.Equals(PepperEnvironment.RECEIPT_FOR_CLIENT))
+                {
+                    _receiptOne = receipt;
+                }
+
+                if (outputTicketEvent.ReceiptType.Equals(PepperEnvironment.RECEIPT_FOR_MERCHANT))
+                {
+                    _receiptTwo = receipt;
+                }
+
+                VerboseLog("Callback [OutputTicketEvent]: " + receipt);
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, "OutputTicketEventArgs failed to decode the message received from Pepper. Payload:" + e.XmlRequest);
+            }
+        }
+
+        private void Callback_RaiseDisplayTextEvent(object sender, DisplayTextEventArgs e)
+        {
+            try
+            {
+                var displayTextEvent = new PepperXmlDisplayText();
+                var displayText = displayTextEvent.ParseXmlData(e.XmlRequest);
+                VerboseLog("Callback: [DisplayTextEvent] " + displayText);
+                if (displayText.Length != 0)
+                {
+                    UpdateDisplay(displayText);
+                }
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, "DisplayTextEventArgs failed to decode the message received from Pepper. Payload:" + e.XmlRequest);
+            }
+        }
+
+        private void Callback_RaiseInputSelectionEvent(object sender, InputSelectionEventArgs e)
+        {
+            VerboseLog("Callback: [InputSelectionEvent] " + JObject.FromObject(e).ToString(Newtonsoft.Json.Formatting.None));
+            var tellerInputRequest = new TellerInputRequest();
+            switch (e.OptionId)
+            {
+                case (uint)PepperEventId.OptionMenu:
+                    tellerInputRequest.Type = TellerInputType.OptionMenu;
+                    tellerInputRequest.OptionMenu = new PepperInputSelectionList().ParseXmlData(e.XmlRequest);
+                    break;
+                case (uint)PepperEventId.PasswordDataEntry:
+                    tellerInputRequest.Type = TellerInputType.StringPad;
+                    tellerInputRequest.StringPad = new PepperInputAlphanumeric().ParseXmlData(e.XmlRequest);
+                    break;
+                case (uint)PepperEventId.AmountDataEntry:
+                    tellerInputRequest.Type = TellerInputType.NumPad;
+                    tellerInputRequest.NumPad = new PepperInputNumeric().ParseXmlData(e.XmlRequest);
+                    break;
+            }
+
+            var response = new ResponseEnvelope()
+            {
+                Type = ResponseTypes.TellerRequest,
+                TellerRequest = tellerInputRequest
+            };
+            SendOperationResponse("Callback [InputSelectionEvent]", response);
+        }
+
+        private void PerformTransaction(RequestEnvelope request, ref ResponseEnvelope response)
+        {
+            var trxType = request.TransactionRequest.TrxType;
+
+            switch (trxType)
+            {
+                case (uint)PepperEftTrxType.RECOVERY:
+                    RecoverTransaction(request, ref response);
+                    break;
+                default:
+                    PerformGenericTransaction(request, ref response);
+                    break;
+            }
+
+            response.TransactionResponse.ReceiptOne = _receiptOne ?? string.Empty;
+            response.TransactionResponse.ReceiptTwo = _receiptTwo ?? string.Empty;
+        }
+
+        private void RecoverTransaction(RequestEnvelope request, ref ResponseEnvelope response)
+        {
+            int retry = ResponseCodes.RECOVER_TRANSACTION_RETRY_ATTEMPTS;
+            do
+            {
+                PerformGenericTransaction(request, ref response);
+                retry--;
+                Log.Information($"Operation: RECOVERY [{response.LastOperation}] returned with result code: {response.ResultCode}");
+            } while (response.ResultCode != ResponseCodes.RECOVERY_IS_SUCCESSFUL && response.ResultCode != ResponseCodes.NO_REQUISITE_TRANSACTIONS_LOGGED && retry > 0);
+        }
+
+        private void PerformGenericTransaction(RequestEnvelope request, ref ResponseEnvelope response)
+        {
+            response.SetLastOperation("EftTransaction");
+
+            response.TransactionResponse.TrxResult = new TrxResult(_pepper.EftTrx(request.TransactionRequest.GetEftTrxParam()));
+            response.ResultCode = response.TransactionResponse.TrxResult.ResultCode;
+            response.Type = ResponseTypes.TransactionComplete;
+
+            switch (response.ResultCode)
+            {
+                case ResponseCodes.SUCCESS:
+                    response.ResultString = request.Captions.LblOkTransactionResultText;
+                    response.ResultCode = ResponseCodes.SUCCESS;
+                    break;
+                case ResponseCodes.RESULT_TIMEOUT:
+                    VerifyLastTransactionInternal(request, ref response);
+                    break;
+                case ResponseCodes.RECOVERY_IS_SUCCESSFUL:
+                    response.ResultString = request.Captions.LblOkTransactionResultText;
+                    response.ResultCode = ResponseCodes.RECOVERY_IS_SUCCESSFUL;
+                    break;
+                default:
+                    response.ResultString = request.Captions.LblDeclineTransactionResultText;
+                    break;
+            }
+        }
+
+        private void VerifyLastTransactionInternal(RequestEnvelope originalRequest, ref ResponseEnvelope originalResponse)
+        {
+            var requestEnvelope = new RequestEnvelope
+            {
+                TransactionRequest = new TransactionRequest()
+                {
+                    TrxType = (uint)PepperEftTrxType.LAST_TRANSACTION_STATUS,
+                    Amount = "0",
+                    Currency = originalRequest.TransactionRequest.Currency
+                }
+            };
+            var expectedAmount = originalRequest.TransactionRequest.Amount;
+            var trxResult = new TrxResult(_pepper.EftTrx(requestEnvelope.TransactionRequest.GetEftTrxParam()));
+            originalResponse.TransactionResponse.TrxResult = trxResult;
+            originalResponse.ResultCode = trxResult.ResultCode switch
+            {
+                ResponseCodes.SUCCESS => expectedAmount == trxResult.Amount ?
+                    ResponseCodes.SUCCESS
+                    : ResponseCodes.LTS_RESPONSE_NOT_MATCH,
+                _ => trxResult.ResultCode
+            };
+            originalResponse.ResultString = originalResponse.ResultCode switch
+            {
+                ResponseCodes.SUCCESS => originalRequest.Captions.LblOkTransactionResultText,
+                _ => originalRequest.Captions.LblDeclineTransactionResultText,
+            };
+        }
+
+        #endregion
+        #region Private Properties
+        private ISocketResponseManager? _socketResponseManager;
+        private LogLevel _logLevel;
+        private readonly PepperAssembly.Pepper _pepper = PepperInstance.Instance.GetPepperInstance();
+        private string _receiptOne = string.Empty;
+        private string _receiptTwo = string.Empty;
+        #endregion
+    }
+}

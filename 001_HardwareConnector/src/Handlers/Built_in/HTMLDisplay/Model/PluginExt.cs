@@ -1,0 +1,43 @@
+using System;
+using System.Windows.Forms;
+using System.IO;
+using System.Reflection;
+
+namespace HardwareConnector.Handlers.Built_in.HTMLDisplay.Model
+{
+    public static class PluginExt
+    {
+        /// <summary>
+        /// Returns the embedded script for a plugin; any plugin other than MPD throws.
+        /// </summary>
+        public static string Script(this Plugin pl)
+        {
+            switch (pl)
+            {
+                case Plugin.MPD:
+                    return ReadResource("HardwareConnector.Handlers.Built_in.HTMLDisplay.Resources.virtualkeyboard.js");
+                default:
+                    throw new Exception("No such plugin");
+            }
+        }
+
+        /// <summary>
+        /// The name must match the embedded resource name exactly; an unknown name makes the reader
+        /// throw on a null stream.
+        /// </summary>
+        static string ReadResource(string resourceName)
+        {
+            string txtOut = "";
+
+            var assembly = Assembly.GetExecutingAssembly();
+            var _ = assembly.GetManifestResourceNames();
+
+            using (Stream stream = assembly.GetManifestResourceStream(resourceName))
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                txtOut = reader.ReadToEnd();
+            }
+            return txtOut;
+        }
+    }
+}
