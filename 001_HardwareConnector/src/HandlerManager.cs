@@ -1,6 +1,5 @@
 using System.Threading.Channels;
 using HardwareConnector.BelgianEid;
-using HardwareConnector.CashKeeper;
 using HardwareConnector.Display;
 using HardwareConnector.EFTNetsBaxi;
 using HardwareConnector.EFTNetsFlexiiterm;
@@ -39,7 +38,6 @@ internal static class HandlerManager
             { "OPOSCashDrawer", typeof(OPOSCashDrawerHandler) },
             { "EFTPepper", typeof(EFTPepperHandler) },
             { "EFTMock", typeof(EFTMockHandler) },
-            { "CashKeeper", typeof(CashKeeperHandler) },
             { "Mock", typeof(MockHandler) },
             { "EFTNetsFlexiiterm", typeof(EFTNetsFlexiitermHandler) },
             { "BelgianEid", typeof(BeIdHandler) }
@@ -58,7 +56,7 @@ internal static class HandlerManager
         using var ___ = SentrySdk.PushScope();
         try
         {
-            ITransaction sentryTransaction;
+            ITransactionTracer sentryTransaction;
             // The incoming trace is continued only when both ids are present; a malformed trace id
             // or empty span id starts a fresh transaction instead of failing.
             if ((Guid.TryParse(socketMessage.SentryTraceId, out var sentryTraceId)) &&
@@ -67,7 +65,7 @@ internal static class HandlerManager
                 sentryTransaction = SentrySdk.StartTransaction(
                     $"InvokeHandler: {socketMessage.Handler}",
                     $"InvokeHandler",
-                    new(
+                    new SentryTraceHeader(
                         new(sentryTraceId),
                         new(socketMessage.SentrySpanId),
                         null));

@@ -2,7 +2,6 @@ using System.Net;
 using Sentry;
 using Sentry.Serilog;
 using Serilog;
-using WindowsForms;
 
 namespace HardwareConnector;
 
