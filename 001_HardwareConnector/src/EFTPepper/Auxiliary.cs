@@ -134,6 +134,7 @@ public class Auxiliary
         }
 
         response.ResultCode = op.getResultCode();
+        response.AuxiliaryResponse.XmlAdditionalParameters = op.getXmlAdditionalParameters() ?? string.Empty;
         response.AuxiliaryResponse.ReceiptOne = _receiptOne ?? string.Empty;
         response.AuxiliaryResponse.ReceiptTwo = _receiptTwo ?? string.Empty;
 

@@ -1,4 +1,3 @@
-using HardwareConnector.EFTPepper.Pepper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

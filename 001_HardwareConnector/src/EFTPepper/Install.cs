@@ -20,7 +20,7 @@ namespace HardwareConnector.EFTPepper
         {
             _socketResponseManager = socketResponseManager;
             var response = GetResponseEnvelope();
-            if (DoInstallPepper(request, ref response) == ResponseCodes.SUCCESS)
+            if (DoInstallPepper(request, ref response) == ResponseCodes.Ok)
             {
                 PostInstallSteps(request, ref response);
             }
@@ -37,20 +37,20 @@ namespace HardwareConnector.EFTPepper
             {
                 SetTargetFile(ref response);
 
-                response.ResultCode = ResponseCodes.SUCCESS;
+                response.ResultCode = ResponseCodes.Ok;
                 response.Type = ResponseTypes.DownloadFileRequest;
                 UpdateDisplay(request.Captions.LblDownloading);
             }
             else
             {
-                response.ResultCode = ResponseCodes.INSTALL_FAILED;
+                response.ResultCode = ResponseCodes.FolderDeleteFailed;
                 response.ResultString = request.Captions.LblFolderDeleteFailed;
                 response.Type = ResponseTypes.InstallComplete;
             }
 
             if (PepperInstance.Instance.GetPepperInstance() != null)
             {
-                response.ResultCode = ResponseCodes.INSTALL_IN_PROGRESS;
+                response.ResultCode = ResponseCodes.PepperIsOpen;
                 response.ResultString = request.Captions.LblPepperIsOpen;
                 response.Type = ResponseTypes.InstallComplete;
             }
@@ -141,7 +141,7 @@ namespace HardwareConnector.EFTPepper
 
                     System.IO.Compression.ZipFile.ExtractToDirectory(tempArchiveFile, dllPath);
 
-                    response.ResultCode = ResponseCodes.SUCCESS;
+                    response.ResultCode = ResponseCodes.Ok;
                 }
                 catch //Attempt to roll back
                 {
@@ -157,7 +157,7 @@ namespace HardwareConnector.EFTPepper
             catch (Exception ex)
             {
                 Log.Information($"Attempting to install {request.InstallRequest.SourceFile} failed. Reason: {ex.Message}");
-                response.ResultCode = ResponseCodes.INSTALL_COULD_NOT_COMPLETE;
+                response.ResultCode = ResponseCodes.PepperInstallFail;
                 response.InstallResponse.ExceptionText = ex.Message;
             }
 
@@ -168,13 +168,13 @@ namespace HardwareConnector.EFTPepper
         {
             string dllPath = request.InstallRequest.DllPath;
 
-            string pepperConfigFile = Path.Combine(dllPath, PepperEnvironment.PEPPER_CONFIG_FILENAME);
+            string pepperConfigFile = Path.Combine(dllPath, PepperEnvironment.PepperConfigFileName);
             if (File.Exists(pepperConfigFile))
             {
-                PepperInstance.CheckSetVariable(PepperEnvironment.PEPPER_CONFIGFILE_VARIABLE, pepperConfigFile, true);
+                PepperInstance.CheckSetVariable(PepperEnvironment.PepperConfigFileVar, pepperConfigFile, true);
             }
 
-            PepperInstance.CheckSetVariable(PepperEnvironment.PEPPER_CODEPAGE_VARIABLE, request.PepperReceiptEncoding, true);
+            PepperInstance.CheckSetVariable(PepperEnvironment.PepperCodepageVar, request.PepperReceiptEncoding, true);
 
             response.InstallResponse.NewVersion = PepperEnvironment.GetPepperVersion(dllPath);
             response.ResultString = $"Installed version is {response.InstallResponse.NewVersion}.";
@@ -229,7 +229,7 @@ namespace HardwareConnector.EFTPepper
         private static ResponseEnvelope GetResponseEnvelope() => new()
         {
             Type = ResponseTypes.InstallComplete,
-            ResultCode = ResponseCodes.INSTALL_COULD_NOT_COMPLETE,
+            ResultCode = ResponseCodes.PepperInstallFail,
             InstallResponse = new InstallResponse()
         };
         private void UpdateDisplay(string message)

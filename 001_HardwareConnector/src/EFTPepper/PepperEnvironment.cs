@@ -23,6 +23,10 @@ namespace HardwareConnector.EFTPepper
         public const string AdmHeader = "administrationHeader.txt";
         public const string AdmFooter = "administrationFooter.txt";
 
+        // Ticket types the driver gives the two copies of a receipt
+        public const string ReceiptForClient = "Client";
+        public const string ReceiptForMerchant = "Merchant";
+
         // Manage files inside pepper folder
         internal static void ManageHeaderFooterFiles(StartWorkshiftRequest request, string folder)
         {

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using HardwareConnector.EFTPepper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -43,6 +44,16 @@ public class RequestEnvelope
     /// </summary>
     public string PepperReceiptEncoding { get; set; } = "UTF-8";
 
+    [JsonProperty("LogLevel")]
+    [DefaultValue(LogLevel.Normal)]
     [JsonConverter(typeof(StringEnumConverter))]
-    public LogLevel LogLevel { get; set; }
+    public LogLevel LogLevel { get; set; } = LogLevel.Normal;
+
+    [JsonProperty("CashDrawer", Required = Required.Default)]
+    [DefaultValue("Microsoft")]
+    [JsonConverter(typeof(StringEnumConverter))]
+    public CashDrawerType CashDrawer { get; set; } = CashDrawerType.Microsoft;
+
+    [JsonProperty("LogOutputPath", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
+    public string LogOutputPath { get; set; } = string.Empty;
 }

@@ -90,5 +90,10 @@ namespace HardwareConnector.EFTPepper
         internal const int ResourceDownloadFailed = -952;
         internal const int FolderNotFound = -953;
         internal const int PepperInstallFail = -959;
+
+        /// <summary>
+        /// How many times a recovery transaction is sent before its last result is kept.
+        /// </summary>
+        internal const int RecoverTransactionRetryAttempts = 3;
     }
 }

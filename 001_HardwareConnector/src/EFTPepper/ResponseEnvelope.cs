@@ -1,6 +1,8 @@
+using System.ComponentModel;
 using HardwareConnector.EFTPepper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Serilog;
 
 namespace HardwareConnector.EFTPepper;
 
@@ -10,12 +12,14 @@ namespace HardwareConnector.EFTPepper;
 public class ResponseEnvelope
 {
     [JsonConverter(typeof(StringEnumConverter))]
-    public ResponseTypes Type { get; set; }
+    public ResponseTypes Type { get; set; } = ResponseTypes.StartWorkshiftComplete;
 
-    public int ResultCode { get; set; }
+    public int ResultCode { get; set; } = -998;
 
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
     public StartWorkshiftResponse StartWorkshiftResponse { get; set; }
 
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
     public TransactionResponse TransactionResponse { get; set; }
 
     public EndWorkshiftResponse EndWorkshiftResponse { get; set; }
@@ -24,23 +28,29 @@ public class ResponseEnvelope
 
     public TellerInputRequest TellerRequest { get; set; }
     
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
     public InstallResponse InstallResponse { get; set; }
 
     public void SetLastOperation(string lastOperation)
     {
         LastOperation = lastOperation;
+        Log.Information($"Operation [{LastOperation}]: returned with result code: {ResultCode}");
     }
 
     /// <summary>
     /// Names the step that set ResultCode, so a failure can be traced to EftClose, EftEndOfDay and
     /// so on.
     /// </summary>
+    [JsonProperty(Required = Required.Default)]
+    [DefaultValue("")]
     public string LastOperation { get; set; } = string.Empty;
 
     /// <summary>
     /// On exceptions this holds the full exception text, not only the message.
     /// </summary>
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
     public string ResultString { get; set; } = string.Empty;
 
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
     public string Message { get; set; } = string.Empty;
 }

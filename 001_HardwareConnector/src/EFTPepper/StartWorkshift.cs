@@ -34,7 +34,7 @@ public class StartWorkshift : Workshift
         try
         {
             Log.Information("Abort request received.");
-            response.ResultCode = ResponseCodes.SUCCESS;
+            response.ResultCode = ResponseCodes.Ok;
         }
         catch (Exception ex)
         {
@@ -46,45 +46,45 @@ public class StartWorkshift : Workshift
 
     private int DoBeginWorkshift(RequestEnvelope request, ref ResponseEnvelope response)
     {
-        if (GetPepperInstance(request, ref response) != ResponseCodes.SUCCESS)
+        if (GetPepperInstance(request, ref response) != ResponseCodes.Ok)
         {
             return CreateErrorResponse(ref response);
         }
 
-        if (SetHeaderAndFooterFile(request, ref response) != ResponseCodes.SUCCESS)
+        if (SetHeaderAndFooterFile(request, ref response) != ResponseCodes.Ok)
         {
             return CreateErrorResponse(ref response);
         }
 
-        if (InitializeLibrary(request, ref response) != ResponseCodes.SUCCESS)
+        if (InitializeLibrary(request, ref response) != ResponseCodes.Ok)
         {
             return CreateErrorResponse(ref response);
         }
 
         switch (SetRegisterCallback(ref response))
         {
-            case ResponseCodes.RESULT_CALLBACK_ALREADY_REGISTERED:
+            case ResponseCodes.RegisterCallback.StateMachineError:
                 CleanupDriver(ref response);
                 InitializeLibrary(request, ref response);
-                if (SetRegisterCallback(ref response) != ResponseCodes.SUCCESS)
+                if (SetRegisterCallback(ref response) != ResponseCodes.Ok)
                 {
                     return CreateErrorResponse(ref response);
                 }
                 RegisterCallbacks();
                 break;
-            case ResponseCodes.SUCCESS:
+            case ResponseCodes.Ok:
                 RegisterCallbacks();
                 break;
             default:
                 return CreateErrorResponse(ref response);
         }
 
-        if (ConfigDriver(request, ref response) != ResponseCodes.SUCCESS)
+        if (ConfigDriver(request, ref response) != ResponseCodes.Ok)
         {
             return CreateErrorResponse(ref response);
         }
 
-        if (OpenEft(request, ref response) != ResponseCodes.SUCCESS)
+        if (OpenEft(request, ref response) != ResponseCodes.Ok)
         {
             return CreateErrorResponse(ref response);
         }
@@ -101,7 +101,7 @@ public class StartWorkshift : Workshift
 
         if (!Directory.Exists(request.StartWorkshiftRequest.DllPath))
         {
-            response.ResultCode = ResponseCodes.START_WORKSHIFT_DLL_NOT_FOUND;
+            response.ResultCode = ResponseCodes.FolderNotFound;
             response.ResultString = "Pepper not found. Is Pepper installed?";
             response.SetLastOperation("GetPepperInstance");
             return response.ResultCode;
@@ -110,12 +110,12 @@ public class StartWorkshift : Workshift
         _pepper = PepperInstance.Instance.GetPepperInstance(request.StartWorkshiftRequest.DllPath, request.PepperReceiptEncoding, true);
         if (_pepper == null)
         {
-            response.ResultCode = ResponseCodes.TERMINAL_CANNOT_BE_OPENED;
+            response.ResultCode = ResponseCodes.PepperIsnull;
             response.ResultString = "Terminal could not be opened.";
             response.SetLastOperation("GetPepperInstance");
             return response.ResultCode;
         }
-        return ResponseCodes.SUCCESS;
+        return ResponseCodes.Ok;
     }
 
     private int SetHeaderAndFooterFile(RequestEnvelope request, ref ResponseEnvelope response)
@@ -130,17 +130,17 @@ public class StartWorkshift : Workshift
         {
             configurationFileFolder = Path.Combine(
                 Path.GetDirectoryName(Environment.ExpandEnvironmentVariables("%PEPPER_CONFIGFILE%")) ??
-                System.Windows.Forms.Application.StartupPath, configurationFileFolder);
+                AppContext.BaseDirectory, configurationFileFolder);
         }
         if (!Directory.Exists(configurationFileFolder))
         {
-            response.ResultCode = ResponseCodes.START_WORKSHIFT_DLL_NOT_FOUND;
+            response.ResultCode = ResponseCodes.FolderNotFound;
             response.ResultString = $"{configurationFileFolder} not found.";
             response.Message = $"{configurationFileFolder} not found.";
             return response.ResultCode;
         }
         PepperEnvironment.ManageHeaderFooterFiles(startWorkshiftRequest, configurationFileFolder);
-        response.ResultCode = ResponseCodes.SUCCESS;
+        response.ResultCode = ResponseCodes.Ok;
         return response.ResultCode;
     }
 
@@ -155,11 +155,11 @@ public class StartWorkshift : Workshift
 
         response.ResultString = response.ResultCode switch
         {
-            ResponseCodes.CONFIG_FILE_PATH_NOT_FOUND =>
+            ResponseCodes.InitializeLibrary.ConfigFileMissing =>
                 "A path defined in the CONFIGURATION FILE was not found or could not be accessed",
-            ResponseCodes.BAD_CONFIG_FILE =>
+            ResponseCodes.InitializeLibrary.ConfigFileError =>
                 "The CONFIGURATION FILE is missing or cannot be parsed",
-            ResponseCodes.FAIL_TO_FIND_SUITABLE_INIT =>
+            ResponseCodes.NotOk =>
                 "A suitable initialization method could not be selected.",
             _ => string.Empty
         };
@@ -173,7 +173,7 @@ public class StartWorkshift : Workshift
         {
             var initializeLibraryResult = _pepper.EftInitializeLibrary(new EftInitializeLibraryParam(pepperInstance));
             resultCode = initializeLibraryResult.getResultCode();
-            if (resultCode != ResponseCodes.SUCCESS)
+            if (resultCode != ResponseCodes.Ok)
             {
                 Log.Error($"EftInitializeLibrary failed with code {resultCode}");
             }
@@ -184,7 +184,7 @@ public class StartWorkshift : Workshift
             var initializeLibraryWithConfigResult =
                 _pepper.EftInitializeLibraryWithConfig(new EftInitializeLibraryWithConfigParam(pepperInstance, xmlConfiguration));
             resultCode = initializeLibraryWithConfigResult.getResultCode();
-            if (resultCode != ResponseCodes.SUCCESS)
+            if (resultCode != ResponseCodes.Ok)
             {
                 Log.Error($"EftInitializeLibraryWithConfig failed with code {resultCode}");
             }
@@ -195,7 +195,7 @@ public class StartWorkshift : Workshift
             var initializeLibraryWithConfigAndLicenseResult =
                 _pepper.EftInitializeLibraryWithConfigAndLicense(new EftInitializeLibraryWithConfigAndLicenseParam(pepperInstance, xmlConfiguration, xmlLicense));
             resultCode = initializeLibraryWithConfigAndLicenseResult.getResultCode();
-            if (resultCode != ResponseCodes.SUCCESS)
+            if (resultCode != ResponseCodes.Ok)
             {
                 Log.Error($"EftInitializeLibraryWithConfigAndLicense failed with code {resultCode}");
             }
@@ -251,10 +251,10 @@ public class StartWorkshift : Workshift
         response.ResultCode = _pepper.EftConfigDriver(request.StartWorkshiftRequest.ConfigDriver.GetEftConfigDriverParam()).getResultCode();
 
         //Special message informing callers EOD/Recovery is necessary but marking result as a success
-        if (response.ResultCode == ResponseCodes.RECOVERY_IS_NEEDED)
+        if (response.ResultCode == ResponseCodes.ConfigDriver.RecoveryRequired)
         {
             response.StartWorkshiftResponse.RecoveryRequired = true;
-            response.ResultCode = ResponseCodes.SUCCESS;
+            response.ResultCode = ResponseCodes.Ok;
         }
         return response.ResultCode;
     }
@@ -272,7 +272,7 @@ public class StartWorkshift : Workshift
     {
         var eftVersionResult = _pepper.eftVersion();
 
-        if (eftVersionResult.getResultCode() == ResponseCodes.SUCCESS)
+        if (eftVersionResult.getResultCode() == ResponseCodes.Ok)
         {
             response.StartWorkshiftResponse.PepperVersion = eftVersionResult.getVersion();
             Log.Information("Version: " + response.StartWorkshiftResponse.PepperVersion);

@@ -35,7 +35,7 @@ namespace HardwareConnector.EFTPepper
             {
                 if (CheckPepperInstance(ref response))
                 {
-                    var eftUtilityResult = _pepper.EftUtility(new EftUtilityParam((byte)PepperEftUtilityCommitParam.O_COMMIT));
+                    var eftUtilityResult = _pepper.EftUtility(new EftUtilityParam((byte)PepperOpCodes.Commit));
                     response.ResultCode = eftUtilityResult.getResultCode();
                 }
             }
@@ -52,8 +52,8 @@ namespace HardwareConnector.EFTPepper
             var response = PrepareResponse(ResponseTypes.AbortComplete, "EftAbort");
             try
             {
-                var eftUtilityResult = _pepper?.EftUtility(new EftUtilityParam((byte)PepperEftUtilityCommitParam.O_ABORT));
-                response.ResultCode = eftUtilityResult?.getResultCode() ?? ResponseCodes.PEPPPER_NOT_LOADED;
+                var eftUtilityResult = _pepper?.EftUtility(new EftUtilityParam((byte)PepperOpCodes.Abort));
+                response.ResultCode = eftUtilityResult?.getResultCode() ?? ResponseCodes.PepperIsnull;
             }
             catch (Exception ex)
             {
@@ -84,7 +84,7 @@ namespace HardwareConnector.EFTPepper
             try
             {
                 registerCallback.TellerResponse(inputSelectionEvent);
-                response.ResultCode = ResponseCodes.SUCCESS;
+                response.ResultCode = ResponseCodes.Ok;
             }
             catch (Exception ex)
             {
@@ -137,7 +137,7 @@ namespace HardwareConnector.EFTPepper
             Log.Error($"Response: {JObject.FromObject(response).ToString(Newtonsoft.Json.Formatting.None)}");
             Log.Error(ex, $"Caught exception from Transaction: {ex.Message}");
             response.Type = ResponseTypes.TransactionComplete;
-            response.ResultCode = ResponseCodes.SYSTEM_ERROR;
+            response.ResultCode = ResponseCodes.FailedWithException;
             response.ResultString = ex.ToString();
             response.Message = ex.Message;
             response.TransactionResponse ??= new TransactionResponse()
@@ -153,7 +153,7 @@ namespace HardwareConnector.EFTPepper
                 return true;
             }
 
-            response.ResultCode = ResponseCodes.TERMINAL_CANNOT_BE_OPENED;
+            response.ResultCode = ResponseCodes.PepperIsnull;
             response.ResultString = "Terminal must be opened before handling transactions.";
             response.Message = "Terminal must be opened before handling transactions.";
             response.TransactionResponse = new TransactionResponse()
@@ -194,12 +194,12 @@ namespace HardwareConnector.EFTPepper
             {
                 var outputTicketEvent = new PepperXmlTicket();
                 var receipt = outputTicketEvent.ParseXmlData(e.XmlRequest);
-                if (outputTicketEvent.ReceiptType.Equals(PepperEnvironment.RECEIPT_FOR_CLIENT))
+                if (outputTicketEvent.ReceiptType.Equals(PepperEnvironment.ReceiptForClient))
                 {
                     _receiptOne = receipt;
                 }
 
-                if (outputTicketEvent.ReceiptType.Equals(PepperEnvironment.RECEIPT_FOR_MERCHANT))
+                if (outputTicketEvent.ReceiptType.Equals(PepperEnvironment.ReceiptForMerchant))
                 {
                     _receiptTwo = receipt;
                 }
@@ -264,7 +264,7 @@ namespace HardwareConnector.EFTPepper
 
             switch (trxType)
             {
-                case (uint)PepperEftTrxType.RECOVERY:
+                case (uint)PepperTransactionTypes.RecoveryTransaction:
                     RecoverTransaction(request, ref response);
                     break;
                 default:
@@ -278,13 +278,13 @@ namespace HardwareConnector.EFTPepper
 
         private void RecoverTransaction(RequestEnvelope request, ref ResponseEnvelope response)
         {
-            int retry = ResponseCodes.RECOVER_TRANSACTION_RETRY_ATTEMPTS;
+            int retry = ResponseCodes.RecoverTransactionRetryAttempts;
             do
             {
                 PerformGenericTransaction(request, ref response);
                 retry--;
                 Log.Information($"Operation: RECOVERY [{response.LastOperation}] returned with result code: {response.ResultCode}");
-            } while (response.ResultCode != ResponseCodes.RECOVERY_IS_SUCCESSFUL && response.ResultCode != ResponseCodes.NO_REQUISITE_TRANSACTIONS_LOGGED && retry > 0);
+            } while (response.ResultCode != ResponseCodes.EftTrx.RecoveryOk && response.ResultCode != ResponseCodes.EftTrx.NoResultCode && retry > 0);
         }
 
         private void PerformGenericTransaction(RequestEnvelope request, ref ResponseEnvelope response)
@@ -297,16 +297,16 @@ namespace HardwareConnector.EFTPepper
 
             switch (response.ResultCode)
             {
-                case ResponseCodes.SUCCESS:
+                case ResponseCodes.Ok:
                     response.ResultString = request.Captions.LblOkTransactionResultText;
-                    response.ResultCode = ResponseCodes.SUCCESS;
+                    response.ResultCode = ResponseCodes.Ok;
                     break;
-                case ResponseCodes.RESULT_TIMEOUT:
+                case ResponseCodes.EftOpen.TimeoutError:
                     VerifyLastTransactionInternal(request, ref response);
                     break;
-                case ResponseCodes.RECOVERY_IS_SUCCESSFUL:
+                case ResponseCodes.EftTrx.RecoveryOk:
                     response.ResultString = request.Captions.LblOkTransactionResultText;
-                    response.ResultCode = ResponseCodes.RECOVERY_IS_SUCCESSFUL;
+                    response.ResultCode = ResponseCodes.EftTrx.RecoveryOk;
                     break;
                 default:
                     response.ResultString = request.Captions.LblDeclineTransactionResultText;
@@ -320,7 +320,7 @@ namespace HardwareConnector.EFTPepper
             {
                 TransactionRequest = new TransactionRequest()
                 {
-                    TrxType = (uint)PepperEftTrxType.LAST_TRANSACTION_STATUS,
+                    TrxType = (uint)PepperTransactionTypes.ResultRequest,
                     Amount = "0",
                     Currency = originalRequest.TransactionRequest.Currency
                 }
@@ -330,14 +330,14 @@ namespace HardwareConnector.EFTPepper
             originalResponse.TransactionResponse.TrxResult = trxResult;
             originalResponse.ResultCode = trxResult.ResultCode switch
             {
-                ResponseCodes.SUCCESS => expectedAmount == trxResult.Amount ?
-                    ResponseCodes.SUCCESS
-                    : ResponseCodes.LTS_RESPONSE_NOT_MATCH,
+                ResponseCodes.Ok => expectedAmount == trxResult.Amount ?
+                    ResponseCodes.Ok
+                    : ResponseCodes.EftTrx.UncertainResultNegative,
                 _ => trxResult.ResultCode
             };
             originalResponse.ResultString = originalResponse.ResultCode switch
             {
-                ResponseCodes.SUCCESS => originalRequest.Captions.LblOkTransactionResultText,
+                ResponseCodes.Ok => originalRequest.Captions.LblOkTransactionResultText,
                 _ => originalRequest.Captions.LblDeclineTransactionResultText,
             };
         }

@@ -10,7 +10,7 @@ namespace HardwareConnector.EFTPepper
             {
                 Type = ResponseTypes.VerifyHwcConnection,
                 LastOperation = "VerifyHwcConnection",
-                ResultCode = ResponseCodes.SUCCESS
+                ResultCode = ResponseCodes.Ok
             };
             socketResponseManager.InvokeSocket(JObject.FromObject(response));
             return Task.CompletedTask;

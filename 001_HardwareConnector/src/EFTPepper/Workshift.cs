@@ -4,7 +4,11 @@ using Serilog;
 
 namespace HardwareConnector.EFTPepper;
 
-public partial class Workshift
+/// <summary>
+/// Base for workshift operations. Subclasses supply the receipt handler and set the socket
+/// manager, driver and log level fields that the helpers below read.
+/// </summary>
+public abstract class Workshift
 {
     public static ResponseEnvelope PrepareResponse(ResponseTypes type, string operationName)
     {
@@ -12,7 +16,8 @@ public partial class Workshift
         {
             Type = type,
             LastOperation = operationName,
-            StartWorkshiftResponse = new StartWorkshiftResponse()
+            StartWorkshiftResponse = new StartWorkshiftResponse(),
+            EndWorkshiftResponse = new EndWorkshiftResponse()
         };
     }
 
@@ -46,7 +51,7 @@ public partial class Workshift
         Log.Error($"Response: {JObject.FromObject(response).ToString(Newtonsoft.Json.Formatting.None)}");
         Log.Error(ex, $"Caught exception from StartWorkshift: {ex}");
         response.Type = ResponseTypes.StartWorkshiftComplete;
-        response.ResultCode = ResponseCodes.SYSTEM_ERROR;
+        response.ResultCode = ResponseCodes.FailedWithException;
         response.ResultString = ex.ToString();
         response.Message = ex.Message;
         response.StartWorkshiftResponse ??= new StartWorkshiftResponse();
@@ -59,9 +64,41 @@ public partial class Workshift
             $"Update: {JObject.FromObject(display).ToString(Newtonsoft.Json.Formatting.None)}");
         _socketResponseManager?.InvokeSocket(JObject.FromObject(display));
     }
+    /// <summary>
+    /// Does nothing when no callback exists yet, meaning the driver instance was not created.
+    /// Calling it twice binds the handler twice.
+    /// </summary>
+    protected void RegisterCallbacks()
+    {
+        var pepperCallbackObject = PepperInstance.Instance.GetPepperCallback();
+
+        // Register Callbacks for Event Raising
+        if (pepperCallbackObject != null)
+        {
+            // Bind the callback event to the handler
+            pepperCallbackObject.RaiseOutputTicketEvent += Callback_RaiseOutputTicketEvent;
+        }
+    }
+
+    /// <summary>
+    /// Must run before the callback object is replaced. Otherwise the old handler stays bound
+    /// to the old object.
+    /// </summary>
+    protected void UnregisterCallbacks()
+    {
+        var pepperCallbackObject = PepperInstance.Instance.GetPepperCallback();
+
+        if (pepperCallbackObject != null)
+        {
+            pepperCallbackObject.RaiseOutputTicketEvent -= Callback_RaiseOutputTicketEvent;
+        }
+    }
+
+    protected abstract void Callback_RaiseOutputTicketEvent(object sender, OutputTicketEventArgs e);
+
     #region Variables
     protected PepperAssembly.Pepper _pepper = null!;
-    protected LogLevel _logLevel = LogLevel.Error;
+    protected LogLevel _logLevel = LogLevel.Normal;
     protected ISocketResponseManager? _socketResponseManager;
     #endregion
 }
