@@ -64,9 +64,7 @@ namespace HardwareConnector.EFTNetsBaxi
           LoggerHelper.LogRequest("GetLastRequest", "GetLast Done", $"EftEntryNo: {_request.EntryNo}");
         }
       } catch (Exception ex) {
-        // The log is tagged with another class's name, so entries from this path appear under that
-        // name.
-        LoggerHelper.LogException(nameof(ReconciliationRequest), $"EftEntryNo: {_request.EntryNo}",ex);
+        LoggerHelper.LogException(nameof(GetLastRequest), $"EftEntryNo: {_request.EntryNo}",ex);
 
         response.GetLastResultResponse = response.GetLastResultResponse ?? new GetLastResponseData();
         response.GetLastResultResponse.ExternalResponseReceived = false;
