@@ -33,6 +33,10 @@ namespace HardwareConnector.EFTNetsBaxi
       {
         LoggerHelper.LogRequest(nameof(AdministrationRequest), "Executing", $"EftEntryNo: {_request.EntryNo}, AdmCode: {_request.AdministrationParameters.AdmCode}");
 
+        // The shared instance is built once per process, also when this is the first request
+        if (!BAXIInstance.IsInitialized())
+          BAXIInstance.Construct();
+
         // If the BAXI object is not open we try to open the terminal
         if(!BAXIInstance.IsOpen())
           await new OpenRequest(_request, _socketResponseManager).InvokeTerminal();

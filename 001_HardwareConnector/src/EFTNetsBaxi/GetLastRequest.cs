@@ -35,6 +35,10 @@ namespace HardwareConnector.EFTNetsBaxi
       {
         LoggerHelper.LogRequest("GetLastRequest", "Executing", $"EftEntryNo: {_request.EntryNo}");
 
+        // The shared instance is built once per process, also when this is the first request
+        if (!BAXIInstance.IsInitialized())
+          BAXIInstance.Construct();
+
         // If the BAXI object is not open we try to open the terminal
         if(!BAXIInstance.IsOpen())
           await new OpenRequest(_request, _socketResponseManager).InvokeTerminal();

@@ -170,7 +170,9 @@ namespace HardwareConnector.EFTNetsBaxi
                     {
                         LoggerHelper.LogRequest("TransactionRequest", "Skipping response, already force aborted", $"EftEntryNo: {_request.EntryNo}, Result: {transactionResponse.Result}, TotalAmount: {transactionResponse.TotalAmount}");
                         // Returning here skips SendTransactionResponse, so the control reference
-                        // is not released on this path.
+                        // is released here.
+                        _baxiCtrl = null;
+                        BAXIInstance.ReleaseBaxiCtrlReference();
                         return;
                     }
                 }
