@@ -1,0 +1,89 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace HardwareConnector.Tests;
+
+/// <summary>
+/// Transactions from the till through the EFTNetsFlexiiterm handler to the FlexiiTerm stand-in
+/// running on a temporary folder.
+/// </summary>
+public class EFTNetsFlexiitermTests
+{
+    const string Handler = "EFTNetsFlexiiterm";
+
+    static Task<JObject> Next(TestSocket client, string type) =>
+        client.NextAsync(m => (string)m["Type"] == type);
+
+    static async Task WithTerminal(Func<TestSocket, string, Task> test)
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        using var stop = new CancellationTokenSource();
+        var terminal = FlexiiTerm.Terminal.RunAsync(folder, stop.Token);
+        try
+        {
+            await using var client = new TestSocket();
+            await test(client, folder);
+        }
+        finally
+        {
+            stop.Cancel();
+            await terminal;
+            Directory.Delete(folder, true);
+        }
+    }
+
+    static async Task<JObject> CommitAsync(TestSocket client, int entryNo)
+    {
+        var result = await Next(client, "TransactionResult");
+        client.Send(Handler, new { Type = "TransactionResultCommitted", EntryNo = entryNo });
+        Assert.Equal(result["RegisterNo"], (await Next(client, "TransactionCompleted"))["RegisterNo"]);
+        return result;
+    }
+
+    [Fact]
+    public Task ApprovedTransactionRunsToCompletedWithItsPromptsAnswered() => WithTerminal(async (client, folder) =>
+    {
+        client.Send(Handler, new
+        {
+            Type = "StartTransaction", Folder = folder, EntryNo = 1, Amount = 125.50m, Tips = 5m,
+            RegisterNo = "12", ReceiptNo = "3456", VerificationMethod = "ForcedSignature", TransactionType = "ForcedOffline"
+        });
+        Assert.Equal("457112345600", (string)(await Next(client, "CardData"))["CardPan"]);
+        Assert.Contains("125.50", (string)(await Next(client, "RequestPhoneApproval"))["TextConfirm"]);
+        client.Send(Handler, new { Type = "PhoneApprovalResult", EntryNo = 1, PhoneAuthResult = "Input", ApprovalCode = "777" });
+        await Next(client, "RequestGenericConfirm");
+        client.Send(Handler, new { Type = "GenericConfirmResult", EntryNo = 1, Confirmed = true });
+
+        var receipt = (await Next(client, "ReceiptData"))["ReceiptData"].ToObject<string[]>();
+        Assert.Contains("Approval code 777", receipt);
+        var result = await CommitAsync(client, 1);
+        Assert.Equal("", (string)result["ErrorText"]);
+        Assert.Equal(130.50m, (decimal)result["CapturedAmount"]);
+    });
+
+    [Fact]
+    public Task AmountAboveTheLimitIsDeclined() => WithTerminal(async (client, folder) =>
+    {
+        client.Send(Handler, new { Type = "StartTransaction", Folder = folder, EntryNo = 2, Amount = 6000m, RegisterNo = "12", ReceiptNo = "3457" });
+        var result = await CommitAsync(client, 2);
+        Assert.StartsWith("Declined", (string)result["ErrorText"]);
+        Assert.Equal(0m, (decimal)result["CapturedAmount"]);
+    });
+
+    [Fact]
+    public Task RequestAbortCancelsTheRunningTransaction() => WithTerminal(async (client, folder) =>
+    {
+        client.Send(Handler, new { Type = "StartTransaction", Folder = folder, EntryNo = 3, Amount = 10m, RegisterNo = "12", ReceiptNo = "3458", TransactionType = "ForcedOffline" });
+        await Next(client, "RequestPhoneApproval");
+        client.Send(Handler, new { Type = "RequestAbort", EntryNo = 3 });
+        Assert.Equal("Cancelled", (string)(await CommitAsync(client, 3))["ErrorText"]);
+    });
+
+    [Fact]
+    public async Task MissingFolderIsReportedAsTheResult()
+    {
+        await using var client = new TestSocket();
+        client.Send(Handler, new { Type = "StartTransaction", Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), EntryNo = 4, Amount = 10m });
+        Assert.Contains("not found", (string)(await Next(client, "TransactionResult"))["ErrorText"]);
+    }
+}
