@@ -36,7 +36,7 @@ public class EFTNetsFlexiitermTests
     {
         var result = await Next(client, "TransactionResult");
         client.Send(Handler, new { Type = "TransactionResultCommitted", EntryNo = entryNo });
-        Assert.Equal(result["RegisterNo"], (await Next(client, "TransactionCompleted"))["RegisterNo"]);
+        Assert.Equal((string)result["ReceiptNo"], (string)(await Next(client, "TransactionCompleted"))["ReceiptNo"]);
         return result;
     }
 
