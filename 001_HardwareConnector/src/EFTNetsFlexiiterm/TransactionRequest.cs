@@ -60,7 +60,7 @@ namespace HardwareConnector.EFTNetsFlexiiterm
 
         public async Task ExecuteAsync()
         {
-            if (string.IsNullOrEmpty(_request.Folder) || !Directory.Exists(_request.Folder))
+            if (!Directory.Exists(_request.Folder))
             {
                 _state.ErrorText = $"FlexiiTerm folder not found: {_request.Folder}";
                 Log.Error(_state.ErrorText);
