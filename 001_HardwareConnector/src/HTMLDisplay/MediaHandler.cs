@@ -61,7 +61,7 @@ namespace HardwareConnector.HTMLDisplay
             }
         }
 
-        private static void ReconstructImages(Model.Image[] images)
+        internal static void ReconstructImages(Model.Image[] images)
         {
             byte[] b64DecodedBytes = null;
             foreach (Model.Image im in images)
@@ -112,7 +112,7 @@ namespace HardwareConnector.HTMLDisplay
             return path;
         }
 
-        private static void ReconstructHTMLFile(string base64HTML)
+        internal static void ReconstructHTMLFile(string base64HTML)
         {
             var path = IO.Path.Combine(MediaPath, "index.html");
             // Decodes the base64 and writes the text as UTF-8, always to index.html.

@@ -8,13 +8,13 @@ namespace HardwareConnector.Handlers.Built_in.HTMLDisplay.Model
     public static class PluginExt
     {
         /// <summary>
-        /// Returns the embedded script for a plugin; any plugin other than MPD throws.
+        /// Returns the embedded script for a plugin; any plugin other than VirtualKeyboard throws.
         /// </summary>
         public static string Script(this Plugin pl)
         {
             switch (pl)
             {
-                case Plugin.MPD:
+                case Plugin.VirtualKeyboard:
                     return ReadResource("HardwareConnector.Handlers.Built_in.HTMLDisplay.Resources.virtualkeyboard.js");
                 default:
                     throw new Exception("No such plugin");
