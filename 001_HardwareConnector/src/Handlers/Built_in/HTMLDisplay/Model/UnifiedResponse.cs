@@ -24,10 +24,10 @@ namespace HardwareConnector.Handlers.Built_in.HTMLDisplay.Model
 
         public HardwareConnector.HTMLDisplay.Model.ResponseV0 ToV0()
         {
-            // Version 0 expects JsResponse to hold a JSON ResponseV0; null or malformed JSON is
-            // not handled here.
-            HardwareConnector.HTMLDisplay.Model.ResponseV0 ret = JsonConvert.DeserializeObject<HardwareConnector.HTMLDisplay.Model.ResponseV0>(JsResponse);
-            return ret;
+            // Version 0 expects JsResponse to hold a JSON ResponseV0; without one the reply is
+            // built from Successful and ErrorMessage.
+            HardwareConnector.HTMLDisplay.Model.ResponseV0 ret = JsResponse == null ? null : JsonConvert.DeserializeObject<HardwareConnector.HTMLDisplay.Model.ResponseV0>(JsResponse);
+            return ret ?? new HardwareConnector.HTMLDisplay.Model.ResponseV0() { IsSuccessfull = Successful, Error = ErrorMessage };
         }
 
         public ResponseV1 ToV1()
