@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Sf.Pkcs11.Objects;
@@ -13,6 +14,15 @@ namespace Net.Sf.Pkcs11
     public class Module : IDisposable
     {
         private readonly IPkcs11Library _library;
+
+        /// <summary>
+        /// Pkcs11Interop imports "libdl", which current glibc ships only as libdl.so.2.
+        /// </summary>
+        static Module()
+        {
+            NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly, (name, assembly, searchPath) =>
+                name == "libdl" && NativeLibrary.TryLoad("libdl.so.2", out var handle) ? handle : IntPtr.Zero);
+        }
 
         private Module(IPkcs11Library library)
         {

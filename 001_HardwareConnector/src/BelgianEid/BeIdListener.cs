@@ -159,8 +159,9 @@ namespace HardwareConnector.BelgianEid
                         // still polling.
                         s_cardreaderThread = new Thread(() => TokenWaitAndRespondThread(req, rsp, cancelSourceWait.Token));
                         // Sets STA apartment state before Start; changing it after the thread has
-                        // started is not allowed.
-                        s_cardreaderThread.SetApartmentState(ApartmentState.STA);
+                        // started is not allowed. Only Windows has apartments.
+                        if (OperatingSystem.IsWindows())
+                            s_cardreaderThread.SetApartmentState(ApartmentState.STA);
                         // Background, so a pending wait does not keep the process alive on
                         // shutdown.
                         s_cardreaderThread.IsBackground = true;

@@ -1,0 +1,26 @@
+#!/bin/sh
+# Stands in for a Belgian eID card in its reader, with the eID middleware's PKCS#11 module:
+# makes a SoftHSM2 token holding the card's public data objects, labelled as the reader reads them.
+# Usage: beid-token.sh DIR LABEL=VALUE...   (VALUE @PATH takes the bytes of that file)
+# Labels read: firstnames surname card_number address_street_and_number address_zip
+# address_municipality DATA_FILE ADDRESS_FILE PHOTO_FILE
+# Then run the program with SOFTHSM2_CONF=DIR/softhsm2.conf and LD_LIBRARY_PATH=DIR/lib, where
+# DIR/lib/beidpkcs11.dll links to SoftHSM2's module. Needs Debian's softhsm2 and opensc.
+set -e
+dir=$(mkdir -p "$1" && cd "$1" && pwd); shift
+module=/usr/lib/softhsm/libsofthsm2.so
+mkdir -p "$dir/tokens" "$dir/lib"
+printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$dir" > "$dir/softhsm2.conf"
+ln -sf "$module" "$dir/lib/beidpkcs11.dll"
+export SOFTHSM2_CONF="$dir/softhsm2.conf"
+softhsm2-util --init-token --free --label BELPIC --so-pin 000000 --pin 1234 > /dev/null
+for pair in "$@"; do
+  label=${pair%%=*}; value=${pair#*=}
+  case "$value" in
+    @*) cp "${value#@}" "$dir/value" ;;
+    *) printf '%s' "$value" > "$dir/value" ;;
+  esac
+  pkcs11-tool --module "$module" --token-label BELPIC --login --pin 1234 \
+    --write-object "$dir/value" --type data --label "$label" > /dev/null
+done
+rm -f "$dir/value"
