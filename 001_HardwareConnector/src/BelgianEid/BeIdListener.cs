@@ -94,8 +94,8 @@ namespace HardwareConnector.BelgianEid
             BeIdHandler.log($"Start:Execute: {req.StrCardAction}");
 
             var beIdRequest = (BeIdRequest)req;
-            // Any CardAction value without a case leaves the source uncompleted, and the channel
-            // loop then waits forever.
+            // Any CardAction value without a case of its own is answered as Unknown, so the source
+            // is always completed.
             switch (beIdRequest.CardAction)
             {
                 case CardAction.Read:
@@ -109,6 +109,7 @@ namespace HardwareConnector.BelgianEid
                         break;
                     }
                 case CardAction.Unknown:
+                default:
                     {
                         ProcessUnknownRequest(beIdRequest, rsp);
                         break;
