@@ -94,8 +94,8 @@ namespace HardwareConnector.BelgianEid
             BeIdHandler.log($"Start:Execute: {req.StrCardAction}");
 
             var beIdRequest = (BeIdRequest)req;
-            // Any CardAction value without a case leaves the source uncompleted, and the channel
-            // loop then waits forever.
+            // Any CardAction value without a case of its own is answered as Unknown, so the source
+            // is always completed.
             switch (beIdRequest.CardAction)
             {
                 case CardAction.Read:
@@ -109,6 +109,7 @@ namespace HardwareConnector.BelgianEid
                         break;
                     }
                 case CardAction.Unknown:
+                default:
                     {
                         ProcessUnknownRequest(beIdRequest, rsp);
                         break;
@@ -159,8 +160,9 @@ namespace HardwareConnector.BelgianEid
                         // still polling.
                         s_cardreaderThread = new Thread(() => TokenWaitAndRespondThread(req, rsp, cancelSourceWait.Token));
                         // Sets STA apartment state before Start; changing it after the thread has
-                        // started is not allowed.
-                        s_cardreaderThread.SetApartmentState(ApartmentState.STA);
+                        // started is not allowed. Only Windows has apartments.
+                        if (OperatingSystem.IsWindows())
+                            s_cardreaderThread.SetApartmentState(ApartmentState.STA);
                         // Background, so a pending wait does not keep the process alive on
                         // shutdown.
                         s_cardreaderThread.IsBackground = true;
