@@ -1,9 +1,9 @@
 namespace HardwareConnector.RawPrint;
 
 /// <summary>
-/// The returned tuple elements are unnamed, so callers read them as Item1 and Item2.
+/// Returns whether the bytes were sent and, on failure, the last Win32 error code.
 /// </summary>
 public interface IPrintSpooler
 {
-    (bool, int) SendBytesToPrinter(string szPrinterName, byte[] bytes, int nLength);
+    (bool success, int errorCode) SendBytesToPrinter(string szPrinterName, byte[] bytes, int nLength);
 }
