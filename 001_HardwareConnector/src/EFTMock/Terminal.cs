@@ -63,8 +63,9 @@ namespace HardwareConnector.EFTMock
                     _customerIndexedTransactions.Add(_activeTransaction.CustomerReference, _activeTransaction);
                     _lastReceipt = _activeTransaction.Receipt;
 
-                    // Raised with a null sender; it throws if nobody is subscribed.
-                    OnTransactionDone.Invoke(null, new TransactionDoneEventArgs() { Transaction = _activeTransaction });
+                    // Raised with a null sender; a request that already gave up has unsubscribed,
+                    // and the terminal must still become free.
+                    OnTransactionDone?.Invoke(null, new TransactionDoneEventArgs() { Transaction = _activeTransaction });
                     _activeTransaction = null;
                 }
             });
