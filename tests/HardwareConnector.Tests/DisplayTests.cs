@@ -109,7 +109,10 @@ public class DisplayTests
         client.Send("Display", new { DisplayAction = "DownloadFiles", Files = new[] { new { Name = "d.bin", Base64Content = "BAU=" } } });
         client.Send("Display", new { DisplayAction = "DownloadHtmlFile", Content = B64("<p>display</p>") });
 
-        Assert.True(await Eventually(() => File.Exists(Media("index.html")) && File.ReadAllText(Media("index.html")) == "<p>display</p>"));
+        // Each message is handed to its handler on its own, so the two may be queued in either order.
+        Assert.True(await Eventually(() => File.Exists(Media("d.bin")) && File.Exists(Media("index.html"))
+            && File.ReadAllBytes(Media("d.bin")).Length == 2 && File.ReadAllText(Media("index.html")).Length > 0));
         Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Media("d.bin")));
+        Assert.Equal("<p>display</p>", File.ReadAllText(Media("index.html")));
     }
 }
