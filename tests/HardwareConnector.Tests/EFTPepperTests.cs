@@ -1,0 +1,169 @@
+using System.IO.Compression;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace HardwareConnector.Tests;
+
+public class EFTPepperTests
+{
+    private static readonly object Captions = new
+    {
+        LblOkTransactionResultText = "Approved", LblDeclineTransactionResultText = "Declined"
+    };
+
+    /// <summary>A driver folder as an install leaves it: the config file and a configuration folder.</summary>
+    private static string NewDllPath()
+    {
+        var dir = Directory.CreateTempSubdirectory("pepper").FullName;
+        File.WriteAllText(Path.Combine(dir, "pepper_config.xml"), "<Config><JournalPath>config</JournalPath></Config>");
+        Directory.CreateDirectory(Path.Combine(dir, "config"));
+        return dir;
+    }
+
+    private static object Start(string dllPath) => new
+    {
+        Type = "StartWorkshift", Captions,
+        StartWorkshiftRequest = new
+        {
+            Operation = "BeginStartWorkshift", DllPath = dllPath, ConfigurationFileFolder = "./config",
+            TrxHeaderData = "Shop 12", OverwriteClientHeaderAndFooterFiles = true, OperatorNbr = 7,
+            ConfigDriver = new { ComPort = 1, CashRegisterNbr = 3 }
+        }
+    };
+
+    private static object Trx(string operation, uint trxType = 10, string amount = "") => new
+    {
+        Type = "Transaction", Captions,
+        TransactionRequest = new { Operation = operation, TrxType = trxType, Amount = amount, Currency = "EUR", MbxPosRefNbr = "POS-1" }
+    };
+
+    private static object End() => new
+    {
+        Type = "EndWorkshift", EndWorkshiftRequest = new { Operation = "BeginEndWorkshift" }
+    };
+
+    private static Task<JObject> Reply(TestSocket client, string type) =>
+        client.NextAsync(c => c["Type"]?.ToString() == type);
+
+    private static async Task<JObject> CallAsync(TestSocket client, object content, string type)
+    {
+        client.Send("EFTPepper", content);
+        return await Reply(client, type);
+    }
+
+    [Fact]
+    public async Task WorkshiftTransactionWithTellerPromptCommitAndEndOfDay()
+    {
+        await using var client = new TestSocket();
+        var dllPath = NewDllPath();
+
+        var start = await CallAsync(client, Start(dllPath), "StartWorkshiftComplete");
+        Assert.Equal(10, start["ResultCode"]);
+        Assert.Contains("SHIFT OPENED", start["StartWorkshiftResponse"]["OpenReceipt"].ToString());
+        Assert.Equal("Shop 12", File.ReadAllText(Path.Combine(dllPath, "config", "trxHeader.txt")));
+
+        // No amount: the terminal asks the teller for it.
+        client.Send("EFTPepper", Trx("BeginTransaction"));
+        var prompt = await Reply(client, "TellerRequest");
+        Assert.Equal("NumPad", prompt["TellerRequest"]["Type"]);
+        Assert.StartsWith("Enter amount", prompt["TellerRequest"]["NumPad"]["caption"].ToString());
+        client.Send("EFTPepper", new
+        {
+            Type = "Transaction", TransactionRequest = new { Operation = "TellerResponse" },
+            TellerResponse = new { Type = "NumPad", NumPad = new { value = "1250" } }
+        });
+        var trx = await Reply(client, "TransactionComplete");
+        Assert.Equal(10, trx["ResultCode"]);
+        Assert.Equal("Approved", trx["ResultString"]);
+        Assert.Equal("1250", trx["TransactionResponse"]["TrxResult"]["Amount"]);
+        Assert.Contains("<MbxPosRefNbr>POS-1</MbxPosRefNbr>", trx["TransactionResponse"]["TrxResult"]["AdditionalParameters"].ToString());
+        Assert.Contains("12.50 EUR", trx["TransactionResponse"]["ReceiptOne"].ToString());
+        Assert.Contains("MERCHANT COPY", trx["TransactionResponse"]["ReceiptTwo"].ToString());
+
+        Assert.Equal(10, (await CallAsync(client, Trx("CommitTransaction"), "CommitComplete"))["ResultCode"]);
+
+        var end = await CallAsync(client, End(), "EndWorkshiftComplete");
+        Assert.Equal(10, end["ResultCode"]);
+        Assert.Contains("SHIFT CLOSED", end["EndWorkshiftResponse"]["CloseReceipt"].ToString());
+        Assert.Matches(@"EUR net \(1\)\s+12\.50", end["EndWorkshiftResponse"]["EndOfDayReceipt"].ToString());
+    }
+
+    [Fact]
+    public async Task AuxiliaryOperationReturnsItsXmlResult()
+    {
+        await using var client = new TestSocket();
+        Assert.Equal(10, (await CallAsync(client, Start(NewDllPath()), "StartWorkshiftComplete"))["ResultCode"]);
+
+        var aux = await CallAsync(client, new
+        {
+            Type = "AuxiliaryOperation", AuxiliaryRequest = new { Operation = "SystemInfo" }
+        }, "AuxiliaryComplete");
+        Assert.Equal(10, aux["ResultCode"]);
+        Assert.Contains("<State>1051</State>", aux["AuxiliaryResponse"]["XmlAdditionalParameters"].ToString());
+
+        Assert.Equal(10, (await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+    }
+
+    [Fact]
+    public async Task UncommittedTransactionIsReportedAtNextStartAndRecovered()
+    {
+        await using var client = new TestSocket();
+        var dllPath = NewDllPath();
+        await CallAsync(client, Start(dllPath), "StartWorkshiftComplete");
+        Assert.Equal(10, (await CallAsync(client, Trx("BeginTransaction", amount: "500"), "TransactionComplete"))["ResultCode"]);
+
+        // No commit: the end of day is refused and the next start asks for recovery.
+        Assert.Equal(-50, (await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+        var start = await CallAsync(client, Start(dllPath), "StartWorkshiftComplete");
+        Assert.Equal(10, start["ResultCode"]);
+        Assert.True(start["StartWorkshiftResponse"]["RecoveryRequired"].Value<bool>());
+
+        var recovery = await CallAsync(client, Trx("BeginTransaction", trxType: 0), "TransactionComplete");
+        Assert.Equal(30, recovery["ResultCode"]);
+        Assert.Equal("500", recovery["TransactionResponse"]["TrxResult"]["Amount"]);
+        Assert.Equal(10, (await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+    }
+
+    [Fact]
+    public async Task PrepareAndInstallFromBase64Zip()
+    {
+        await using var client = new TestSocket();
+        var dllPath = Path.Combine(Directory.CreateTempSubdirectory("pepperinstall").FullName, "pepper");
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            using (var writer = new StreamWriter(archive.CreateEntry("pepper_config.xml").Open()))
+                writer.Write("<Config/>");
+            archive.CreateEntry("config/");
+        }
+
+        var prepare = await CallAsync(client, new
+        {
+            Type = "InstallPepper", Captions, InstallRequest = new { Operation = "PrepareForInstall", DllPath = dllPath }
+        }, "DownloadFileRequest");
+        Assert.Equal(10, prepare["ResultCode"]);
+        var download = prepare["InstallResponse"]["DownloadToPath"].ToString();
+        File.WriteAllText(download, Convert.ToBase64String(zip.ToArray()));
+
+        var install = await CallAsync(client, new
+        {
+            Type = "InstallPepper", Captions, InstallRequest = new { Operation = "InstallPepper", DllPath = dllPath, SourceFile = download }
+        }, "InstallComplete");
+        Assert.Equal(10, install["ResultCode"]);
+        Assert.True(Directory.Exists(Path.Combine(dllPath, "config")));
+
+        Assert.Equal(10, (await CallAsync(client, Start(dllPath), "StartWorkshiftComplete"))["ResultCode"]);
+        Assert.Equal(10, (await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+    }
+
+    [Fact]
+    public async Task VerifyAnswersAndStartWithMissingDllPathFails()
+    {
+        await using var client = new TestSocket();
+        Assert.Equal(10, (await CallAsync(client, new { Type = "VerifyHwcConnection" }, "VerifyHwcConnection"))["ResultCode"]);
+
+        var start = await CallAsync(client, Start(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())), "StartWorkshiftComplete");
+        Assert.Equal(-953, start["ResultCode"]);
+        Assert.Equal("GetPepperInstance", start["LastOperation"]);
+    }
+}
