@@ -35,6 +35,10 @@ namespace HardwareConnector.EFTNetsBaxi
       {
         LoggerHelper.LogRequest("GetLastRequest", "Executing", $"EftEntryNo: {_request.EntryNo}");
 
+        // The shared instance is built once per process, also when this is the first request
+        if (!BAXIInstance.IsInitialized())
+          BAXIInstance.Construct();
+
         // If the BAXI object is not open we try to open the terminal
         if(!BAXIInstance.IsOpen())
           await new OpenRequest(_request, _socketResponseManager).InvokeTerminal();
@@ -64,9 +68,7 @@ namespace HardwareConnector.EFTNetsBaxi
           LoggerHelper.LogRequest("GetLastRequest", "GetLast Done", $"EftEntryNo: {_request.EntryNo}");
         }
       } catch (Exception ex) {
-        // The log is tagged with another class's name, so entries from this path appear under that
-        // name.
-        LoggerHelper.LogException(nameof(ReconciliationRequest), $"EftEntryNo: {_request.EntryNo}",ex);
+        LoggerHelper.LogException(nameof(GetLastRequest), $"EftEntryNo: {_request.EntryNo}",ex);
 
         response.GetLastResultResponse = response.GetLastResultResponse ?? new GetLastResponseData();
         response.GetLastResultResponse.ExternalResponseReceived = false;
