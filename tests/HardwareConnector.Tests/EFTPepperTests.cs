@@ -58,14 +58,14 @@ public class EFTPepperTests
         var dllPath = NewDllPath();
 
         var start = await CallAsync(client, Start(dllPath), "StartWorkshiftComplete");
-        Assert.Equal(10, start["ResultCode"]);
+        Assert.Equal(10, (int)start["ResultCode"]);
         Assert.Contains("SHIFT OPENED", start["StartWorkshiftResponse"]["OpenReceipt"].ToString());
         Assert.Equal("Shop 12", File.ReadAllText(Path.Combine(dllPath, "config", "trxHeader.txt")));
 
         // No amount: the terminal asks the teller for it.
         client.Send("EFTPepper", Trx("BeginTransaction"));
         var prompt = await Reply(client, "TellerRequest");
-        Assert.Equal("NumPad", prompt["TellerRequest"]["Type"]);
+        Assert.Equal("NumPad", (string)prompt["TellerRequest"]["Type"]);
         Assert.StartsWith("Enter amount", prompt["TellerRequest"]["NumPad"]["caption"].ToString());
         client.Send("EFTPepper", new
         {
@@ -73,17 +73,17 @@ public class EFTPepperTests
             TellerResponse = new { Type = "NumPad", NumPad = new { value = "1250" } }
         });
         var trx = await Reply(client, "TransactionComplete");
-        Assert.Equal(10, trx["ResultCode"]);
-        Assert.Equal("Approved", trx["ResultString"]);
-        Assert.Equal("1250", trx["TransactionResponse"]["TrxResult"]["Amount"]);
+        Assert.Equal(10, (int)trx["ResultCode"]);
+        Assert.Equal("Approved", (string)trx["ResultString"]);
+        Assert.Equal("1250", (string)trx["TransactionResponse"]["TrxResult"]["Amount"]);
         Assert.Contains("<MbxPosRefNbr>POS-1</MbxPosRefNbr>", trx["TransactionResponse"]["TrxResult"]["AdditionalParameters"].ToString());
         Assert.Contains("12.50 EUR", trx["TransactionResponse"]["ReceiptOne"].ToString());
         Assert.Contains("MERCHANT COPY", trx["TransactionResponse"]["ReceiptTwo"].ToString());
 
-        Assert.Equal(10, (await CallAsync(client, Trx("CommitTransaction"), "CommitComplete"))["ResultCode"]);
+        Assert.Equal(10, (int)(await CallAsync(client, Trx("CommitTransaction"), "CommitComplete"))["ResultCode"]);
 
         var end = await CallAsync(client, End(), "EndWorkshiftComplete");
-        Assert.Equal(10, end["ResultCode"]);
+        Assert.Equal(10, (int)end["ResultCode"]);
         Assert.Contains("SHIFT CLOSED", end["EndWorkshiftResponse"]["CloseReceipt"].ToString());
         Assert.Matches(@"EUR net \(1\)\s+12\.50", end["EndWorkshiftResponse"]["EndOfDayReceipt"].ToString());
     }
@@ -92,16 +92,16 @@ public class EFTPepperTests
     public async Task AuxiliaryOperationReturnsItsXmlResult()
     {
         await using var client = new TestSocket();
-        Assert.Equal(10, (await CallAsync(client, Start(NewDllPath()), "StartWorkshiftComplete"))["ResultCode"]);
+        Assert.Equal(10, (int)(await CallAsync(client, Start(NewDllPath()), "StartWorkshiftComplete"))["ResultCode"]);
 
         var aux = await CallAsync(client, new
         {
             Type = "AuxiliaryOperation", AuxiliaryRequest = new { Operation = "SystemInfo" }
         }, "AuxiliaryComplete");
-        Assert.Equal(10, aux["ResultCode"]);
+        Assert.Equal(10, (int)aux["ResultCode"]);
         Assert.Contains("<State>1051</State>", aux["AuxiliaryResponse"]["XmlAdditionalParameters"].ToString());
 
-        Assert.Equal(10, (await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+        Assert.Equal(10, (int)(await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
     }
 
     [Fact]
@@ -110,18 +110,31 @@ public class EFTPepperTests
         await using var client = new TestSocket();
         var dllPath = NewDllPath();
         await CallAsync(client, Start(dllPath), "StartWorkshiftComplete");
-        Assert.Equal(10, (await CallAsync(client, Trx("BeginTransaction", amount: "500"), "TransactionComplete"))["ResultCode"]);
+        Assert.Equal(10, (int)(await CallAsync(client, Trx("BeginTransaction", amount: "500"), "TransactionComplete"))["ResultCode"]);
 
         // No commit: the end of day is refused and the next start asks for recovery.
-        Assert.Equal(-50, (await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+        Assert.Equal(-50, (int)(await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
         var start = await CallAsync(client, Start(dllPath), "StartWorkshiftComplete");
-        Assert.Equal(10, start["ResultCode"]);
+        Assert.Equal(10, (int)start["ResultCode"]);
         Assert.True(start["StartWorkshiftResponse"]["RecoveryRequired"].Value<bool>());
 
         var recovery = await CallAsync(client, Trx("BeginTransaction", trxType: 0), "TransactionComplete");
-        Assert.Equal(30, recovery["ResultCode"]);
-        Assert.Equal("500", recovery["TransactionResponse"]["TrxResult"]["Amount"]);
-        Assert.Equal(10, (await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+        Assert.Equal(30, (int)recovery["ResultCode"]);
+        Assert.Equal("500", (string)recovery["TransactionResponse"]["TrxResult"]["Amount"]);
+        Assert.Equal(10, (int)(await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+    }
+
+    [Fact]
+    public async Task AbortedTransactionIsRolledBackBeforeEndOfDay()
+    {
+        await using var client = new TestSocket();
+        await CallAsync(client, Start(NewDllPath()), "StartWorkshiftComplete");
+        Assert.Equal(10, (int)(await CallAsync(client, Trx("BeginTransaction", amount: "700"), "TransactionComplete"))["ResultCode"]);
+        Assert.Equal(10, (int)(await CallAsync(client, Trx("AbortTransaction"), "AbortComplete"))["ResultCode"]);
+
+        var end = await CallAsync(client, End(), "EndWorkshiftComplete");
+        Assert.Equal(10, (int)end["ResultCode"]);
+        Assert.DoesNotContain("EUR net", end["EndWorkshiftResponse"]["EndOfDayReceipt"].ToString());
     }
 
     [Fact]
@@ -141,7 +154,7 @@ public class EFTPepperTests
         {
             Type = "InstallPepper", Captions, InstallRequest = new { Operation = "PrepareForInstall", DllPath = dllPath }
         }, "DownloadFileRequest");
-        Assert.Equal(10, prepare["ResultCode"]);
+        Assert.Equal(10, (int)prepare["ResultCode"]);
         var download = prepare["InstallResponse"]["DownloadToPath"].ToString();
         File.WriteAllText(download, Convert.ToBase64String(zip.ToArray()));
 
@@ -149,21 +162,21 @@ public class EFTPepperTests
         {
             Type = "InstallPepper", Captions, InstallRequest = new { Operation = "InstallPepper", DllPath = dllPath, SourceFile = download }
         }, "InstallComplete");
-        Assert.Equal(10, install["ResultCode"]);
+        Assert.Equal(10, (int)install["ResultCode"]);
         Assert.True(Directory.Exists(Path.Combine(dllPath, "config")));
 
-        Assert.Equal(10, (await CallAsync(client, Start(dllPath), "StartWorkshiftComplete"))["ResultCode"]);
-        Assert.Equal(10, (await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+        Assert.Equal(10, (int)(await CallAsync(client, Start(dllPath), "StartWorkshiftComplete"))["ResultCode"]);
+        Assert.Equal(10, (int)(await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
     }
 
     [Fact]
     public async Task VerifyAnswersAndStartWithMissingDllPathFails()
     {
         await using var client = new TestSocket();
-        Assert.Equal(10, (await CallAsync(client, new { Type = "VerifyHwcConnection" }, "VerifyHwcConnection"))["ResultCode"]);
+        Assert.Equal(10, (int)(await CallAsync(client, new { Type = "VerifyHwcConnection" }, "VerifyHwcConnection"))["ResultCode"]);
 
         var start = await CallAsync(client, Start(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())), "StartWorkshiftComplete");
-        Assert.Equal(-953, start["ResultCode"]);
-        Assert.Equal("GetPepperInstance", start["LastOperation"]);
+        Assert.Equal(-953, (int)start["ResultCode"]);
+        Assert.Equal("GetPepperInstance", (string)start["LastOperation"]);
     }
 }
