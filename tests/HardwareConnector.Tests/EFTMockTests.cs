@@ -1,0 +1,119 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace HardwareConnector.Tests;
+
+/// <summary>
+/// The simulated terminal is static: each test opens it, uses its own entry numbers and closes it.
+/// </summary>
+public class EFTMockTests
+{
+    private static readonly object Captions = new
+    {
+        TransactionStarted = "started", TransactionSuccess = "approved", TimeoutReached = "timeout",
+        CancelStarted = "cancelling", CancelSuccess = "cancelled", CancelError = "cancel failed",
+        TerminalIsClosed = "closed", ForceClosing = "force closing"
+    };
+
+    private static object Trx(int amount, int entryNo, object captions) => new
+    {
+        Type = "Transaction", AmountIn = amount, EntryNo = entryNo, Timeout = 15000, CancelTimeout = 5000,
+        Captions = captions
+    };
+
+    private static Task<JObject> Reply(TestSocket client, string type) =>
+        client.NextAsync(m => m["Type"]?.ToString() == type);
+
+    private static async Task<bool> CloseAsync(TestSocket client)
+    {
+        client.Send("EFTMock", new { Type = "Close" });
+        return (await Reply(client, "Close"))["Success"].Value<bool>();
+    }
+
+    private static async Task OpenAsync(TestSocket client) =>
+        Assert.True((await client.CallAsync("EFTMock", new { Type = "Open" }))["Success"].Value<bool>());
+
+    [Fact]
+    public async Task ApprovedTransactionIsLookedUpReprintedVoidedAndTerminalCloses()
+    {
+        await using var client = new TestSocket();
+        await OpenAsync(client);
+
+        client.Send("EFTMock", Trx(250, 9101, Captions));
+        Assert.Equal("started", (await Reply(client, "UpdateDisplay"))["DisplayLine"]);
+        Assert.Equal("approved", (await Reply(client, "UpdateDisplay"))["DisplayLine"]);
+        var trx = await Reply(client, "Transaction");
+        Assert.True(trx["Success"].Value<bool>());
+        Assert.Equal(10, trx["ResultCode"]);
+        Assert.Equal(250, trx["AmountOut"]);
+        var reference = trx["ExternalReferenceNo"].ToString();
+
+        var lookup = await client.CallAsync("EFTMock", new { Type = "Lookup", OriginalExternalReferenceNo = reference });
+        Assert.True(lookup["OriginalSuccess"].Value<bool>());
+        Assert.Equal(250, lookup["AmountOut"]);
+
+        var reprint = await client.CallAsync("EFTMock", new { Type = "Reprint" });
+        Assert.Equal(trx["Receipt"], reprint["Receipt"]);
+
+        var voided = await client.CallAsync("EFTMock", new { Type = "Void", OriginalRequestEntryNo = 9101 });
+        Assert.Equal("VOIDED", voided["ResultString"]);
+        var afterVoid = await client.CallAsync("EFTMock", new { Type = "Lookup", OriginalExternalReferenceNo = reference });
+        Assert.Equal(40, afterVoid["ResultCode"]);
+        Assert.False(afterVoid["OriginalSuccess"].Value<bool>());
+
+        Assert.True(await CloseAsync(client));
+        var closed = await client.CallAsync("EFTMock", new { Type = "Lookup", OriginalExternalReferenceNo = reference });
+        Assert.False(closed["Success"].Value<bool>());
+    }
+
+    [Fact]
+    public async Task DeclinedTransactionReportsTheDecline()
+    {
+        await using var client = new TestSocket();
+        await OpenAsync(client);
+
+        client.Send("EFTMock", Trx(667, 9102, Captions));
+        var trx = await Reply(client, "Transaction");
+        Assert.False(trx["Success"].Value<bool>());
+        Assert.Equal(30, trx["ResultCode"]);
+        Assert.Equal(0, trx["AmountOut"]);
+        Assert.True(await CloseAsync(client));
+    }
+
+    [Fact]
+    public async Task RequestCancelEndsTheRunningTransactionAsDeclined()
+    {
+        await using var client = new TestSocket();
+        await OpenAsync(client);
+
+        client.Send("EFTMock", Trx(300, 9103, Captions));
+        await Reply(client, "UpdateDisplay");
+        var started = DateTime.UtcNow;
+        client.Send("EFTMock", new { Type = "RequestCancel" });
+
+        var trx = await Reply(client, "Transaction");
+        Assert.False(trx["Success"].Value<bool>());
+        Assert.Equal("DECLINED", trx["ResultString"]);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(4));
+        Assert.True(await CloseAsync(client));
+    }
+
+    [Fact]
+    public async Task FailedTransactionLeavesTheTerminalFreeToClose()
+    {
+        await using var client = new TestSocket();
+        await OpenAsync(client);
+
+        // Without captions the request fails after the terminal started; it unsubscribes and cancels.
+        client.Send("EFTMock", Trx(100, 9104, null));
+        Assert.False((await Reply(client, "Transaction"))["Success"].Value<bool>());
+
+        var closed = false;
+        for (var i = 0; i < 20 && !closed; i++)
+        {
+            await Task.Delay(100);
+            closed = await CloseAsync(client);
+        }
+        Assert.True(closed);
+    }
+}
