@@ -24,7 +24,7 @@ public class ServiceTests
             var acked = client.Sent.Where(m => m["Type"].ToString() == "Acknowledgement")
                 .Select(m => m["AcknowledgeId"].Value<int>()).ToList();
             Assert.Equal(new[] { 5, 5, 6 }, acked);
-            Assert.DoesNotContain(client.Sent, m => m["HandlerContent"]?["text"]?.ToString() == "again");
+            Assert.DoesNotContain(client.Sent, m => m["Type"].ToString() == "Handler" && m["HandlerContent"]["text"].ToString() == "again");
         }
     }
 
