@@ -1,7 +1,8 @@
 #!/bin/sh
 # Stands in for a Belgian eID card in its reader, with the eID middleware's PKCS#11 module:
 # makes a SoftHSM2 token holding the card's public data objects, labelled as the reader reads them.
-# Usage: beid-token.sh DIR LABEL=VALUE...   (VALUE @PATH takes the bytes of that file)
+# Usage: beid-token.sh DIR LABEL=VALUE...   (VALUE @PATH takes the bytes of that file; with no
+# LABEL=VALUE the reader is left without a card)
 # Labels read: firstnames surname card_number address_street_and_number address_zip
 # address_municipality DATA_FILE ADDRESS_FILE PHOTO_FILE
 # Then run the program with SOFTHSM2_CONF=DIR/softhsm2.conf and LD_LIBRARY_PATH=DIR/lib, where
@@ -13,7 +14,7 @@ mkdir -p "$dir/tokens" "$dir/lib"
 printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$dir" > "$dir/softhsm2.conf"
 ln -sf "$module" "$dir/lib/beidpkcs11.dll"
 export SOFTHSM2_CONF="$dir/softhsm2.conf"
-softhsm2-util --init-token --free --label BELPIC --so-pin 000000 --pin 1234 > /dev/null
+[ $# -eq 0 ] || softhsm2-util --init-token --free --label BELPIC --so-pin 000000 --pin 1234 > /dev/null
 for pair in "$@"; do
   label=${pair%%=*}; value=${pair#*=}
   case "$value" in
