@@ -84,6 +84,9 @@ public class EFTNetsBaxiTests
         Assert.Equal(1, (int)admin["Result"]);
         Assert.StartsWith("RECONCILIATION", (string)admin["Receipt1"]);
         Assert.True(BAXIInstance.IsOpen());
+
+        await new EFTNetsBaxiHandler().Finalize(); // shutdown closes the open terminal
+        Assert.False(BAXIInstance.IsInitialized());
     }
 
     [Fact]
