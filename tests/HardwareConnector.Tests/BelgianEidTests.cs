@@ -56,16 +56,16 @@ public class BelgianEidTests
         await using var client = new TestSocket();
         client.Send("BelgianEid", new { CardAction = "Read", PosStoreCode = "S1", CancelTimeout = 5 });
 
-        Assert.Equal("Update", (await client.NextAsync())["RspType"]);
+        Assert.Equal("Update", (string)(await client.NextAsync())["RspType"]);
         var data = await client.NextAsync();
-        Assert.Equal("Success", data["RspType"]);
-        Assert.Equal("S1", data["PosStoreCode"]);
-        Assert.Equal("Anna Maria", data["FirstName"]);
-        Assert.Equal("Peeters", data["LastName"]);
-        Assert.Equal("592123456789", data["IdCardNumber"]);
-        Assert.Equal("Kerkstraat 12", data["Street"]);
-        Assert.Equal("2000", data["PostalCode"]);
-        Assert.Equal("Antwerpen", data["Municipality"]);
+        Assert.Equal("Success", (string)data["RspType"]);
+        Assert.Equal("S1", (string)data["PosStoreCode"]);
+        Assert.Equal("Anna Maria", (string)data["FirstName"]);
+        Assert.Equal("Peeters", (string)data["LastName"]);
+        Assert.Equal("592123456789", (string)data["IdCardNumber"]);
+        Assert.Equal("Kerkstraat 12", (string)data["Street"]);
+        Assert.Equal("2000", (string)data["PostalCode"]);
+        Assert.Equal("Antwerpen", (string)data["Municipality"]);
         Assert.Equal("identity-bytes", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(data["IdentityFile"].ToString())));
         Assert.Equal("address-bytes", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(data["AddressFile"].ToString())));
         Assert.Equal(s_photo, Convert.FromBase64String(data["PictureFile"].ToString()));
@@ -79,8 +79,8 @@ public class BelgianEidTests
         var watch = Stopwatch.StartNew();
         client.Send("BelgianEid", new { CardAction = "Read", CancelTimeout = 1 });
 
-        Assert.Equal("TokenWait", (await client.NextAsync())["RspType"]);
-        Assert.Equal("Cancel", (await client.NextAsync())["RspType"]);
+        Assert.Equal("TokenWait", (string)(await client.NextAsync())["RspType"]);
+        Assert.Equal("Cancel", (string)(await client.NextAsync())["RspType"]);
         Assert.True(watch.ElapsedMilliseconds >= 1000);
         // The wait thread releases the module just after it answers.
         await Task.Delay(1000);
@@ -92,10 +92,10 @@ public class BelgianEidTests
         InsertCard(s_noCard);
         await using var client = new TestSocket();
         client.Send("BelgianEid", new { CardAction = "Read", CancelTimeout = 1 });
-        Assert.Equal("TokenWait", (await client.NextAsync())["RspType"]);
+        Assert.Equal("TokenWait", (string)(await client.NextAsync())["RspType"]);
 
         client.Send("BelgianEid", new { CardAction = "RequestCancel" });
-        Assert.Equal("Cancel", (await client.NextAsync())["RspType"]);
+        Assert.Equal("Cancel", (string)(await client.NextAsync())["RspType"]);
         // The cancelled wait sends nothing more when its own timeout comes.
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.NextAsync(timeoutMs: 3000));
     }
@@ -106,7 +106,7 @@ public class BelgianEidTests
         await using var client = new TestSocket();
         var reply = await client.CallAsync("BelgianEid", new { CardAction = 9, PosStoreCode = "S1" });
 
-        Assert.Equal("Unknown", reply["RspType"]);
-        Assert.Equal("S1", reply["PosStoreCode"]);
+        Assert.Equal("Unknown", (string)reply["RspType"]);
+        Assert.Equal("S1", (string)reply["PosStoreCode"]);
     }
 }

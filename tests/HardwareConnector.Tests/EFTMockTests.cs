@@ -40,25 +40,25 @@ public class EFTMockTests
         await OpenAsync(client);
 
         client.Send("EFTMock", Trx(250, 9101, Captions));
-        Assert.Equal("started", (await Reply(client, "UpdateDisplay"))["DisplayLine"]);
-        Assert.Equal("approved", (await Reply(client, "UpdateDisplay"))["DisplayLine"]);
+        Assert.Equal("started", (string)(await Reply(client, "UpdateDisplay"))["DisplayLine"]);
+        Assert.Equal("approved", (string)(await Reply(client, "UpdateDisplay"))["DisplayLine"]);
         var trx = await Reply(client, "Transaction");
         Assert.True(trx["Success"].Value<bool>());
-        Assert.Equal(10, trx["ResultCode"]);
-        Assert.Equal(250, trx["AmountOut"]);
+        Assert.Equal(10, (int)trx["ResultCode"]);
+        Assert.Equal(250, (int)trx["AmountOut"]);
         var reference = trx["ExternalReferenceNo"].ToString();
 
         var lookup = await client.CallAsync("EFTMock", new { Type = "Lookup", OriginalExternalReferenceNo = reference });
         Assert.True(lookup["OriginalSuccess"].Value<bool>());
-        Assert.Equal(250, lookup["AmountOut"]);
+        Assert.Equal(250, (int)lookup["AmountOut"]);
 
         var reprint = await client.CallAsync("EFTMock", new { Type = "Reprint" });
-        Assert.Equal(trx["Receipt"], reprint["Receipt"]);
+        Assert.Equal(trx["Receipt"].ToString(), reprint["Receipt"].ToString());
 
         var voided = await client.CallAsync("EFTMock", new { Type = "Void", OriginalRequestEntryNo = 9101 });
-        Assert.Equal("VOIDED", voided["ResultString"]);
+        Assert.Equal("VOIDED", (string)voided["ResultString"]);
         var afterVoid = await client.CallAsync("EFTMock", new { Type = "Lookup", OriginalExternalReferenceNo = reference });
-        Assert.Equal(40, afterVoid["ResultCode"]);
+        Assert.Equal(40, (int)afterVoid["ResultCode"]);
         Assert.False(afterVoid["OriginalSuccess"].Value<bool>());
 
         Assert.True(await CloseAsync(client));
@@ -75,8 +75,8 @@ public class EFTMockTests
         client.Send("EFTMock", Trx(667, 9102, Captions));
         var trx = await Reply(client, "Transaction");
         Assert.False(trx["Success"].Value<bool>());
-        Assert.Equal(30, trx["ResultCode"]);
-        Assert.Equal(0, trx["AmountOut"]);
+        Assert.Equal(30, (int)trx["ResultCode"]);
+        Assert.Equal(0, (int)trx["AmountOut"]);
         Assert.True(await CloseAsync(client));
     }
 
@@ -93,7 +93,7 @@ public class EFTMockTests
 
         var trx = await Reply(client, "Transaction");
         Assert.False(trx["Success"].Value<bool>());
-        Assert.Equal("DECLINED", trx["ResultString"]);
+        Assert.Equal("DECLINED", (string)trx["ResultString"]);
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(4));
         Assert.True(await CloseAsync(client));
     }

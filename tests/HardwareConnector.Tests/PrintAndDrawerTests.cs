@@ -14,7 +14,7 @@ public class PrintAndDrawerTests
 
         var opened = await client.CallAsync("OPOSCashDrawer", new { DeviceName = "BackDrawer" });
         Assert.True(opened["Success"].Value<bool>(), opened["ErrorMessage"].ToString());
-        Assert.Equal("BackDrawer", opened["DeviceName"]);
+        Assert.Equal("BackDrawer", (string)opened["DeviceName"]);
 
         var refused = await client.CallAsync("OPOSCashDrawer", new { DeviceName = "" });
         Assert.False(refused["Success"].Value<bool>());
@@ -81,6 +81,6 @@ public class PrintAndDrawerTests
         spooler.Result = (false, 1801);
         var failed = await RawPrintAsync(spooler, new byte[] { 0x41 });
         Assert.False(failed["success"].Value<bool>());
-        Assert.Equal("1801", failed["errorText"]);
+        Assert.Equal("1801", (string)failed["errorText"]);
     }
 }

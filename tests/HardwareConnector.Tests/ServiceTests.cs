@@ -13,11 +13,11 @@ public class ServiceTests
     {
         await using var client = new TestSocket();
         client.Send("Echo", new { text = "first" }, id: 5);
-        Assert.Equal("first", (await client.NextAsync())["text"]);
+        Assert.Equal("first", (string)(await client.NextAsync())["text"]);
 
         client.Send("Echo", new { text = "again" }, id: 5);
         client.Send("Echo", new { text = "next" }, id: 6);
-        Assert.Equal("next", (await client.NextAsync())["text"]);
+        Assert.Equal("next", (string)(await client.NextAsync())["text"]);
 
         lock (client.Sent)
         {
@@ -70,8 +70,8 @@ public class ServiceTests
     {
         await using var client = new TestSocket();
         var reply = await client.CallAsync("Echo", new { a = 1, b = new[] { "x" } });
-        Assert.Equal(1, reply["a"]);
-        Assert.Equal("x", reply["b"][0]);
+        Assert.Equal(1, (int)reply["a"]);
+        Assert.Equal("x", (string)reply["b"][0]);
     }
 
     [Fact]
@@ -82,7 +82,7 @@ public class ServiceTests
         await using var client = new TestSocket();
 
         Assert.True((await client.CallAsync("File", new { operation = "writeText", path, contents = "hello" }))["success"].Value<bool>());
-        Assert.Equal("hello", (await client.CallAsync("File", new { operation = "readText", path }))["text"]);
+        Assert.Equal("hello", (string)(await client.CallAsync("File", new { operation = "readText", path }))["text"]);
         Assert.True((await client.CallAsync("File", new { operation = "exists", path }))["exists"].Value<bool>());
 
         var sub = Path.Combine(dir, "sub");
@@ -116,7 +116,7 @@ public class ServiceTests
         try
         {
             await using var client = new TestSocket();
-            Assert.Equal("ping", (await client.CallAsync("Mock", new { ask = "ping" }))["got"]);
+            Assert.Equal("ping", (string)(await client.CallAsync("Mock", new { ask = "ping" }))["got"]);
         }
         finally
         {
