@@ -25,6 +25,10 @@ public class Pepper
         public const int Timeout = -80;
     }
 
+    // The terminal takes a moment to connect on open and to settle at the end of day, as a real
+    // one does; an abort sent meanwhile finds the operation still running.
+    private const int TerminalResponseMs = 300;
+
     // Callback ids: the output options and input options are single bits, so the masks given to
     // EftRegisterCallback are ORs of them.
     private const uint EventOutput = 1;
@@ -190,6 +194,7 @@ public class Pepper
     public EftResult EftOpen(EftOpenParam param)
     {
         if (_config == null || _open) return new EftResult(Codes.StateMachine);
+        Thread.Sleep(TerminalResponseMs);
         _open = true;
         _operatorNbr = param.OperatorNbr;
         _shiftCount = 0;
@@ -223,6 +228,7 @@ public class Pepper
     {
         if (_config == null || _busy) return new EftResult(Codes.StateMachine);
         if (_terminal.Pending != null) return new EftResult(Codes.StateMachine);
+        Thread.Sleep(TerminalResponseMs);
         var lines = new List<string> { "END OF DAY", Pair("Terminal", TerminalId), Pair("Period", _terminal.Period.ToString()) };
         lines.AddRange(Totals().Select(t => Pair($"{t.Currency} net ({t.Count})", Money(t.Net.ToString()))));
         Ticket("Merchant", lines);

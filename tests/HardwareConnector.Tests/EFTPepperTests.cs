@@ -125,6 +125,23 @@ public class EFTPepperTests
     }
 
     [Fact]
+    public async Task StartAndEndWorkshiftAbortsAreAnsweredWhileTheyRun()
+    {
+        await using var client = new TestSocket();
+        client.Send("EFTPepper", Start(NewDllPath()));
+        await Task.Delay(100);
+        client.Send("EFTPepper", new { Type = "StartWorkshift", StartWorkshiftRequest = new { Operation = "AbortStartWorkshift" } });
+        Assert.Equal(10, (int)(await Reply(client, "AbortComplete"))["ResultCode"]);
+        await Reply(client, "StartWorkshiftComplete");
+
+        client.Send("EFTPepper", End());
+        await Task.Delay(100);
+        client.Send("EFTPepper", new { Type = "EndWorkshift", EndWorkshiftRequest = new { Operation = "AbortEndWorkshift" } });
+        Assert.Equal(10, (int)(await Reply(client, "AbortComplete"))["ResultCode"]);
+        await Reply(client, "EndWorkshiftComplete");
+    }
+
+    [Fact]
     public async Task AbortedTransactionIsRolledBackBeforeEndOfDay()
     {
         await using var client = new TestSocket();
