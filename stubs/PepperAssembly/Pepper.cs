@@ -27,7 +27,7 @@ public class Pepper
 
     // The terminal takes a moment to connect on open and to settle at the end of day, as a real
     // one does; an abort sent meanwhile finds the operation still running.
-    private const int TerminalResponseMs = 300;
+    private const int TerminalResponseMs = 1000;
 
     // Callback ids: the output options and input options are single bits, so the masks given to
     // EftRegisterCallback are ORs of them.

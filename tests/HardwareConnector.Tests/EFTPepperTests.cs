@@ -127,15 +127,18 @@ public class EFTPepperTests
     [Fact]
     public async Task StartAndEndWorkshiftAbortsAreAnsweredWhileTheyRun()
     {
+        // Each abort is sent once the operation shows it is running; a first exchange warms the
+        // session up so that its replies arrive while the operation still runs.
         await using var client = new TestSocket();
+        await CallAsync(client, new { Type = "VerifyHwcConnection" }, "VerifyHwcConnection");
         client.Send("EFTPepper", Start(NewDllPath()));
-        await Task.Delay(100);
+        await client.NextAsync(c => c["Message"] != null);
         client.Send("EFTPepper", new { Type = "StartWorkshift", StartWorkshiftRequest = new { Operation = "AbortStartWorkshift" } });
         Assert.Equal(10, (int)(await Reply(client, "AbortComplete"))["ResultCode"]);
         await Reply(client, "StartWorkshiftComplete");
 
         client.Send("EFTPepper", End());
-        await Task.Delay(100);
+        await client.NextAsync(c => c["Message"] != null);
         client.Send("EFTPepper", new { Type = "EndWorkshift", EndWorkshiftRequest = new { Operation = "AbortEndWorkshift" } });
         Assert.Equal(10, (int)(await Reply(client, "AbortComplete"))["ResultCode"]);
         await Reply(client, "EndWorkshiftComplete");
