@@ -230,7 +230,7 @@ public class Pepper
         if (_terminal.Pending != null) return new EftResult(Codes.StateMachine);
         Thread.Sleep(TerminalResponseMs);
         var lines = new List<string> { "END OF DAY", Pair("Terminal", TerminalId), Pair("Period", _terminal.Period.ToString()) };
-        lines.AddRange(Totals().Select(t => Pair($"{t.Currency} net ({t.Count})", Money(t.Net.ToString()))));
+        lines.AddRange(TotalLines(Totals()));
         Ticket("Merchant", lines);
         _terminal.Journal.Clear();
         _terminal.Period++;
@@ -361,7 +361,8 @@ public class Pepper
                 else
                 {
                     if (candidates.Count == 0) return (Codes.NotOk, "Transaction not found");
-                    var menuReply = Ask(OptionSelectionList, SelectionPrompt("Transaction to void", candidates), out var choice);
+                    var menuReply = Ask(OptionSelectionList, SelectionPrompt("Transaction to void",
+                        candidates.Select(t => (t.Sequence.ToString(), RefOut(t), $"{Money(t.Amount)} {t.Currency}"))), out var choice);
                     if (menuReply != null) return Refused(menuReply.Value);
                     original = candidates.FirstOrDefault(t => t.Sequence.ToString() == choice);
                 }
@@ -426,11 +427,10 @@ public class Pepper
         new("InputCallbackRequest", new XAttribute("option", "AlphanumericalInput"), new XAttribute("cancelable", true),
             new XElement("AlphanumericalInput", new XAttribute("min", min), new XAttribute("max", max), text));
 
-    private XElement SelectionPrompt(string text, List<Trx> options) =>
+    private static XElement SelectionPrompt(string text, IEnumerable<(string Id, string Text, string Value)> options) =>
         new("InputCallbackRequest", new XAttribute("option", "SelectionList"),
-            new XElement("SelectionList", new XAttribute("count", options.Count), new XAttribute("explanation", text),
-                options.Select(t => new XElement("Selection", new XAttribute("id", t.Sequence),
-                    new XAttribute("text", RefOut(t)), $"{Money(t.Amount)} {t.Currency}"))));
+            new XElement("SelectionList", new XAttribute("count", options.Count()), new XAttribute("explanation", text),
+                options.Select(o => new XElement("Selection", new XAttribute("id", o.Id), new XAttribute("text", o.Text), o.Value))));
 
     public EftUtilityResult EftUtility(EftUtilityParam param)
     {
@@ -481,7 +481,7 @@ public class Pepper
             case 0x2b: // summary report
                 var totals = Totals();
                 var lines = new List<string> { "SUMMARY REPORT", Pair("Terminal", TerminalId), Pair("Period", _terminal.Period.ToString()) };
-                lines.AddRange(totals.Select(t => Pair($"{t.Currency} net ({t.Count})", Money(t.Net.ToString()))));
+                lines.AddRange(TotalLines(totals));
                 Ticket("Merchant", lines);
                 return new EftUtilityResult(Codes.Ok, new XElement("xml", totals.Select(t => new XElement("Total",
                     new XAttribute("currency", t.Currency), new XAttribute("count", t.Count), new XAttribute("net", t.Net))))
@@ -497,10 +497,7 @@ public class Pepper
             case 0x6b: // custom menu: the options come as <Option id='..'>text</Option> elements
                 var options = ParseOptions(param.XmlAdditionalParameters);
                 if (options.Count == 0) return new EftUtilityResult(Codes.MissingParameter);
-                var menu = new XElement("InputCallbackRequest", new XAttribute("option", "SelectionList"),
-                    new XElement("SelectionList", new XAttribute("count", options.Count), new XAttribute("explanation", "Menu"),
-                        options.Select(o => new XElement("Selection", new XAttribute("id", o.Id), new XAttribute("text", o.Text), ""))));
-                var menuReply = Ask(OptionSelectionList, menu, out var choice);
+                var menuReply = Ask(OptionSelectionList, SelectionPrompt("Menu", options.Select(o => (o.Id, o.Text, ""))), out var choice);
                 if (menuReply != null) return new EftUtilityResult(Refused(menuReply.Value).Item1);
                 if (options.All(o => o.Id != choice)) return new EftUtilityResult(Codes.ParameterValidation);
                 return new EftUtilityResult(Codes.Ok, new XElement("xml", new XElement("Choice", choice)).ToString(SaveOptions.DisableFormatting));
@@ -531,6 +528,9 @@ public class Pepper
             .GroupBy(t => t.Currency)
             .Select(g => (g.Key, g.Count(), g.Sum(t => t.Type == TrxPayment ? long.Parse(t.Amount) : -long.Parse(t.Amount))))
             .ToList();
+
+    private IEnumerable<string> TotalLines(List<(string Currency, int Count, long Net)> totals) =>
+        totals.Select(t => Pair($"{t.Currency} net ({t.Count})", Money(t.Net.ToString())));
 
     private EftTrxResult ResultOf(Trx trx, int code)
     {
