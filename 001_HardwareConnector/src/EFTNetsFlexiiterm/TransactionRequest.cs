@@ -71,10 +71,10 @@ namespace HardwareConnector.EFTNetsFlexiiterm
             Log.Information($"FlexiiTerm transaction {_state.GetTransactionID()}, entry {EntryNo}, amount {_state.Amount}");
             WriteFile(FileNames.Amount, _state.Serialize());
             await FollowTerminal();
+            _terminalDone = true;
 
             // Set before sending, so a commit that comes back at once is not missed.
-            lock (_answerLock)
-                _awaitedAnswer = RequestType.TransactionResultCommitted;
+            Await(RequestType.TransactionResultCommitted);
             Send(ResponseType.TransactionResult);
 
             if (await Task.WhenAny(_committed.Task, Task.Delay(_request.Timeout)) == _committed.Task)
@@ -95,17 +95,13 @@ namespace HardwareConnector.EFTNetsFlexiiterm
                         continue;
                     _lastActivity = DateTime.UtcNow;
                     if (TakeFile(name, text))
-                    {
-                        _terminalDone = true;
                         return;
-                    }
                 }
 
                 if (DateTime.UtcNow - _lastActivity > TimeSpan.FromMilliseconds(_request.Timeout))
                 {
                     _state.ErrorText = "No answer from the terminal";
                     WriteFile(FileNames.CancelAll, "");
-                    _terminalDone = true;
                     return;
                 }
 
