@@ -21,13 +21,10 @@ public class EFTMockTests
         Captions = captions
     };
 
-    private static Task<JObject> Reply(TestSocket client, string type) =>
-        client.NextAsync(m => m["Type"]?.ToString() == type);
-
     private static async Task<bool> CloseAsync(TestSocket client)
     {
         client.Send("EFTMock", new { Type = "Close" });
-        return (await Reply(client, "Close"))["Success"].Value<bool>();
+        return (await client.NextAsync("Close"))["Success"].Value<bool>();
     }
 
     private static async Task OpenAsync(TestSocket client) =>
@@ -40,9 +37,9 @@ public class EFTMockTests
         await OpenAsync(client);
 
         client.Send("EFTMock", Trx(250, 9101, Captions));
-        Assert.Equal("started", (string)(await Reply(client, "UpdateDisplay"))["DisplayLine"]);
-        Assert.Equal("approved", (string)(await Reply(client, "UpdateDisplay"))["DisplayLine"]);
-        var trx = await Reply(client, "Transaction");
+        Assert.Equal("started", (string)(await client.NextAsync("UpdateDisplay"))["DisplayLine"]);
+        Assert.Equal("approved", (string)(await client.NextAsync("UpdateDisplay"))["DisplayLine"]);
+        var trx = await client.NextAsync("Transaction");
         Assert.True(trx["Success"].Value<bool>());
         Assert.Equal(10, (int)trx["ResultCode"]);
         Assert.Equal(250, (int)trx["AmountOut"]);
@@ -73,7 +70,7 @@ public class EFTMockTests
         await OpenAsync(client);
 
         client.Send("EFTMock", Trx(667, 9102, Captions));
-        var trx = await Reply(client, "Transaction");
+        var trx = await client.NextAsync("Transaction");
         Assert.False(trx["Success"].Value<bool>());
         Assert.Equal(30, (int)trx["ResultCode"]);
         Assert.Equal(0, (int)trx["AmountOut"]);
@@ -87,11 +84,11 @@ public class EFTMockTests
         await OpenAsync(client);
 
         client.Send("EFTMock", Trx(300, 9103, Captions));
-        await Reply(client, "UpdateDisplay");
+        await client.NextAsync("UpdateDisplay");
         var started = DateTime.UtcNow;
         client.Send("EFTMock", new { Type = "RequestCancel" });
 
-        var trx = await Reply(client, "Transaction");
+        var trx = await client.NextAsync("Transaction");
         Assert.False(trx["Success"].Value<bool>());
         Assert.Equal("DECLINED", (string)trx["ResultString"]);
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(4));
@@ -106,7 +103,7 @@ public class EFTMockTests
 
         // Without captions the request fails after the terminal started; it unsubscribes and cancels.
         client.Send("EFTMock", Trx(100, 9104, null));
-        Assert.False((await Reply(client, "Transaction"))["Success"].Value<bool>());
+        Assert.False((await client.NextAsync("Transaction"))["Success"].Value<bool>());
 
         var closed = false;
         for (var i = 0; i < 20 && !closed; i++)

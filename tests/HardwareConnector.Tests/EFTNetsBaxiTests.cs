@@ -19,9 +19,6 @@ public class EFTNetsBaxiTests
         CurrencyCode = "EUR", EnableStoreBox = 1, LogFilePath = Path.Combine(Path.GetTempPath(), "baxi-test-log")
     };
 
-    static Task<JObject> Next(TestSocket client, string type) =>
-        client.NextAsync(m => (string)m["Type"] == type);
-
     static async Task<TestSocket> Start()
     {
         await new EFTNetsBaxiHandler().Finalize();
@@ -40,7 +37,7 @@ public class EFTNetsBaxiTests
     {
         await using var client = await Start();
         client.Send(Handler, new { Type = "Open", EntryNo = 1, OpenParameters = Open });
-        Assert.True((bool)(await Next(client, "Open"))["OpenResponse"]["Success"]);
+        Assert.True((bool)(await client.NextAsync("Open"))["OpenResponse"]["Success"]);
 
         Transaction(client, 12550, storebox: true);
         var displays = new List<string>();
@@ -57,7 +54,7 @@ public class EFTNetsBaxiTests
         Assert.Equal("12550", (string)JObject.Parse((string)trx["StoreboxPayload"])["da"]["ra2dam"]["getasset"]["amount"]);
 
         client.Send(Handler, new { Type = "GetLastResult", EntryNo = 2, GetLastResultParameters = new { TimeoutMs = 3000 } });
-        var last = (await Next(client, "GetLastResult"))["GetLastResultResponse"];
+        var last = (await client.NextAsync("GetLastResult"))["GetLastResultResponse"];
         Assert.Equal(1, (int)last["GetLastResult"]);
         Assert.Equal(12550, (int)last["TotalAmount"]);
         Assert.Equal((string)trx["StanAuth"], (string)last["StanAuth"]);
@@ -69,7 +66,7 @@ public class EFTNetsBaxiTests
     {
         await using var client = await Start();
         client.Send(Handler, new { Type = "GetLastResult", EntryNo = 1, OpenParameters = Open, GetLastResultParameters = new { TimeoutMs = 3000 } });
-        var last = (await Next(client, "GetLastResult"))["GetLastResultResponse"];
+        var last = (await client.NextAsync("GetLastResult"))["GetLastResultResponse"];
         Assert.True((bool)last["ExternalResponseReceived"], (string)last["ErrorMessage"]);
         Assert.Equal(2, (int)last["GetLastResult"]); // a fresh terminal has no last transaction
 
@@ -79,7 +76,7 @@ public class EFTNetsBaxiTests
             Type = "Administration", EntryNo = 2, OpenParameters = Open,
             AdministrationParameters = new { TimeoutMs = 3000, AdmCode = Reconciliation }
         });
-        var admin = (await Next(client, "Administration"))["AdministrationResponse"];
+        var admin = (await client.NextAsync("Administration"))["AdministrationResponse"];
         Assert.True((bool)admin["ExternalResponseReceived"], (string)admin["ErrorMessage"]);
         Assert.Equal(1, (int)admin["Result"]);
         Assert.StartsWith("RECONCILIATION", (string)admin["Receipt1"]);
@@ -94,14 +91,14 @@ public class EFTNetsBaxiTests
     {
         await using var client = await Start();
         Transaction(client, 700);
-        Assert.Equal(1, (int)(await Next(client, "Transaction"))["TransactionResponse"]["Result"]);
+        Assert.Equal(1, (int)(await client.NextAsync("Transaction"))["TransactionResponse"]["Result"]);
 
         client.Send(Handler, new
         {
             Type = "Close", EntryNo = 2, CloseParameters = new { TimeoutMs = 3000, AutoReconcileBeforeClose = true },
             AdministrationParameters = new { TimeoutMs = 3000, AdmCode = Reconciliation }
         });
-        var close = await Next(client, "Close");
+        var close = await client.NextAsync("Close");
         Assert.True((bool)close["CloseResponse"]["Success"], (string)close["CloseResponse"]["ErrorMessage"]);
         Assert.Equal(700, (int)close["AdministrationResponse"]["TotalAmount"]);
         Assert.Contains("Transactions 1", (string)close["AdministrationResponse"]["Receipt1"]);
@@ -115,12 +112,12 @@ public class EFTNetsBaxiTests
         Transaction(client, 700);
         await client.NextAsync(m => (string)m["DisplayUpdateResponse"]?["Text"] == "Insert card");
         Transaction(client, 300, "c2");
-        Assert.NotEqual("", (string)(await Next(client, "Transaction"))["TransactionResponse"]["ErrorMessage"]);
+        Assert.NotEqual("", (string)(await client.NextAsync("Transaction"))["TransactionResponse"]["ErrorMessage"]);
         await client.NextAsync(m => (string)m["DisplayUpdateResponse"]?["Text"] == "Approved");
         await Task.Delay(500);
 
         client.Send(Handler, new { Type = "Close", EntryNo = 3, CloseParameters = new { TimeoutMs = 3000 } });
-        var close = (await Next(client, "Close"))["CloseResponse"];
+        var close = (await client.NextAsync("Close"))["CloseResponse"];
         Assert.True((bool)close["Success"], (string)close["ErrorMessage"]);
     }
 
@@ -132,7 +129,7 @@ public class EFTNetsBaxiTests
         await client.NextAsync(m => (string)m["DisplayUpdateResponse"]?["Text"] == "Insert card");
         client.Send(Handler, new { Type = "RequestAbort" }, "trx");
 
-        var trx = (await Next(client, "Transaction"))["TransactionResponse"];
+        var trx = (await client.NextAsync("Transaction"))["TransactionResponse"];
         Assert.True((bool)trx["ReceivedExternalResponse"]);
         Assert.Equal(2, (int)trx["Result"]);
         Assert.Equal("Cancelled", (string)trx["RejectionReason"]);
@@ -144,7 +141,7 @@ public class EFTNetsBaxiTests
     {
         await using var client = await Start();
         client.Send(Handler, new { Type = "Close", EntryNo = 1, CloseParameters = new { TimeoutMs = 3000 } });
-        var close = (await Next(client, "Close"))["CloseResponse"];
+        var close = (await client.NextAsync("Close"))["CloseResponse"];
         Assert.False((bool)close["Success"]);
         Assert.Contains("not open", (string)close["ErrorMessage"]);
     }

@@ -11,9 +11,6 @@ public class EFTNetsFlexiitermTests
 {
     const string Handler = "EFTNetsFlexiiterm";
 
-    static Task<JObject> Next(TestSocket client, string type) =>
-        client.NextAsync(m => (string)m["Type"] == type);
-
     static async Task WithTerminal(Func<TestSocket, string, Task> test)
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
@@ -34,9 +31,9 @@ public class EFTNetsFlexiitermTests
 
     static async Task<JObject> CommitAsync(TestSocket client, int entryNo)
     {
-        var result = await Next(client, "TransactionResult");
+        var result = await client.NextAsync("TransactionResult");
         client.Send(Handler, new { Type = "TransactionResultCommitted", EntryNo = entryNo });
-        Assert.Equal((string)result["ReceiptNo"], (string)(await Next(client, "TransactionCompleted"))["ReceiptNo"]);
+        Assert.Equal((string)result["ReceiptNo"], (string)(await client.NextAsync("TransactionCompleted"))["ReceiptNo"]);
         return result;
     }
 
@@ -48,13 +45,13 @@ public class EFTNetsFlexiitermTests
             Type = "StartTransaction", Folder = folder, EntryNo = 1, Amount = 125.50m, Tips = 5m,
             RegisterNo = "12", ReceiptNo = "3456", VerificationMethod = "ForcedSignature", TransactionType = "ForcedOffline"
         });
-        Assert.Equal("457112345600", (string)(await Next(client, "CardData"))["CardPan"]);
-        Assert.Contains("125.50", (string)(await Next(client, "RequestPhoneApproval"))["TextConfirm"]);
+        Assert.Equal("457112345600", (string)(await client.NextAsync("CardData"))["CardPan"]);
+        Assert.Contains("125.50", (string)(await client.NextAsync("RequestPhoneApproval"))["TextConfirm"]);
         client.Send(Handler, new { Type = "PhoneApprovalResult", EntryNo = 1, PhoneAuthResult = "Input", ApprovalCode = "777" });
-        await Next(client, "RequestGenericConfirm");
+        await client.NextAsync("RequestGenericConfirm");
         client.Send(Handler, new { Type = "GenericConfirmResult", EntryNo = 1, Confirmed = true });
 
-        var receipt = (await Next(client, "ReceiptData"))["ReceiptData"].ToObject<string[]>();
+        var receipt = (await client.NextAsync("ReceiptData"))["ReceiptData"].ToObject<string[]>();
         Assert.Contains("Approval code 777", receipt);
         var result = await CommitAsync(client, 1);
         Assert.Equal("", (string)result["ErrorText"]);
@@ -74,7 +71,7 @@ public class EFTNetsFlexiitermTests
     public Task RequestAbortCancelsTheRunningTransaction() => WithTerminal(async (client, folder) =>
     {
         client.Send(Handler, new { Type = "StartTransaction", Folder = folder, EntryNo = 3, Amount = 10m, RegisterNo = "12", ReceiptNo = "3458", TransactionType = "ForcedOffline" });
-        await Next(client, "RequestPhoneApproval");
+        await client.NextAsync("RequestPhoneApproval");
         client.Send(Handler, new { Type = "RequestAbort", EntryNo = 3 });
         Assert.Equal("Cancelled", (string)(await CommitAsync(client, 3))["ErrorText"]);
     });
@@ -84,6 +81,6 @@ public class EFTNetsFlexiitermTests
     {
         await using var client = new TestSocket();
         client.Send(Handler, new { Type = "StartTransaction", Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), EntryNo = 4, Amount = 10m });
-        Assert.Contains("not found", (string)(await Next(client, "TransactionResult"))["ErrorText"]);
+        Assert.Contains("not found", (string)(await client.NextAsync("TransactionResult"))["ErrorText"]);
     }
 }

@@ -42,13 +42,10 @@ public class EFTPepperTests
         Type = "EndWorkshift", EndWorkshiftRequest = new { Operation = "BeginEndWorkshift" }
     };
 
-    private static Task<JObject> Reply(TestSocket client, string type) =>
-        client.NextAsync(c => c["Type"]?.ToString() == type);
-
     private static async Task<JObject> CallAsync(TestSocket client, object content, string type)
     {
         client.Send("EFTPepper", content);
-        return await Reply(client, type);
+        return await client.NextAsync(type);
     }
 
     [Fact]
@@ -64,7 +61,7 @@ public class EFTPepperTests
 
         // No amount: the terminal asks the teller for it.
         client.Send("EFTPepper", Trx("BeginTransaction"));
-        var prompt = await Reply(client, "TellerRequest");
+        var prompt = await client.NextAsync("TellerRequest");
         Assert.Equal("NumPad", (string)prompt["TellerRequest"]["Type"]);
         Assert.StartsWith("Enter amount", prompt["TellerRequest"]["NumPad"]["caption"].ToString());
         client.Send("EFTPepper", new
@@ -72,7 +69,7 @@ public class EFTPepperTests
             Type = "Transaction", TransactionRequest = new { Operation = "TellerResponse" },
             TellerResponse = new { Type = "NumPad", NumPad = new { value = "1250" } }
         });
-        var trx = await Reply(client, "TransactionComplete");
+        var trx = await client.NextAsync("TransactionComplete");
         Assert.Equal(10, (int)trx["ResultCode"]);
         Assert.Equal("Approved", (string)trx["ResultString"]);
         Assert.Equal("1250", (string)trx["TransactionResponse"]["TrxResult"]["Amount"]);
@@ -134,14 +131,14 @@ public class EFTPepperTests
         client.Send("EFTPepper", Start(NewDllPath()));
         await client.NextAsync(c => c["Message"] != null);
         client.Send("EFTPepper", new { Type = "StartWorkshift", StartWorkshiftRequest = new { Operation = "AbortStartWorkshift" } });
-        Assert.Equal(10, (int)(await Reply(client, "AbortComplete"))["ResultCode"]);
-        await Reply(client, "StartWorkshiftComplete");
+        Assert.Equal(10, (int)(await client.NextAsync("AbortComplete"))["ResultCode"]);
+        await client.NextAsync("StartWorkshiftComplete");
 
         client.Send("EFTPepper", End());
         await client.NextAsync(c => c["Message"] != null);
         client.Send("EFTPepper", new { Type = "EndWorkshift", EndWorkshiftRequest = new { Operation = "AbortEndWorkshift" } });
-        Assert.Equal(10, (int)(await Reply(client, "AbortComplete"))["ResultCode"]);
-        await Reply(client, "EndWorkshiftComplete");
+        Assert.Equal(10, (int)(await client.NextAsync("AbortComplete"))["ResultCode"]);
+        await client.NextAsync("EndWorkshiftComplete");
     }
 
     [Fact]

@@ -69,6 +69,9 @@ public sealed class TestSocket : IClientSocket, IAsyncDisposable
         }
     }
 
+    /// <summary>The HandlerContent of the next reply whose Type is the one given.</summary>
+    public Task<JObject> NextAsync(string type) => NextAsync(c => (string)c["Type"] == type);
+
     /// <summary>Sends a handler message and returns the content of its first reply.</summary>
     public async Task<JObject> CallAsync(string handler, object content, string context = "c1")
     {
