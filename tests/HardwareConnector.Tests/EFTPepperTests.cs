@@ -195,5 +195,6 @@ public class EFTPepperTests
         var start = await CallAsync(client, Start(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())), "StartWorkshiftComplete");
         Assert.Equal(-953, (int)start["ResultCode"]);
         Assert.Equal("GetPepperInstance", (string)start["LastOperation"]);
+        Assert.Equal("Operation GetPepperInstance failed with code -953", (string)start["Message"]);
     }
 }

@@ -39,6 +39,8 @@ public abstract class Workshift
     public static int CreateErrorResponse(ref ResponseEnvelope response)
     {
         response.StartWorkshiftResponse ??= new StartWorkshiftResponse();
+        response.Message = $"Operation {response.LastOperation} failed with code {response.ResultCode}";
+        Serilog.Log.Error(response.Message);
         return response.ResultCode;
     }
 
