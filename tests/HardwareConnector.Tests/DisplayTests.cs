@@ -72,6 +72,20 @@ public class DisplayTests
         Assert.Contains("System.Windows.Forms", reply["Error"].ToString());
     }
 
+    [Fact]
+    public async Task UnparsableRequestsAreAnsweredAndAV1CancelRunsAsASendJs()
+    {
+        await using var client = new TestSocket();
+        Assert.False((await client.CallAsync("HTMLDisplay", new { Version = 1, DisplayAction = "Nope" }))["IsSuccessfull"].Value<bool>());
+        Assert.False((await client.CallAsync("HTMLDisplay", new { Version = 1 }))["IsSuccessfull"].Value<bool>());
+
+        var sendJs = await client.CallAsync("HTMLDisplay", new { Version = 1, DisplayAction = 2, JsParameter = "{}" });
+        var cancel = await client.CallAsync("HTMLDisplay", new { Version = 1, DisplayAction = 5 });
+        Assert.Equal(1, cancel["Version"].Value<int>());
+        Assert.False(cancel["IsSuccessfull"].Value<bool>());
+        Assert.Equal(sendJs["Error"].ToString(), cancel["Error"].ToString());
+    }
+
     private sealed class LogCapture : ILogEventSink
     {
         public ConcurrentQueue<string> Lines { get; } = new();

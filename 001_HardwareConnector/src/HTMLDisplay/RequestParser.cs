@@ -85,7 +85,7 @@ namespace HardwareConnector.HTMLDisplay
 
         private static void SendResponse(UnifiedRequest request, Handlers.Built_in.HTMLDisplay.Model.UnifiedResponse response, ISocketResponseManager resp)
         {
-            switch (request.RequestVersion)
+            switch (request?.RequestVersion)
             {
                 case 0:
                     resp.InvokeSocket(JObject.FromObject(response.ToV0()));
@@ -151,7 +151,7 @@ namespace HardwareConnector.HTMLDisplay
                             resp = await ViewHandler.CloseDisplay();
                             break;
                         case DisplayOperation.Cancel:
-                            resp = await ViewHandler.SendJsParameter("Cancel");
+                            resp = await ViewHandler.SendJsParameter(JsonConvert.SerializeObject(new { functionName = "Cancel" }));
                             break;
                         default:
                             break;

@@ -85,6 +85,9 @@ namespace HardwareConnector.HTMLDisplay.Model
                 case DisplayActionV1.Close:
                     result.DisplayOperationSequence.Add(DisplayOperation.CloseDisplay);
                     break;
+                case DisplayActionV1.Cancel:
+                    result.DisplayOperationSequence.Add(DisplayOperation.Cancel);
+                    break;
                 case DisplayActionV1.SendJs:
                     result.DisplayOperationSequence.Add(DisplayOperation.ExecuteNpHwcEntry);
                     result.NpHwcJsParameter = JsParameter;
