@@ -53,6 +53,8 @@ public class EFTNetsFlexiitermTests
 
         var receipt = (await client.NextAsync("ReceiptData"))["ReceiptData"].ToObject<string[]>();
         Assert.Contains("Approval code 777", receipt);
+        // A reply the transaction does not wait for is only logged; the session stays open.
+        client.Send(Handler, new { Type = "ReceiptDataCommitted", EntryNo = 1 });
         var result = await CommitAsync(client, 1);
         Assert.Equal("", (string)result["ErrorText"]);
         Assert.Equal(130.50m, (decimal)result["CapturedAmount"]);
@@ -74,6 +76,15 @@ public class EFTNetsFlexiitermTests
         await client.NextAsync("RequestPhoneApproval");
         client.Send(Handler, new { Type = "RequestAbort", EntryNo = 3 });
         Assert.Equal("Cancelled", (string)(await CommitAsync(client, 3))["ErrorText"]);
+    });
+
+    [Fact]
+    public Task FilesLeftByAnEarlierTransactionAreClearedFirst() => WithTerminal(async (client, folder) =>
+    {
+        File.WriteAllText(Path.Combine(folder, "fejl.txt"), "Cancelled");
+        File.WriteAllText(Path.Combine(folder, "slet.txt"), "");
+        client.Send(Handler, new { Type = "StartTransaction", Folder = folder, EntryNo = 5, Amount = 10m, RegisterNo = "12", ReceiptNo = "3459" });
+        Assert.Equal("", (string)(await CommitAsync(client, 5))["ErrorText"]);
     });
 
     [Fact]

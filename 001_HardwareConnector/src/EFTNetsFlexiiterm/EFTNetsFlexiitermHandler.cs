@@ -40,9 +40,13 @@ namespace HardwareConnector.EFTNetsFlexiiterm
                     else
                         Log.Error("No active transaction to request cancellation for");
                     break;
+                case RequestType.ReceiptCheckResult:
+                case RequestType.CardDataResult:
                 case RequestType.GenericConfirmResult:
                 case RequestType.PhoneApprovalResult:
                 case RequestType.TransactionResultCommitted:
+                case RequestType.RecheckReceiptConfirmResult:
+                case RequestType.ReceiptDataCommitted:
                     var waiting = Find(request, socketMessage.Context);
                     if (waiting != null)
                         waiting.Answer(request);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Serilog;
@@ -69,6 +70,9 @@ namespace HardwareConnector.EFTNetsFlexiiterm
             }
 
             Log.Information($"FlexiiTerm transaction {_state.GetTransactionID()}, entry {EntryNo}, amount {_state.Amount}");
+            // What an earlier transaction left in the folder would end this one.
+            foreach (var name in _terminalFiles.Concat(new[] { FileNames.ConfirmResult, FileNames.CancelAll }))
+                File.Delete(Path.Combine(_request.Folder, name));
             WriteFile(FileNames.Amount, _state.Serialize());
             await FollowTerminal();
             _terminalDone = true;
