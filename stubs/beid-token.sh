@@ -21,6 +21,10 @@ for pair in "$@"; do
     @*) cp "${value#@}" "$dir/value" ;;
     *) printf '%s' "$value" > "$dir/value" ;;
   esac
+  # pkcs11-tool stores only the first 5000 bytes of a data object.
+  if [ "$(wc -c < "$dir/value")" -gt 5000 ]; then
+    echo "beid-token.sh: $label is over the 5000-byte limit of a data object" >&2; exit 1
+  fi
   pkcs11-tool --module "$module" --token-label BELPIC --login --pin 1234 \
     --write-object "$dir/value" --type data --label "$label" > /dev/null
 done

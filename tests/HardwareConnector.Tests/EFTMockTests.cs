@@ -64,7 +64,7 @@ public class EFTMockTests
     }
 
     [Fact]
-    public async Task DeclinedTransactionReportsTheDecline()
+    public async Task DeclinedTransactionReportsTheDeclineAndARetryOnItsEntryIsApproved()
     {
         await using var client = new TestSocket();
         await OpenAsync(client);
@@ -74,6 +74,9 @@ public class EFTMockTests
         Assert.False(trx["Success"].Value<bool>());
         Assert.Equal(30, (int)trx["ResultCode"]);
         Assert.Equal(0, (int)trx["AmountOut"]);
+
+        client.Send("EFTMock", Trx(250, 9102, Captions));
+        Assert.True((await client.NextAsync("Transaction"))["Success"].Value<bool>());
         Assert.True(await CloseAsync(client));
     }
 

@@ -59,8 +59,8 @@ namespace HardwareConnector.EFTMock
                         _cancelRequested = false;
                     }                    
 
-                    _transactions.Add(_activeTransaction.ReferenceNo, _activeTransaction);
-                    _customerIndexedTransactions.Add(_activeTransaction.CustomerReference, _activeTransaction);
+                    _transactions[_activeTransaction.ReferenceNo] = _activeTransaction;
+                    _customerIndexedTransactions[_activeTransaction.CustomerReference] = _activeTransaction;
                     _lastReceipt = _activeTransaction.Receipt;
 
                     // Raised with a null sender; a request that already gave up has unsubscribed,
