@@ -112,8 +112,14 @@ public class EFTNetsBaxiTests
         Transaction(client, 700);
         await client.NextAsync(m => (string)m["DisplayUpdateResponse"]?["Text"] == "Insert card");
         Transaction(client, 300, "c2");
-        Assert.NotEqual("", (string)(await client.NextAsync("Transaction"))["TransactionResponse"]["ErrorMessage"]);
-        await client.NextAsync(m => (string)m["DisplayUpdateResponse"]?["Text"] == "Approved");
+        // The new one's refusal and the first one's approval may come in either order.
+        var seen = new HashSet<string>();
+        while (seen.Count < 2)
+        {
+            var reply = await client.NextAsync(m => (string)m["Type"] == "Transaction" || (string)m["DisplayUpdateResponse"]?["Text"] == "Approved");
+            if (seen.Add((string)reply["Type"]) && (string)reply["Type"] == "Transaction")
+                Assert.NotEqual("", (string)reply["TransactionResponse"]["ErrorMessage"]);
+        }
         await Task.Delay(500);
 
         client.Send(Handler, new { Type = "Close", EntryNo = 3, CloseParameters = new { TimeoutMs = 3000 } });
