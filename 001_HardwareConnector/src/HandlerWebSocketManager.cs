@@ -187,10 +187,12 @@ public class SocketSession
         }
         catch (InvalidOperationException e)
         {
+            Log.Error(e, "Invalid operation in SocketSession");
             await TryCloseSocket(WebSocketCloseStatus.InternalServerError);
         }
         catch (WebSocketException e)
         {
+            Log.Error(e, "Websocket error in SocketSession");
             await TryCloseSocket(WebSocketCloseStatus.InternalServerError);
         }
         catch (Exception e)
@@ -242,7 +244,9 @@ public class SocketSession
     {
         try
         {
-            if ((this._socket != null) && (this._socket.State == WebSocketState.Open))
+            // A client that sent its close frame first (CloseReceived) gets ours to complete the
+            // close handshake.
+            if ((this._socket != null) && (this._socket.State is WebSocketState.Open or WebSocketState.CloseReceived))
             {
                 var cancelAfter = new CancellationTokenSource();
 

@@ -8,8 +8,8 @@ namespace HardwareConnector;
 static class HeaderWhitelistHandler
 {
     /// <summary>
-    /// Matched by suffix against the Origin host; entries without a leading dot also match any host
-    /// ending in those characters.
+    /// Matched against the Origin host: an entry with a leading dot matches its subdomains, one
+    /// without also matches that host itself and its subdomains.
     /// </summary>
     private static readonly List<string> _allowedOrigins = new List<string>()
     {
@@ -28,7 +28,7 @@ static class HeaderWhitelistHandler
             // A missing Origin header throws on First and is treated as rejected by the catch.
             var requestOrigin = request.Headers["Origin"].First().ToString();
             var requestOriginHost = new Uri(requestOrigin).Host;
-            if (!_allowedOrigins.Any(host => requestOriginHost.EndsWith(host)))
+            if (!_allowedOrigins.Any(host => requestOriginHost == host || requestOriginHost.EndsWith(host.StartsWith('.') ? host : "." + host)))
             {
                 Log.Warning($"Blocked origin: {requestOriginHost}");
                 return false;
@@ -63,7 +63,7 @@ static class HeaderWhitelistHandler
                     }
 
                     // Lines are added as given apart from trimming and are matched by the same
-                    // suffix rule.
+                    // rule.
                     _allowedOrigins.Add(trimmedDomain);
                     Log.Information($"Allowing incoming requests from URL: {trimmedDomain}");
                 }

@@ -116,4 +116,23 @@ public class EFTMockTests
         }
         Assert.True(closed);
     }
+
+    [Fact]
+    public async Task TwoTransactionsAtOnceEachReportTheirOwnResult()
+    {
+        await using var client = new TestSocket();
+        await OpenAsync(client);
+
+        client.Send("EFTMock", Trx(250, 9105, Captions));
+        client.Send("EFTMock", Trx(260, 9106, Captions));
+        var first = await client.NextAsync("Transaction");
+        var second = await client.NextAsync("Transaction");
+        Assert.Equal(new[] { 250, 260 }, new[] { (int)first["AmountOut"], (int)second["AmountOut"] }.Order());
+        foreach (var trx in new[] { first, second })
+        {
+            var lookup = await client.CallAsync("EFTMock", new { Type = "Lookup", OriginalExternalReferenceNo = trx["ExternalReferenceNo"].ToString() });
+            Assert.Equal((int)trx["AmountOut"], (int)lookup["AmountOut"]);
+        }
+        Assert.True(await CloseAsync(client));
+    }
 }

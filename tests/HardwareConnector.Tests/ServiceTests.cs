@@ -66,6 +66,37 @@ public class ServiceTests
     }
 
     [Fact]
+    public void WhitelistLineAcceptsItsHostAndSubdomainsOnly()
+    {
+        var file = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "..", "url_whitelist.txt");
+        File.WriteAllText(file, "shop.example\n");
+        try
+        {
+            HeaderWhitelistHandler.LoadCustomDomainWhiteList();
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+
+        foreach (var (origin, accepted) in new[] { ("https://shop.example", true), ("https://till.shop.example", true), ("https://myshop.example", false) })
+        {
+            var context = new DefaultHttpContext();
+            context.Request.Headers["Origin"] = origin;
+            Assert.Equal(accepted, HeaderWhitelistHandler.IsWhitelisted(context.Request));
+        }
+    }
+
+    [Fact]
+    public async Task ClientCloseIsAnsweredWithACloseFrame()
+    {
+        var client = new TestSocket();
+        await client.CallAsync("Echo", new { text = "x" });
+        await client.DisposeAsync();
+        Assert.Equal(WebSocketCloseStatus.NormalClosure, client.CloseStatus);
+    }
+
+    [Fact]
     public async Task EchoSendsTheContentBack()
     {
         await using var client = new TestSocket();
@@ -93,10 +124,13 @@ public class ServiceTests
             {
                 new { operation = "directory.create", path = sub },
                 new { operation = "copy", source = path, destination = Path.Combine(sub, "b.txt") },
-                new { operation = "directory.getContents", path = sub }
+                new { operation = "directory.getContents", path = sub },
+                new { operation = "exists", path },
+                new { operation = "exists", path = Path.Combine(sub, "b.txt") }
             }
         });
         Assert.True(batch["success"].Value<bool>());
+        Assert.True(batch["exists"].Value<bool>());
         Assert.Single(batch["contents"]["files"]);
 
         var missing = await client.CallAsync("File", new { operation = "readText", path = Path.Combine(dir, "none.txt") });

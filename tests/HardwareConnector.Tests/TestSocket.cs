@@ -88,6 +88,7 @@ public sealed class TestSocket : IClientSocket, IAsyncDisposable
             if (_pending.Length == 0)
             {
                 _pending = null;
+                State = WebSocketState.CloseReceived;
                 return new WebSocketReceiveResult(0, WebSocketMessageType.Close, true);
             }
         }

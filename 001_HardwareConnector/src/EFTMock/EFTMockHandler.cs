@@ -31,14 +31,15 @@ namespace HardwareConnector.EFTMock
                 case RequestType.Transaction:
                     // A new transaction replaces any earlier one, so cancel requests always reach
                     // the most recent transaction.
+                    var transaction = new TransactionRequest();
                     lock(_lock)
-                        _activeTransaction = new TransactionRequest();
-                    await _activeTransaction.ExecuteAsync(request, socketResponseManager, socketMessage.Context);
+                        _activeTransaction = transaction;
+                    await transaction.ExecuteAsync(request, socketResponseManager, socketMessage.Context);
                     lock (_lock)
                     {
-                        // Clears the slot only if it still holds this connection's transaction, so
+                        // Clears the slot only if it still holds this request's transaction, so
                         // a later transaction started meanwhile stays reachable for cancel.
-                        if (_activeTransaction != null && _activeTransaction.Context == socketMessage.Context)
+                        if (_activeTransaction == transaction)
                             _activeTransaction = null;
                     }
                     break;
@@ -60,14 +61,16 @@ namespace HardwareConnector.EFTMock
                 case RequestType.RequestCancel:
                     // When no transaction is active, the cancel is only logged and no response is
                     // sent back.
-                    if (_activeTransaction != null)
-                        await _activeTransaction?.RequestAbort(socketMessage.Context);
+                    var cancelled = _activeTransaction;
+                    if (cancelled != null)
+                        await cancelled.RequestAbort(socketMessage.Context);
                     else
                         Log.Error("No active transaction to request cancellation for");
                     break;
                 case RequestType.ForceCancel:
-                    if (_activeTransaction != null)
-                        await _activeTransaction?.ForceAbort(socketMessage.Context);
+                    var forceCancelled = _activeTransaction;
+                    if (forceCancelled != null)
+                        await forceCancelled.ForceAbort(socketMessage.Context);
                     else
                         Log.Error("No active transaction to force cancellation for");
                     break;

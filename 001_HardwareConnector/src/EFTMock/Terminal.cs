@@ -1,5 +1,6 @@
 using Serilog;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -14,12 +15,12 @@ namespace HardwareConnector.EFTMock
         /// <summary>
         /// Keyed by the terminal reference number, which is a new GUID per transaction.
         /// </summary>
-        static Dictionary<string, Transaction> _transactions = new Dictionary<string, Transaction>();
+        static ConcurrentDictionary<string, Transaction> _transactions = new ConcurrentDictionary<string, Transaction>();
         /// <summary>
-        /// Keyed by customer reference; Add throws if the same customer reference is recorded
-        /// twice.
+        /// Keyed by customer reference; a transaction recorded again under the same customer
+        /// reference replaces the earlier one.
         /// </summary>
-        static Dictionary<string, Transaction> _customerIndexedTransactions = new Dictionary<string, Transaction>();
+        static ConcurrentDictionary<string, Transaction> _customerIndexedTransactions = new ConcurrentDictionary<string, Transaction>();
 
         static bool _open = false;
         static bool _cancelRequested = false;
@@ -29,10 +30,10 @@ namespace HardwareConnector.EFTMock
         public static event EventHandler<TransactionDoneEventArgs> OnTransactionDone;
 
         /// <summary>
-        /// Returns at once and finishes on a background task, raising OnTransactionDone when done;
-        /// the caller must subscribe before calling.
+        /// Returns the started transaction at once and finishes it on a background task, raising
+        /// OnTransactionDone when done; the caller must subscribe before calling.
         /// </summary>
-        public static void PerformTransaction(int amount, string customerRef)
+        public static Transaction PerformTransaction(int amount, string customerRef)
         {
             if (!_open)
                 throw new TerminalNotOpenException();
@@ -40,35 +41,40 @@ namespace HardwareConnector.EFTMock
             // Resets the cancel flag so a cancel left over from an earlier transaction does not
             // apply to this one.
             _cancelRequested = false;
-            _activeTransaction = new Transaction();
+            var transaction = new Transaction();
+            _activeTransaction = transaction;
             
             Task.Run(() =>
             {
-                _activeTransaction.Process(customerRef, amount);
+                transaction.Process(customerRef, amount);
             }).ContinueWith((TrxTask) =>
             {
                 // Locks on the transaction object so RequestCancelTransaction cannot set the flag
                 // between the check and the clear.
-                lock (_activeTransaction)
+                lock (transaction)
                 {
                     // A cancel that arrived during processing overrides the outcome and turns it
                     // into a decline.
                     if (_cancelRequested)
                     {
-                        _activeTransaction.Cancel();
+                        transaction.Cancel();
                         _cancelRequested = false;
                     }                    
 
-                    _transactions[_activeTransaction.ReferenceNo] = _activeTransaction;
-                    _customerIndexedTransactions[_activeTransaction.CustomerReference] = _activeTransaction;
-                    _lastReceipt = _activeTransaction.Receipt;
+                    _transactions[transaction.ReferenceNo] = transaction;
+                    _customerIndexedTransactions[transaction.CustomerReference] = transaction;
+                    _lastReceipt = transaction.Receipt;
 
                     // Raised with a null sender; a request that already gave up has unsubscribed,
                     // and the terminal must still become free.
-                    OnTransactionDone?.Invoke(null, new TransactionDoneEventArgs() { Transaction = _activeTransaction });
-                    _activeTransaction = null;
+                    OnTransactionDone?.Invoke(null, new TransactionDoneEventArgs() { Transaction = transaction });
+                    // A transaction started meanwhile stays the active one.
+                    if (_activeTransaction == transaction)
+                        _activeTransaction = null;
                 }
             });
+
+            return transaction;
         }
 
         public static Transaction LookupTransactionViaTerminalReference(string referenceNo)

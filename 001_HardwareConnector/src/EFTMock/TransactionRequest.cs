@@ -28,6 +28,7 @@ namespace HardwareConnector.EFTMock
 
         Request _request;
         Response _response;
+        Transaction _transaction;
         ISocketResponseManager _socketResponseManager;
         object _responseLock = new object();
 
@@ -61,7 +62,7 @@ namespace HardwareConnector.EFTMock
                 // Subscribes before starting the transaction so a completion that arrives quickly
                 // is not missed.
                 Terminal.OnTransactionDone += Terminal_OnTransactionDone;
-                Terminal.PerformTransaction(request.AmountIn, request.EntryNo.ToString());
+                _transaction = Terminal.PerformTransaction(request.AmountIn, request.EntryNo.ToString());
                 _requestSend = true;
 
                 // Send display message that we are awaiting response
@@ -107,6 +108,10 @@ namespace HardwareConnector.EFTMock
 
         void Terminal_OnTransactionDone(object sender, TransactionDoneEventArgs e)
         {
+            // The event is static: another request's transaction is not this one's result.
+            if (e.Transaction != _transaction)
+                return;
+
             // Unsubscribes at once because the event is static and shared with later transactions.
             Terminal.OnTransactionDone -= Terminal_OnTransactionDone;
 

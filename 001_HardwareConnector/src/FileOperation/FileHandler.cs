@@ -19,7 +19,7 @@ class FileHandler : IHandler
                 HandleBatch(batch, response);
                 break;
             case "exists":
-                response.Add("exists", FileHelper.File.Exists(content));
+                response["exists"] = FileHelper.File.Exists(content);
                 break;
             case "copy":
                 FileHelper.File.Copy(content);
@@ -46,17 +46,17 @@ class FileHandler : IHandler
                 FileHelper.File.WriteBinary(content);
                 break;
             case "readText":
-                response.Add("text", FileHelper.File.ReadText(content));
+                response["text"] = FileHelper.File.ReadText(content);
                 break;
             case "readLines":
-                response.Add("lines", JArray.FromObject(FileHelper.File.ReadLines(content)));
+                response["lines"] = JArray.FromObject(FileHelper.File.ReadLines(content));
                 break;
             case "readBinary":
-                response.Add("binary", FileHelper.File.ReadBinary(content));
+                response["binary"] = FileHelper.File.ReadBinary(content);
                 break;
 
             case "directory.exists":
-                response.Add("exists", FileHelper.Directory.Exists(content));
+                response["exists"] = FileHelper.Directory.Exists(content);
                 break;
             case "directory.copy":
                 FileHelper.Directory.Copy(content);
@@ -77,8 +77,10 @@ class FileHandler : IHandler
                     { "directories", JArray.FromObject(dirs) },
                     { "files", JArray.FromObject(files) }
                 };
-                response.Add("contents", res);
+                response["contents"] = res;
                 break;
+            default:
+                throw new InvalidOperationException("Unknown operation " + operation);
         }
     }
 

@@ -47,11 +47,11 @@ internal class OSDefaultFileHandler : IFilePrintHandler
             using (var p = new Process())
             {
                 p.StartInfo = psi;
-                p.Start();
+                var started = p.Start();
                 
                 // Wait for print task exit. This is necessary for the file clean up to not break the print task.
-                p.WaitForExit(5000);
-                if (p.ExitCode != 0) throw new OperationCanceledException();
+                // An exit code is there only for a process that was started and has exited.
+                if (started && p.WaitForExit(5000) && p.ExitCode != 0) throw new OperationCanceledException();
             }
         }
         finally

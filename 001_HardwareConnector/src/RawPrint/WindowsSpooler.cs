@@ -88,6 +88,7 @@ namespace HardwareConnector.RawPrint
             IntPtr hPrinter;
             DOCINFOA di = new DOCINFOA();
             bool success = false;
+            int errorCode = 0;
             di.pDocName = "ValvaVo Hardware Connector Job";
             // RAW makes the spooler pass the bytes straight to the printer without rendering them.
             di.pDataType = "RAW";
@@ -101,18 +102,23 @@ namespace HardwareConnector.RawPrint
                     if (StartPagePrinter(hPrinter))
                     {
                         success = WritePrinter(hPrinter, pBytes, dwCount, out _);
+                        if (!success)
+                            errorCode = Marshal.GetLastWin32Error();
                         // Each End or Close call runs only if its matching Start or Open
                         // succeeded.
                         EndPagePrinter(hPrinter);
                     }
+                    else
+                        errorCode = Marshal.GetLastWin32Error();
                     EndDocPrinter(hPrinter);
                 }
+                else
+                    errorCode = Marshal.GetLastWin32Error();
                 ClosePrinter(hPrinter);
             }
-            // The last error is read straight after the final winspool call, so it reflects the
-            // last call that ran, which may be a cleanup call.
-            int errorCode = 0;
-            if (!success) {
+            // The error is read straight after the call that failed, before the cleanup calls run;
+            // a printer that did not open leaves it as the last error.
+            if (!success && errorCode == 0) {
                 errorCode = Marshal.GetLastWin32Error();
             }
             return (success, errorCode);
