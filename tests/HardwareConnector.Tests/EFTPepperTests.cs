@@ -175,15 +175,29 @@ public class EFTPepperTests
         var download = prepare["InstallResponse"]["DownloadToPath"].ToString();
         File.WriteAllText(download, Convert.ToBase64String(zip.ToArray()));
 
-        var install = await CallAsync(client, new
+        var installRequest = new
         {
             Type = "InstallPepper", Captions, InstallRequest = new { Operation = "InstallPepper", DllPath = dllPath, SourceFile = download }
-        }, "InstallComplete");
+        };
+        var install = await CallAsync(client, installRequest, "InstallComplete");
         Assert.Equal(10, (int)install["ResultCode"]);
         Assert.True(Directory.Exists(Path.Combine(dllPath, "config")));
 
         Assert.Equal(10, (int)(await CallAsync(client, Start(dllPath), "StartWorkshiftComplete"))["ResultCode"]);
         Assert.Equal(10, (int)(await CallAsync(client, End(), "EndWorkshiftComplete"))["ResultCode"]);
+
+        // An archive whose extraction fails after its first file leaves the installed version in place.
+        zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            for (var i = 0; i < 2; i++)
+                using (var writer = new StreamWriter(archive.CreateEntry("pepper_config.xml").Open()))
+                    writer.Write("<New/>");
+        }
+        File.WriteAllText(download, Convert.ToBase64String(zip.ToArray()));
+        Assert.Equal(-959, (int)(await CallAsync(client, installRequest, "InstallComplete"))["ResultCode"]);
+        Assert.Equal("<Config/>", File.ReadAllText(Path.Combine(dllPath, "pepper_config.xml")));
+        Assert.True(Directory.Exists(Path.Combine(dllPath, "config")));
     }
 
     [Fact]

@@ -97,6 +97,7 @@ public class EndWorkshift : Workshift
     {
         response.SetLastOperation("EftClose");
         UpdateDisplay(response.LastOperation);
+        _receiptText = string.Empty;
         var op = _pepper!.EftClose();
 
         response.ResultCode = op.getResultCode();
@@ -117,8 +118,8 @@ public class EndWorkshift : Workshift
         {
             response.SetLastOperation("EftEndOfDay");
             UpdateDisplay("End of day...");
-            // Reuses _receiptText, so if end of day prints no ticket the close receipt is repeated
-            // here.
+            // Cleared first, so if end of day prints no ticket its receipt is empty.
+            _receiptText = string.Empty;
             var op = _pepper.EftEndOfDay(request.EndWorkshiftRequest.GetEftEndOfDayParam());
 
             response.ResultCode = op.getResultCode();
@@ -139,8 +140,6 @@ public class EndWorkshift : Workshift
         {
             response.SetLastOperation("UnloadLibrary");
             UpdateDisplay("Unloading Pepper Library.");
-            PepperInstance.Instance.UnloadPepper();
-
             response.ResultCode = PepperInstance.Instance.UnloadPepper();
 
             Log.Information($"Operation: [{response.LastOperation}] returned with result code: {response.ResultCode}");

@@ -148,6 +148,10 @@ namespace HardwareConnector.EFTPepper
                     Log.Error($"Unzipping {request.InstallRequest.SourceFile} failed.");
                     if (Directory.Exists(tempFolderName))
                     {
+                        if (Directory.Exists(dllPath))
+                        {
+                            Directory.Delete(dllPath, true);
+                        }
                         Directory.Move(tempFolderName, dllPath);
                     }
 

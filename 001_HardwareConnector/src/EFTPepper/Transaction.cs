@@ -136,7 +136,6 @@ namespace HardwareConnector.EFTPepper
             Log.Error($"Request: {JObject.FromObject(request).ToString(Newtonsoft.Json.Formatting.None)}");
             Log.Error($"Response: {JObject.FromObject(response).ToString(Newtonsoft.Json.Formatting.None)}");
             Log.Error(ex, $"Caught exception from Transaction: {ex.Message}");
-            response.Type = ResponseTypes.TransactionComplete;
             response.ResultCode = ResponseCodes.FailedWithException;
             response.ResultString = ex.ToString();
             response.Message = ex.Message;
@@ -261,6 +260,7 @@ namespace HardwareConnector.EFTPepper
         private void PerformTransaction(RequestEnvelope request, ref ResponseEnvelope response)
         {
             var trxType = request.TransactionRequest.TrxType;
+            _receiptOne = _receiptTwo = string.Empty;
 
             switch (trxType)
             {
