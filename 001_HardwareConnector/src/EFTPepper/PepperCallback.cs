@@ -97,13 +97,16 @@ namespace HardwareConnector.EFTPepper
             // Create a task. Set the result of the task once the teller has responded (see below).
             var tcs = new TaskCompletionSource<string>();
 
-            // When the teller responds, resume the task.
-            RaiseInputSelectionCompletedEvent += (sender, eventarg) =>
+            // When the teller responds, resume the task and drop the handler.
+            EventHandler<InputSelectionCompletedEventArgs> handler = null;
+            handler = (sender, eventarg) =>
             {
+                RaiseInputSelectionCompletedEvent -= handler;
                 // TrySetResult makes a repeat response harmless to a task that has already
                 // completed.
                 tcs.TrySetResult(eventarg.XmlResponse);
             };
+            RaiseInputSelectionCompletedEvent += handler;
 
             // Fire an event to outside world
             this.RaiseInputSelectionEvent?.Invoke(this, inputSelectionEventArgs);

@@ -99,7 +99,7 @@ namespace HardwareConnector.EFTPepper
                 {
                     _pepper = null;
                     _pepperCallback = null;
-                    Log.Error("Pepper DLL general error creating pepper instance.", ex);
+                    Log.Error(ex, "Pepper DLL general error creating pepper instance.");
                     throw;
                 }
 

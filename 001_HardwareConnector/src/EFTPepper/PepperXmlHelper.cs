@@ -23,7 +23,8 @@ namespace HardwareConnector.EFTPepper
             }
             else
             {
-                return Encoding.GetEncoding(targetEncodingName).GetString(Encoding.UTF8.GetBytes(text));
+                var targetEncoding = Encoding.GetEncoding(targetEncodingName);
+                return targetEncoding.GetString(targetEncoding.GetBytes(text));
             }
         }
     }

@@ -65,8 +65,9 @@ public class StartWorkshift : Workshift
         {
             case ResponseCodes.RegisterCallback.StateMachineError:
                 CleanupDriver(ref response);
-                InitializeLibrary(request, ref response);
-                if (SetRegisterCallback(ref response) != ResponseCodes.Ok)
+                if (GetPepperInstance(request, ref response) != ResponseCodes.Ok ||
+                    InitializeLibrary(request, ref response) != ResponseCodes.Ok ||
+                    SetRegisterCallback(ref response) != ResponseCodes.Ok)
                 {
                     return CreateErrorResponse(ref response);
                 }
@@ -129,8 +130,8 @@ public class StartWorkshift : Workshift
         if (configurationFileFolder.StartsWith("."))
         {
             configurationFileFolder = Path.Combine(
-                Path.GetDirectoryName(Environment.ExpandEnvironmentVariables("%PEPPER_CONFIGFILE%")) ??
-                AppContext.BaseDirectory, configurationFileFolder);
+                Path.GetDirectoryName(Environment.ExpandEnvironmentVariables("%PEPPER_CONFIGFILE%")) is { Length: > 0 } configFileFolder
+                    ? configFileFolder : AppContext.BaseDirectory, configurationFileFolder);
         }
         if (!Directory.Exists(configurationFileFolder))
         {

@@ -52,7 +52,6 @@ public abstract class Workshift
         Log.Error($"Request: {JObject.FromObject(request).ToString(Newtonsoft.Json.Formatting.None)}");
         Log.Error($"Response: {JObject.FromObject(response).ToString(Newtonsoft.Json.Formatting.None)}");
         Log.Error(ex, $"Caught exception from StartWorkshift: {ex}");
-        response.Type = ResponseTypes.StartWorkshiftComplete;
         response.ResultCode = ResponseCodes.FailedWithException;
         response.ResultString = ex.ToString();
         response.Message = ex.Message;
