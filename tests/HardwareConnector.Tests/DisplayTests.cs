@@ -76,7 +76,11 @@ public class DisplayTests
     public async Task UnparsableRequestsAreAnsweredAndAV1CancelRunsAsASendJs()
     {
         await using var client = new TestSocket();
-        Assert.False((await client.CallAsync("HTMLDisplay", new { Version = 1, DisplayAction = "Nope" }))["IsSuccessfull"].Value<bool>());
+        // After a Version 0 request, a Version 1 request that never parsed is still answered in the Version 1 shape.
+        await client.CallAsync("HTMLDisplay", new { DisplayAction = 1 });
+        var nope = await client.CallAsync("HTMLDisplay", new { Version = 1, DisplayAction = "Nope" });
+        Assert.False(nope["IsSuccessfull"].Value<bool>());
+        Assert.Equal(1, nope["Version"]?.Value<int>());
         Assert.False((await client.CallAsync("HTMLDisplay", new { Version = 1 }))["IsSuccessfull"].Value<bool>());
 
         var sendJs = await client.CallAsync("HTMLDisplay", new { Version = 1, DisplayAction = 2, JsParameter = "{}" });

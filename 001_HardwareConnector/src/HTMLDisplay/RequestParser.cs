@@ -34,6 +34,7 @@ namespace HardwareConnector.HTMLDisplay
 
                     socketMessage = item.Item1;
                     resp = item.Item2;
+                    parsedRequest = null;
 
                     parsedRequest = ParseRequest(socketMessage);
                     
