@@ -75,10 +75,15 @@ namespace HardwareConnector.HTMLDisplay
                 _loadUriSrc.SetException(e);
             }
 
-            var ret = await _loadUriSrc.Task;
-            // Remove Event
-            webView.NavigationCompleted -= handler;
-            return ret;
+            try
+            {
+                return await _loadUriSrc.Task;
+            }
+            finally
+            {
+                // Remove Event
+                webView.NavigationCompleted -= handler;
+            }
         }
 
         private async Task<string> SendParametersToJs(string jsParameter)
@@ -124,15 +129,24 @@ namespace HardwareConnector.HTMLDisplay
             }
             catch (Exception e)
             {
+                if (!awaitMessageReceivedEvent)
+                {
+                    throw;
+                }
                 _jsTaskSrc.SetException(e);
             }
 
             if (awaitMessageReceivedEvent)
             {
-                var resString = await _jsTaskSrc.Task;
-                // Remove Event
-                webView.WebMessageReceived -= handler;
-                return resString;
+                try
+                {
+                    return await _jsTaskSrc.Task;
+                }
+                finally
+                {
+                    // Remove Event
+                    webView.WebMessageReceived -= handler;
+                }
             }
             else
             {
