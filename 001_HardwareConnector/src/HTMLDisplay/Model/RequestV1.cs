@@ -120,8 +120,11 @@ namespace HardwareConnector.HTMLDisplay.Model
                     result.Plugins = this.Plugins;
                     if (result.Plugins != null && result.Plugins.Count > 0)
                     {
-                        result.DisplayOperationSequence.Add(DisplayOperation.ExecuteJsScript);
-                        result.JsScript = JavascriptCodeGenerator.CreatePluginCode(result.Plugins);
+                        // The plugin code runs after the user script, in the same script operation.
+                        if (String.IsNullOrEmpty(result.JsScript)) {
+                            result.DisplayOperationSequence.Add(DisplayOperation.ExecuteJsScript);
+                        }
+                        result.JsScript += "\n;" + JavascriptCodeGenerator.CreatePluginCode(result.Plugins);
                     }
                     break;
             }
