@@ -79,21 +79,16 @@ namespace HardwareConnector.HTMLDisplay
         {
             foreach (var video in videos)
             {
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, video.Url);
-                HttpClient client = new HttpClient();
+                using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, video.Url);
+                using HttpClient client = new HttpClient();
                 
-                var types = video.Url.Split(".");
-                // The file extension is taken from the last dot in the URL; for example,
-                // "a.b/clip.mp4" gives "mp4".
-                var path = MediaFilePath("video" + video.Name + "." + types.Last());
+                // The file extension is taken from the path of the URL, without its query; for
+                // example, "https://a.b/clip.mp4?t=1" gives ".mp4", a path without one gives none.
+                var path = MediaFilePath("video" + video.Name + IO.Path.GetExtension(request.RequestUri.AbsolutePath));
 
-                HttpResponseMessage res = client.Send(request);
-                // The file is written in a continuation that is not awaited, so it may finish
-                // after this method returns.
-                res.Content.ReadAsByteArrayAsync().ContinueWith((bytes) =>
-                {
-                    IO.File.WriteAllBytes(path, bytes.Result);
-                });
+                using HttpResponseMessage res = client.Send(request);
+                // The file is written before this method returns.
+                IO.File.WriteAllBytes(path, res.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult());
 
             }
         }
