@@ -24,12 +24,14 @@ public class BelgianEidTests
     /// Makes a token in a temp folder and links the program folder's beidpkcs11.dll to its module.
     /// Returns its SoftHSM2 config.
     /// </summary>
-    private static string MakeToken(params string[] values)
+    private static string MakeToken(params string[] values) => MakeToken(Directory.CreateTempSubdirectory("beid").FullName, values);
+
+    /// <summary>Makes the token in the given folder.</summary>
+    private static string MakeToken(string dir, string[] values)
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "beid-token.sh")))
             root = Path.GetDirectoryName(root);
-        var dir = Directory.CreateTempSubdirectory("beid").FullName;
         File.WriteAllBytes(Path.Combine(dir, "photo"), s_photo);
         var start = new ProcessStartInfo("sh") { WorkingDirectory = dir };
         foreach (var arg in new[] { Path.Combine(root, "stubs", "beid-token.sh"), dir }.Concat(values))
@@ -87,17 +89,52 @@ public class BelgianEidTests
     }
 
     [Fact]
-    public async Task RequestCancelEndsTheWaitWithOneCancel()
+    public async Task AWaitWhoseSessionClosedEndsAtItsTimeoutWithoutHarm()
     {
         InsertCard(s_noCard);
+        await using (var client = new TestSocket())
+        {
+            client.Send("BelgianEid", new { CardAction = "Read", CancelTimeout = 1 });
+            Assert.Equal("TokenWait", (string)(await client.NextAsync())["RspType"]);
+        }
+        // The wait's timeout comes after the session has closed; the next session is served.
+        await Task.Delay(2000);
+        await using var next = new TestSocket();
+        Assert.Equal("Unknown", (string)(await next.CallAsync("BelgianEid", new { CardAction = 9 }))["RspType"]);
+    }
+
+    [Fact]
+    public async Task RequestCancelEndsTheWaitWithOneCancel()
+    {
+        // SoftHSM2 reads its tokens only when its module loads, so the reader is left without a
+        // module until the card is made.
+        var dir = Directory.CreateTempSubdirectory("beid").FullName;
+        setenv("SOFTHSM2_CONF", Path.Combine(dir, "softhsm2.conf"), 1);
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "beidpkcs11.dll"));
         await using var client = new TestSocket();
-        client.Send("BelgianEid", new { CardAction = "Read", CancelTimeout = 1 });
+        client.Send("BelgianEid", new { CardAction = "Read", CancelTimeout = 6 });
         Assert.Equal("TokenWait", (string)(await client.NextAsync())["RspType"]);
 
         client.Send("BelgianEid", new { CardAction = "RequestCancel" });
         Assert.Equal("Cancel", (string)(await client.NextAsync())["RspType"]);
-        // The cancelled wait sends nothing more when its own timeout comes.
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.NextAsync(timeoutMs: 3000));
+        // A card put in the same reader after the cancel is not read, and the cancelled wait sends
+        // nothing more when its own timeout comes.
+        MakeToken(dir, new[] { "firstnames=Jan", "surname=Janssens" });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.NextAsync(timeoutMs: 8000));
+    }
+
+    [Fact]
+    public async Task ReadOfACardWithoutAPhotoAnswersOnlyAnError()
+    {
+        setenv("SOFTHSM2_CONF", MakeToken("firstnames=Jan", "surname=Janssens", "card_number=591000000001",
+            "address_street_and_number=Markt 1", "address_zip=9000", "address_municipality=Gent",
+            "DATA_FILE=identity-bytes", "ADDRESS_FILE=address-bytes"), 1);
+        await using var client = new TestSocket();
+        client.Send("BelgianEid", new { CardAction = "Read", CancelTimeout = 5 });
+
+        Assert.Equal("Update", (string)(await client.NextAsync())["RspType"]);
+        Assert.Equal("Error", (string)(await client.NextAsync())["RspType"]);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.NextAsync(timeoutMs: 2000));
     }
 
     [Fact]

@@ -25,7 +25,7 @@ namespace HardwareConnector.BelgianEid
         private static BeIdReader s_cardReader = new BeIdReader();
         /// <summary>
         /// Guards the reader during the check-then-read or check-then-start-thread sequence in
-        /// ProcessReadCard.
+        /// ProcessReadCard, and during each check of the wait thread.
         /// </summary>
         private static object s_cardreaderLock = new object();
 
@@ -66,6 +66,8 @@ namespace HardwareConnector.BelgianEid
                 // Restarts by recursion on the same reader, so each failure adds one more stack
                 // frame of nested loops.
                 await StartExecutionLoop(reader, " - Restarting channel reader");
+                // The restarted loop has done the cleanup below when it ends.
+                return;
             }
 
             BeIdHandler.log("End:StartExecutionLoop");
@@ -138,6 +140,8 @@ namespace HardwareConnector.BelgianEid
                 lock(s_cardreaderLock)
                 {
                     BeIdHandler.log($"Start:ProcessReadCard:", JObject.FromObject(req));
+                    // A new read takes over from an earlier wait, which then ends without reading.
+                    s_cardreaderThread = null;
 
                     // When a card is already present it is read synchronously under the lock, and
                     // the module is released afterwards so the next check reloads it.
@@ -155,10 +159,10 @@ namespace HardwareConnector.BelgianEid
 
                         var cancelSourceWait = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
 
-                        // The thread polls until a card appears or the timeout fires. The lock is
-                        // released before it finishes, so a later request can run while it is
-                        // still polling.
-                        s_cardreaderThread = new Thread(() => TokenWaitAndRespondThread(req, rsp, cancelSourceWait.Token));
+                        // The thread polls until a card appears or the timeout fires, and disposes
+                        // the timeout source when it ends. The lock is released before it finishes,
+                        // so a later request can run while it is still polling.
+                        s_cardreaderThread = new Thread(() => { using (cancelSourceWait) TokenWaitAndRespondThread(req, rsp, cancelSourceWait.Token); });
                         // Sets STA apartment state before Start; changing it after the thread has
                         // started is not allowed. Only Windows has apartments.
                         if (OperatingSystem.IsWindows())
@@ -186,11 +190,11 @@ namespace HardwareConnector.BelgianEid
         {
             BeIdHandler.log("ProcessCancelRequest", JObject.FromObject(req));
 
-            SendCancelResponse(req, rsp);
-
-            // Only clears the thread reference. The polling thread itself keeps running until its
-            // timeout or until a card is found.
+            // Clears the thread reference, which ends the polling thread at its next check; it
+            // waits for a card read in progress, so no card data follows the cancel message.
             Dispose();
+
+            SendCancelResponse(req, rsp);
 
             TaskCompletionSource.TrySetResult();
         }
@@ -207,8 +211,8 @@ namespace HardwareConnector.BelgianEid
         }
 
         /// <summary>
-        /// Polls every 500 ms. It stops either on cancellation or after sending exactly one card
-        /// result.
+        /// Polls every 500 ms under the reader lock. It stops on cancellation, on a failed send,
+        /// or after sending exactly one card result.
         /// </summary>
         private static void TokenWaitAndRespondThread(BeIdRequest req, ISocketResponseManager rsp, CancellationToken cancelToken)
         {
@@ -217,24 +221,37 @@ namespace HardwareConnector.BelgianEid
             bool continueLoop = true;
             while (continueLoop)
             {
-                if (cancelToken.IsCancellationRequested)
+                lock (s_cardreaderLock)
                 {
-                    // A cancel request or unknown request nulls this reference, so a thread that
-                    // has already been cancelled that way sends no second cancel message on
-                    // timeout.
-                    if(s_cardreaderThread != null)
-                        SendCancelResponse(req, rsp);
+                    try
+                    {
+                        // A cancel request or unknown request nulls this reference and a new read
+                        // replaces it, so a thread cancelled that way stops without reading the card
+                        // and sends no second cancel message.
+                        if (cancelToken.IsCancellationRequested || s_cardreaderThread != Thread.CurrentThread)
+                        {
+                            if (s_cardreaderThread == Thread.CurrentThread)
+                                SendCancelResponse(req, rsp);
 
-                    s_cardReader.Dispose();
-                    continueLoop = false;
-                }
-                else if (s_cardReader.HasAnyToken(true))
-                {
-                    SendUpdateResponse(req, rsp);
-                    BeIdResponse resp = GetTokenData(req, rsp);
-                    SendResponse(resp, rsp);
-                    s_cardReader.Dispose();
-                    continueLoop = false;
+                            s_cardReader.Dispose();
+                            continueLoop = false;
+                        }
+                        else if (s_cardReader.HasAnyToken(true))
+                        {
+                            SendUpdateResponse(req, rsp);
+                            BeIdResponse resp = GetTokenData(req, rsp);
+                            SendResponse(resp, rsp);
+                            s_cardReader.Dispose();
+                            continueLoop = false;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // Sending throws once the session has closed; the wait ends there.
+                        BeIdHandler.log($"Failure waiting for the card: {ex.ToString()} with request: {req}", true);
+                        s_cardReader.Dispose();
+                        continueLoop = false;
+                    }
                 }
 
                 Thread.Sleep(500);
@@ -244,8 +261,8 @@ namespace HardwareConnector.BelgianEid
         }
 
         /// <summary>
-        /// On a read failure an error message is sent, but the partly filled Success response is
-        /// still returned, and the caller sends it too.
+        /// On a read failure an Error response is returned in place of the partly read card data,
+        /// and the caller sends it.
         /// </summary>
         private static BeIdResponse GetTokenData(BeIdRequest req, ISocketResponseManager rsp)
         {
@@ -287,7 +304,7 @@ namespace HardwareConnector.BelgianEid
             }
             catch (Exception ex)
             {
-                SendErrorResponse(req, rsp, "Error reading the card, please try again.");
+                data = new BeIdResponse(req) { Type = RspType.Error, Message = "Error reading the card, please try again." };
                 BeIdHandler.log($"Failure reading the card: {ex.ToString()} with request: {req}", true);
             }
 
@@ -371,7 +388,10 @@ namespace HardwareConnector.BelgianEid
 
         private static void Dispose()
         {
-            s_cardreaderThread = null;
+            lock (s_cardreaderLock)
+            {
+                s_cardreaderThread = null;
+            }
         }
 
     }
