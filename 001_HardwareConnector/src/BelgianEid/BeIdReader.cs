@@ -161,11 +161,11 @@ namespace HardwareConnector.BelgianEid
                         }
                         else
                         {
+                            session.FindObjectsFinal();
                             throw new BeIdException("Unable to read data for label '" + label + "'");
                         }
                     }
-                    // Not reached when a lookup throws, so that search operation is left open on
-                    // the session.
+                    // A value that cannot be read ends the search above before it throws.
                     session.FindObjectsFinal();
                 }
                 else
@@ -228,6 +228,7 @@ namespace HardwareConnector.BelgianEid
                     }
                     else
                     {
+                        session.FindObjectsFinal();
                         throw new BeIdException("Unable to find object for filename '" + filename + "'");
                     }
 
@@ -267,10 +268,8 @@ namespace HardwareConnector.BelgianEid
                         }
                         catch (Exception) 
                         {
-                            // i never reaches 20 inside the loop, so load errors are swallowed;
-                            // after 20 failed attempts _module stays null and no exception is
-                            // raised.
-                            if(i >= 20)
+                            // The error of the last of the 20 attempts is raised.
+                            if(i >= 19)
                                 throw;
                         }
 
