@@ -128,6 +128,21 @@ public class EFTNetsBaxiTests
     }
 
     [Fact]
+    public async Task TerminalEventsGoOnAfterTheTillLeavesDuringATransaction()
+    {
+        var left = await Start();
+        Transaction(left, 700);
+        await left.NextAsync(m => (string)m["DisplayUpdateResponse"]?["Text"] == "Amount 7.00 EUR");
+        await left.DisposeAsync(); // its later display texts can no longer be sent
+        await Task.Delay(2000);
+
+        await using var client = new TestSocket();
+        client.Send(Handler, new { Type = "Close", EntryNo = 2, CloseParameters = new { TimeoutMs = 3000 } });
+        var close = (await client.NextAsync("Close"))["CloseResponse"];
+        Assert.True((bool)close["Success"], (string)close["ErrorMessage"]);
+    }
+
+    [Fact]
     public async Task RequestAbortCancelsTheRunningTransaction()
     {
         await using var client = await Start();

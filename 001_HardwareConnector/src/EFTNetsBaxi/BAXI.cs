@@ -77,9 +77,11 @@ namespace HardwareConnector.EFTNetsBaxi
         /// </summary>
         public static void Destruct()
         {
+            // The consumer is stopped outside _baxiCtrlRefLock: a listener on the consumer thread
+            // may take that lock, and the join below would then wait on it forever.
+            StopEventConsumer();
             lock (_baxiCtrlRefLock)
             {
-                StopEventConsumer();
                 _baxiCtrl = null;
                 _baxiCtrlRefHeld = false;
             }
@@ -187,6 +189,8 @@ namespace HardwareConnector.EFTNetsBaxi
                 // are still queued; those items are dropped.
                 foreach (var eventArgs in _eventQueue.GetConsumingEnumerable(cancellationToken))
                 {
+                    try
+                    {
                     switch (eventArgs)
                     {
                         case BaxiErrorEventArgs args:
@@ -218,6 +222,12 @@ namespace HardwareConnector.EFTNetsBaxi
                             JsonReceivedEventHandler?.Invoke(null, args);
                             break;
                     }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A listener exception is logged and the loop goes on with the next event.
+                        LoggerHelper.LogException("BAXIListener", "queue loop", ex);
+                    }
                 }
             }
             catch (OperationCanceledException)
@@ -226,8 +236,6 @@ namespace HardwareConnector.EFTNetsBaxi
             }
             catch (Exception ex)
             {
-                // Any listener exception ends the loop, and later events are then queued but never
-                // raised.
                 LoggerHelper.LogException("BAXIListener", "queue loop", ex);
             }
         }
