@@ -29,6 +29,7 @@ namespace HardwareConnector.EFTNetsBaxi
           switch (request.Type)
           {
               case RequestType.Transaction:
+              TransactionRequest transaction;
               lock (_lock)
               {
                   // If we already have an ongoing transactionn, try to gracefully cancel the local running task.
@@ -39,12 +40,12 @@ namespace HardwareConnector.EFTNetsBaxi
 
                   // Store the active transaction, so we can cancel it if we get a new transaction request
                   // the active transaction is removed at the end of this method.
-                  _activeTransaction = new TransactionRequest(request, socketResponseManager, socketMessage.Context);
+                  transaction = _activeTransaction = new TransactionRequest(request, socketResponseManager, socketMessage.Context);
               }
             
               // A transaction can take a while, so we need to release the lock while waiting for the response.
               // This allows us to handle new requests while waiting for the response of the Transaction.
-              await _activeTransaction.ExecuteAsync();
+              await transaction.ExecuteAsync();
 
               // This is a bit convoluted, because we can't use a semaphore here.
               // Semaphores don't play friendly with continually awaitng tasks. It causes deadlocks.
