@@ -1,5 +1,6 @@
 using BBS.BAXI;
 using BSIS.SDM;
+using System.Threading;
 using System.Threading.Tasks;
 
 
@@ -8,7 +9,7 @@ namespace HardwareConnector.EFTNetsBaxi
 {
     /// <summary>
     /// Registers the shop for digital receipts by sending the store token to the terminal as JSON,
-    /// and completes with the first JSON reply.
+    /// and completes with the first JSON reply, or fails after the open timeout.
     /// </summary>
     internal class RegisterStoreboxStoreListener
     {
@@ -21,6 +22,15 @@ namespace HardwareConnector.EFTNetsBaxi
         public Task<RegisterStoreboxStoreResponseData> Execute(OpenRequestData reqData, BaxiCtrl baxi)
         {
             _taskSourceTransaction = new TaskCompletionSource<RegisterStoreboxStoreResponseData>();
+            // Timer task for a terminal that never replies: after OpenTimeoutMs it tries to fail the
+            // task; if a JSON reply came first, TrySetException does nothing.
+            Task.Run(() =>
+            {
+                Thread.Sleep(reqData.OpenTimeoutMs);
+            }).ContinueWith((response) =>
+            {
+                _taskSourceTransaction.TrySetException(new TerminalOperationTimeoutException("Timeout"));
+            });
 
             // Subscribe before SendJson so a fast reply is caught; the continuation unsubscribes
             // on any outcome.
