@@ -36,8 +36,18 @@ public class EFTNetsBaxiTests
     public async Task OpenThenTransactionThenGetLastResult()
     {
         await using var client = await Start();
-        client.Send(Handler, new { Type = "Open", EntryNo = 1, OpenParameters = Open });
-        Assert.True((bool)(await client.NextAsync("Open"))["OpenResponse"]["Success"]);
+        var open = JObject.FromObject(Open);
+        open["RegisterStoreboxStoreAfterOpen"] = true;
+        open["StoreboxStoreToken"] = "S-1";
+        client.Send(Handler, new { Type = "Open", EntryNo = 1, OpenParameters = open });
+        await Task.Delay(1000);
+        for (var entryNo = 10; entryNo <= 11; entryNo++) // the open keeps the terminal while it registers the store
+        {
+            client.Send(Handler, new { Type = "Close", EntryNo = entryNo, CloseParameters = new { TimeoutMs = 3000 } });
+            Assert.False((bool)(await client.NextAsync("Close"))["CloseResponse"]["Success"]);
+        }
+        var opened = (await client.NextAsync("Open"))["OpenResponse"];
+        Assert.True((bool)opened["Success"], (string)opened["ErrorMessage"]);
 
         Transaction(client, 12550, storebox: true);
         var displays = new List<string>();
@@ -51,7 +61,9 @@ public class EFTNetsBaxiTests
         Assert.StartsWith("MERCHANT COPY", (string)trx["Receipt1"]);
         Assert.StartsWith("CUSTOMER COPY", (string)trx["Receipt2"]);
         Assert.Contains("Amount 125.50 EUR", (string)trx["Receipt2"]);
-        Assert.Equal("12550", (string)JObject.Parse((string)trx["StoreboxPayload"])["da"]["ra2dam"]["getasset"]["amount"]);
+        var asset = JObject.Parse((string)trx["StoreboxPayload"])["da"]["ra2dam"]["getasset"];
+        Assert.Equal("12550", (string)asset["amount"]);
+        Assert.Equal("S-1", (string)asset["store"]);
 
         client.Send(Handler, new { Type = "GetLastResult", EntryNo = 2, GetLastResultParameters = new { TimeoutMs = 3000 } });
         var last = (await client.NextAsync("GetLastResult"))["GetLastResultResponse"];

@@ -61,9 +61,9 @@ namespace HardwareConnector.EFTNetsBaxi
         }
 
         var administrationListener = new AdministrationListener();
+        var baxi = BAXIInstance.GetBaxiCtrlReference();    
         try
         {
-          var baxi = BAXIInstance.GetBaxiCtrlReference();    
           administrationListener.SubscribeToBaxiInstance();  
           response.AdministrationResponse = await administrationListener.Execute(_request, baxi);
         }

@@ -74,9 +74,9 @@ namespace HardwareConnector.EFTNetsBaxi
     private async Task<CloseResponseData> CloseBaxi(Request request)
     {
       var closeListener = new CloseListener();
+      var baxi = BAXIInstance.GetBaxiCtrlReference();
       try
       {
-        var baxi = BAXIInstance.GetBaxiCtrlReference();
         return await closeListener.Execute(request.CloseParameters, baxi);
       }
       finally 
@@ -89,9 +89,9 @@ namespace HardwareConnector.EFTNetsBaxi
     private async Task<AdministrationResponseData> ReconcileTerminal(Request request)
     {
 			var listener = new AdministrationListener();
+      var baxi = BAXIInstance.GetBaxiCtrlReference();
       try
       {
-        var baxi = BAXIInstance.GetBaxiCtrlReference();
         listener.SubscribeToBaxiInstance();
         return await listener.Execute(request, baxi);
       }

@@ -83,10 +83,10 @@ namespace HardwareConnector.EFTNetsBaxi
     private async Task<GetLastResponseData> GetLastTrx()
     {
       var getLastListener = new GetLastListener();
+      var baxi = BAXIInstance.GetBaxiCtrlReference();
 
       try
       {
-        var baxi = BAXIInstance.GetBaxiCtrlReference();
         getLastListener.SubscribeToBaxiInstance();
         // AdmCode is written into the shared request parameters, so the code from the client is
         // always overridden.
@@ -105,10 +105,10 @@ namespace HardwareConnector.EFTNetsBaxi
     private async Task<GetLastResponseData> PrintLastTrx()
     {
       var getLastListener = new GetLastListener();
+      var baxi = BAXIInstance.GetBaxiCtrlReference();
 
       try
       {
-        var baxi = BAXIInstance.GetBaxiCtrlReference();
         getLastListener.SubscribeToBaxiInstance();
         // This overwrites the code set by GetLastTrx on the same parameter object. The fetch and
         // print steps must therefore run one after the other, never at the same time.

@@ -74,9 +74,9 @@ namespace HardwareConnector.EFTNetsBaxi
         /// </summary>
         public async Task<OpenResponseData> InvokeTerminal()
         {
+            var baxi = BAXIInstance.GetBaxiCtrlReference();
             try
             {
-                var baxi = BAXIInstance.GetBaxiCtrlReference();
                 // the SDM fires an error message if version is not determined here (SDK 201-2-3-0 in IL mode)
                 LoggerHelper.LogInfo("BaxiVersion: " + baxi.Version);
 
