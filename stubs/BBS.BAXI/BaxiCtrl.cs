@@ -24,7 +24,7 @@ namespace BBS.BAXI
         private const int ResultApproved = 1, ResultRejected = 2;
 
         private const int StepMs = 50;      // time between two terminal events
-        private const int CardWaitMs = 1000; // time the card takes to be presented; a cancel ends it early
+        private const int CardWaitMs = 3000; // time the card takes to be presented; a cancel ends it early
 
         private readonly object _sync = new object();
         private bool _open, _busy;

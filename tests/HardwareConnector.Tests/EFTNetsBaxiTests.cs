@@ -146,7 +146,7 @@ public class EFTNetsBaxiTests
         Transaction(left, 700);
         await left.NextAsync(m => (string)m["DisplayUpdateResponse"]?["Text"] == "Amount 7.00 EUR");
         await left.DisposeAsync(); // its later display texts can no longer be sent
-        await Task.Delay(2000);
+        await Task.Delay(4500); // the card wait and the rest of the transaction
 
         await using var client = new TestSocket();
         client.Send(Handler, new { Type = "Close", EntryNo = 2, CloseParameters = new { TimeoutMs = 3000 } });
