@@ -45,11 +45,11 @@ namespace HardwareConnector.OPOSCashDrawer
                 Success = false
             };
 
-            // Each flag is set just before its step runs, so cleanup also runs for a step that
-            // failed or threw.
-            var createdClaimedDevice = false;
-            var claimedDeviceEnabled = false;
-            var openedDrawer = false;
+            // Each flag is set once its step passed, just before the next step runs, so cleanup
+            // also runs when a later step failed or threw.
+            var deviceOpened = false;
+            var deviceClaimed = false;
+            var deviceEnabled = false;
 
             // The device object is created fresh on every call and is never shared.
             OPOSCashDrawerClass opos = null;
@@ -65,7 +65,7 @@ namespace HardwareConnector.OPOSCashDrawer
                     return response;
                 }
 
-                createdClaimedDevice = true;
+                deviceOpened = true;
                 resultCode = opos.ClaimDevice(request.TimeoutMs);
                 if (resultCode != (int)OPOS_ResultCode.OPOS_SUCCESS)
                 {
@@ -73,7 +73,7 @@ namespace HardwareConnector.OPOSCashDrawer
                     return response;
                 }
 
-                claimedDeviceEnabled = true;
+                deviceClaimed = true;
                 // Reads the property back after setting it, because setting it may leave it false.
                 opos.DeviceEnabled = true;
                 if (!opos.DeviceEnabled)
@@ -82,7 +82,7 @@ namespace HardwareConnector.OPOSCashDrawer
                     return response;
                 }
 
-                openedDrawer = true;
+                deviceEnabled = true;
                 resultCode = opos.OpenDrawer();
                 if (resultCode != (int) OPOS_ResultCode.OPOS_SUCCESS)
                 {
@@ -101,11 +101,11 @@ namespace HardwareConnector.OPOSCashDrawer
             {
                 // Set only once the enable step passed, so the device is disabled only if it was
                 // enabled.
-                if (openedDrawer)
+                if (deviceEnabled)
                 {
                     opos.DeviceEnabled = false;
                 }
-                if (claimedDeviceEnabled)
+                if (deviceClaimed)
                 {
                     // Release and Close failures are only logged, so they never change the
                     // response already built.
@@ -115,7 +115,7 @@ namespace HardwareConnector.OPOSCashDrawer
                         Log.Error($"Could not release device, response code {resultCode}");
                     }
                 }
-                if (createdClaimedDevice)
+                if (deviceOpened)
                 {
                     resultCode = opos.Close();
                     if (resultCode != (int) OPOS_ResultCode.OPOS_SUCCESS)
