@@ -43,8 +43,8 @@ namespace HardwareConnector.RawPrint
             // sent.
             byte[] printBytes = Convert.FromBase64String(r.PrintJob);
             try {
-                (bool printError, int errorCode) = _spooler.SendBytesToPrinter(r.PrinterName, printBytes, printBytes.Length);
-                response.success = printError;
+                (bool printed, int errorCode) = _spooler.SendBytesToPrinter(r.PrinterName, printBytes, printBytes.Length);
+                response.success = printed;
                 // Holds the Win32 error code as text; it is "0" when the print succeeded.
                 response.errorText = $"{errorCode}";
             } catch (Exception e) {
