@@ -23,8 +23,8 @@ namespace HardwareConnector.OPOSCashDrawer
 
         public Task InvokeAsync(SocketMessage socketMessage, ISocketResponseManager socketResponseManager, CancellationToken cancellationToken)
         {
-            Request r = socketMessage.DeserializeHandlerContent<Request>();
-            Response response = DoWork(r);
+            Request request = socketMessage.DeserializeHandlerContent<Request>();
+            Response response = DoWork(request);
             if (!response.Success)
             {
                 Log.Error(response.ErrorMessage);

@@ -36,14 +36,14 @@ namespace HardwareConnector.RawPrint
 
         public Task InvokeAsync(SocketMessage socketMessage, ISocketResponseManager socketResponseManager, CancellationToken cancellationToken)
         {
-            RawPrintRequest r = socketMessage.DeserializeHandlerContent<RawPrintRequest>();
+            RawPrintRequest request = socketMessage.DeserializeHandlerContent<RawPrintRequest>();
             RawPrintResponse response = new RawPrintResponse();
 
             // Runs outside the try, so invalid base64 throws to the caller and no response is
             // sent.
-            byte[] printBytes = Convert.FromBase64String(r.PrintJob);
+            byte[] printBytes = Convert.FromBase64String(request.PrintJob);
             try {
-                (bool printed, int errorCode) = _spooler.SendBytesToPrinter(r.PrinterName, printBytes, printBytes.Length);
+                (bool printed, int errorCode) = _spooler.SendBytesToPrinter(request.PrinterName, printBytes, printBytes.Length);
                 response.success = printed;
                 // Holds the Win32 error code as text; it is "0" when the print succeeded.
                 response.errorText = $"{errorCode}";
@@ -54,7 +54,7 @@ namespace HardwareConnector.RawPrint
             }
 
             // Logs the outcome at Information level even when printing failed.
-            Log.Information(response.success ? "Printed successfully to " + r.PrinterName : "Error when printing to " + r.PrinterName + ": " + response.errorText);
+            Log.Information(response.success ? "Printed successfully to " + request.PrinterName : "Error when printing to " + request.PrinterName + ": " + response.errorText);
             socketResponseManager.InvokeSocket(JObject.FromObject(response));
             return Task.CompletedTask;
         }
