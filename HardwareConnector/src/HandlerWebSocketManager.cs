@@ -437,10 +437,10 @@ public class SocketSession
     {
         // 10 KB is the chunk size per receive call, not a message limit; longer messages are
         // assembled across several reads.
-        var MaxMessageSize = 1024 * 10;
-        var receiveBuffer = new byte[MaxMessageSize];
+        var chunkSize = 1024 * 10;
+        var receiveBuffer = new byte[chunkSize];
         var buffer = new ArraySegment<byte>(receiveBuffer);
-        var MemoryStream = new MemoryStream();
+        var messageStream = new MemoryStream();
 
         WebSocketReceiveResult response;
         do
@@ -448,15 +448,15 @@ public class SocketSession
             response = await this._socket.ReceiveAsync(buffer, cancelToken);
             // Every fragment is appended, so a close frame also yields its bytes before the Close
             // type is reported.
-            await MemoryStream.WriteAsync(buffer.Array, buffer.Offset, response.Count);
+            await messageStream.WriteAsync(buffer.Array, buffer.Offset, response.Count);
         } while (!response.EndOfMessage);
 
-        if (MemoryStream.TryGetBuffer(out var memoryStream))
+        if (messageStream.TryGetBuffer(out var messageBuffer))
         {
             // Returns false when the client sent a close frame; the buffer is then unused.
             return new(
                 response.MessageType != WebSocketMessageType.Close,
-                memoryStream.AsMemory());
+                messageBuffer.AsMemory());
         }
         else
         {
