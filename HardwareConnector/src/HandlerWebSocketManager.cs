@@ -161,14 +161,14 @@ public class SocketSession
 
             // The session lives only as long as all four loops; the first one to end, for any
             // reason, stops the rest.
-            var taskReturnee = await Task.WhenAny(
+            var finishedTask = await Task.WhenAny(
                 sendTask, sendAckTask, handleTask, receiveTask);
 
-            if (taskReturnee.IsFaulted)
+            if (finishedTask.IsFaulted)
             {
-                throw taskReturnee.Exception.InnerException;
+                throw finishedTask.Exception.InnerException;
             }
-            else if (taskReturnee.IsCanceled)
+            else if (finishedTask.IsCanceled)
             {
                 Log.Information("One or more workers cancelled");
             }
