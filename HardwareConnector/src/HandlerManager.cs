@@ -48,7 +48,7 @@ internal static class HandlerManager
     /// including the rethrown error, carries Handler and Context.
     /// </summary>
     public static async Task InvokeHandlerAsync(
-        SocketMessage socketMessage, SocketSession socketManager,
+        SocketMessage socketMessage, SocketSession socketSession,
         CancellationToken cancellationToken, ChannelWriter<SocketMessage> sendChannelWriter)
     {
         using var _ = LogContext.PushProperty("Handler", socketMessage.Handler);
@@ -85,7 +85,7 @@ internal static class HandlerManager
             await handler.InvokeAsync(
                 socketMessage,
                 new SocketResponseManager(
-                    socketMessage.Handler, socketMessage.Context, socketManager, sendChannelWriter, cancellationToken),
+                    socketMessage.Handler, socketMessage.Context, socketSession, sendChannelWriter, cancellationToken),
                 cancellationToken);
             // Finish is skipped when the handler throws, so failed invocations are not recorded as
             // completed transactions.

@@ -15,18 +15,18 @@ namespace HardwareConnector
 
         private string _context;
 
-        private SocketSession _socketManager;
+        private SocketSession _socketSession;
 
         private ChannelWriter<SocketMessage> _channelWriter;
         
         private CancellationToken _cancellationToken;
 
-        public SocketResponseManager(string handler, string context, SocketSession socketManager,
+        public SocketResponseManager(string handler, string context, SocketSession socketSession,
             ChannelWriter<SocketMessage> channelWriter, CancellationToken cancellationToken)
         {
             _handler = handler;
             _context = context;
-            _socketManager = socketManager;
+            _socketSession = socketSession;
             _channelWriter = channelWriter;
             _cancellationToken = cancellationToken;
         }
@@ -56,7 +56,7 @@ namespace HardwareConnector
                 };
                 // Blocks until queued; throws if the session is already cancelled, so handlers
                 // should expect an exception after the socket closes.
-                this._socketManager.AppendToSendQueue(socketMessage, this._channelWriter, this._cancellationToken);
+                this._socketSession.AppendToSendQueue(socketMessage, this._channelWriter, this._cancellationToken);
             }
             catch (Exception e)
             {
