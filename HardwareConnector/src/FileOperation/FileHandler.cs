@@ -127,9 +127,9 @@ public static class FileHelper
         // placeholder rule
         if (path.StartsWith("%"))
         {
-            var dotIndex     = path.IndexOf("%", 1);
-            var envVariable  = path.Substring(1, dotIndex - 1);
-            path = path.Substring(dotIndex + 1);
+            var closingPercentIndex = path.IndexOf("%", 1);
+            var envVariable         = path.Substring(1, closingPercentIndex - 1);
+            path = path.Substring(closingPercentIndex + 1);
             path = Environment.GetEnvironmentVariable(envVariable) + "\\" + path;
             return path;
         }
@@ -285,8 +285,8 @@ public static class FileHelper
             var files = dir.GetFiles();
             foreach (var file in files)
             {
-                var temppath = Path.Combine(destDirName, file.Name);
-                file.CopyTo(temppath, false);
+                var destPath = Path.Combine(destDirName, file.Name);
+                file.CopyTo(destPath, false);
             }
 
             // If copying subdirectories, copy them and their contents to new location.
@@ -294,8 +294,8 @@ public static class FileHelper
             {
                 foreach (var subdir in dirs)
                 {
-                    var temppath = Path.Combine(destDirName, subdir.Name);
-                    DirectoryCopy(subdir.FullName, temppath, copySubDirs);
+                    var destPath = Path.Combine(destDirName, subdir.Name);
+                    DirectoryCopy(subdir.FullName, destPath, copySubDirs);
                 }
             }
         }
