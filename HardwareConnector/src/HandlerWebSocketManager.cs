@@ -46,8 +46,7 @@ public class SocketMessage
     public T DeserializeHandlerContent<T>()
     {
         var serializer = new JsonSerializer();
-        var obj = serializer.Deserialize<T>(this.HandlerContent.Content.CreateReader());
-        return obj;
+        return serializer.Deserialize<T>(this.HandlerContent.Content.CreateReader());
     }
 }
 

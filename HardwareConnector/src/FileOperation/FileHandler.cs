@@ -72,12 +72,11 @@ class FileHandler : IHandler
                 break;
             case "directory.getContents":
                 var (dirs, files) = FileHelper.Directory.GetContent(content);
-                var res = new JObject
+                response["contents"] = new JObject
                 {
                     { "directories", JArray.FromObject(dirs) },
                     { "files", JArray.FromObject(files) }
                 };
-                response["contents"] = res;
                 break;
             default:
                 throw new InvalidOperationException("Unknown operation " + operation);
