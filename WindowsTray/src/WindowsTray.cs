@@ -18,7 +18,7 @@ namespace WindowsTray
 
                 _icon.Icon = new System.Drawing.Icon(typeof(WindowsTray), "icon.ico");
                 _icon.ContextMenuStrip = new ContextMenuStrip();
-                _icon.ContextMenuStrip.Items.Add("Version: " + System.Windows.Forms.Application.ProductVersion.ToString(), null);
+                _icon.ContextMenuStrip.Items.Add("Version: " + System.Windows.Forms.Application.ProductVersion, null);
                 // The version entry is only a label, so clicking it does nothing.
                 _icon.ContextMenuStrip.Items[0].Enabled = false;
                 _icon.ContextMenuStrip.Items.Add("Exit", null, new EventHandler(
