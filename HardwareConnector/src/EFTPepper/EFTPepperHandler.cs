@@ -10,7 +10,7 @@ public class EFTPepperHandler : IHandler
     /// reach the same transaction.
     /// </summary>
     private static Transaction _transaction;
-    private static StartWorkshift _startSorkshift;
+    private static StartWorkshift _startWorkshift;
     private static EndWorkshift _endWorkshift;
 
     public async Task InvokeAsync(SocketMessage socketMessage, ISocketResponseManager socketResponseManager, CancellationToken cancellationToken)
@@ -36,13 +36,13 @@ public class EFTPepperHandler : IHandler
                     case StartWorkshiftOperations.BeginStartWorkshift:
                         // BeginWorkshift runs synchronously and the field is cleared afterwards,
                         // so an abort only finds it while the start is still running.
-                        _startSorkshift = new StartWorkshift(socketResponseManager);
-                        _startSorkshift.BeginWorkshift(request);
-                        _startSorkshift = null;
+                        _startWorkshift = new StartWorkshift(socketResponseManager);
+                        _startWorkshift.BeginWorkshift(request);
+                        _startWorkshift = null;
                         break;
 
                     case StartWorkshiftOperations.AbortStartWorkshift:
-                        _startSorkshift?.AbortWorkshift(request);
+                        _startWorkshift?.AbortWorkshift(request);
                         break;
 
                     default:
