@@ -22,7 +22,7 @@ namespace HardwareConnector.EFTPepper
         public override string Callback(uint uEventId, uint uOptionId, uint uInstanceId, string strXmlRequest)
         {
             // Stays empty when the request is empty; the Length check throws on a null request.
-            var mytestString = string.Empty;
+            var xmlRequest = string.Empty;
 
             // Make the additional code pages available
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -33,8 +33,8 @@ namespace HardwareConnector.EFTPepper
                 {
                     // Turns the string back into ANSI-code-page bytes and decodes them as UTF-8.
                     // This recovers UTF-8 text that had been widened byte by byte.
-                    var latin1Bytes = Encoding.GetEncoding(NativeMethods.GetActiveCodePage()).GetBytes(strXmlRequest);
-                    mytestString = Encoding.UTF8.GetString(latin1Bytes);
+                    var codePageBytes = Encoding.GetEncoding(NativeMethods.GetActiveCodePage()).GetBytes(strXmlRequest);
+                    xmlRequest = Encoding.UTF8.GetString(codePageBytes);
                 }
             }
             catch (Exception ex)
@@ -42,7 +42,7 @@ namespace HardwareConnector.EFTPepper
                 // If this fallback also fails, the exception escapes the callback.
                 Serilog.Log.Error(ex, $"The Pepper receipt encoding could not be loaded. Reverting to default encoding UTF-8.");
                 var defaultBytes = Encoding.Default.GetBytes(strXmlRequest);
-                mytestString = Encoding.UTF8.GetString(defaultBytes);
+                xmlRequest = Encoding.UTF8.GetString(defaultBytes);
             }
 
             // Output events return an empty string at once. Any other event id is treated as an
@@ -52,14 +52,14 @@ namespace HardwareConnector.EFTPepper
                 if (uOptionId == (int)OptionIDs.OPTION_OUTPUT_DISPLAY_TEXT)
                 {
                     // Fire default implementation of Display Text event
-                    var args = new DisplayTextEventArgs { EventId = uEventId, OptionId = uOptionId, InstanceId = uInstanceId, XmlRequest = mytestString };
+                    var args = new DisplayTextEventArgs { EventId = uEventId, OptionId = uOptionId, InstanceId = uInstanceId, XmlRequest = xmlRequest };
                     RaiseDisplayTextEvent?.Invoke(this, args);
                 }
 
                 if (uOptionId == (int)OptionIDs.OPTION_OUTPUT_TICKET)
                 {
                     // Fire default implementation of Output Ticket event
-                    var args = new OutputTicketEventArgs { EventId = uEventId, OptionId = uOptionId, InstanceId = uInstanceId, XmlRequest = mytestString };
+                    var args = new OutputTicketEventArgs { EventId = uEventId, OptionId = uOptionId, InstanceId = uInstanceId, XmlRequest = xmlRequest };
                     RaiseOutputTicketEvent?.Invoke(this, args);
                 }
 
@@ -75,17 +75,17 @@ namespace HardwareConnector.EFTPepper
             else
             {
                 // Fire default implementation of Input Selection event
-                var args = new InputSelectionEventArgs { EventId = uEventId, OptionId = uOptionId, InstanceId = uInstanceId, XmlRequest = mytestString };
+                var args = new InputSelectionEventArgs { EventId = uEventId, OptionId = uOptionId, InstanceId = uInstanceId, XmlRequest = xmlRequest };
 
                 // Try to asynchronously fetch the user response for a maximum of 5 mins
-                var t = AskForTellerResponse(args);
+                var tellerResponse = AskForTellerResponse(args);
                 // 300000 ms is 5 minutes. On timeout an empty string goes back to the driver while
                 // the task stays pending.
-                t.Wait(300000);
+                tellerResponse.Wait(300000);
 
                 // Result is read only after completion, so it does not block again.
-                if (t.IsCompleted)
-                    return t.Result;
+                if (tellerResponse.IsCompleted)
+                    return tellerResponse.Result;
                 else
                     return "";
             }
