@@ -115,26 +115,26 @@ public class Auxiliary
         // Registered before the utility call so receipts printed during it are captured.
         RegisterCallbacks();
 
-        EftUtilityResult op;
+        EftUtilityResult utilityResult;
         // Throws if XmlAdditionalParameters is null; the catch then reports it as -994.
         var addSize = request.AuxiliaryRequest.XmlAdditionalParameters.Length;
         if (addSize == 0)
         {
-            op = _pepper.EftUtility(new EftUtilityParam(
+            utilityResult = _pepper.EftUtility(new EftUtilityParam(
                 (byte)request.AuxiliaryRequest.Operation
             ));
         }
 
         else
         {
-            op = _pepper.EftUtility(new EftUtilityParam(
+            utilityResult = _pepper.EftUtility(new EftUtilityParam(
                 (byte)request.AuxiliaryRequest.Operation,
                 request.AuxiliaryRequest.XmlAdditionalParameters
             ));
         }
 
-        response.ResultCode = op.getResultCode();
-        response.AuxiliaryResponse.XmlAdditionalParameters = op.getXmlAdditionalParameters() ?? string.Empty;
+        response.ResultCode = utilityResult.getResultCode();
+        response.AuxiliaryResponse.XmlAdditionalParameters = utilityResult.getXmlAdditionalParameters() ?? string.Empty;
         response.AuxiliaryResponse.ReceiptOne = _receiptOne ?? string.Empty;
         response.AuxiliaryResponse.ReceiptTwo = _receiptTwo ?? string.Empty;
 

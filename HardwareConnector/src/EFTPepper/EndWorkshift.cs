@@ -98,9 +98,9 @@ public class EndWorkshift : Workshift
         response.SetLastOperation("EftClose");
         UpdateDisplay(response.LastOperation);
         _receiptText = string.Empty;
-        var op = _pepper!.EftClose();
+        var closeResult = _pepper!.EftClose();
 
-        response.ResultCode = op.getResultCode();
+        response.ResultCode = closeResult.getResultCode();
         // Since we've already logged off, we don't want to flunk the operation.  The original result code would be -50, and we convert that to 10 - operation succeeded.
         if (response.ResultCode == -50)
             response.ResultCode = 10;
@@ -120,9 +120,9 @@ public class EndWorkshift : Workshift
             UpdateDisplay("End of day...");
             // Cleared first, so if end of day prints no ticket its receipt is empty.
             _receiptText = string.Empty;
-            var op = _pepper.EftEndOfDay(request.EndWorkshiftRequest.GetEftEndOfDayParam());
+            var endOfDayResult = _pepper.EftEndOfDay(request.EndWorkshiftRequest.GetEftEndOfDayParam());
 
-            response.ResultCode = op.getResultCode();
+            response.ResultCode = endOfDayResult.getResultCode();
             response.EndWorkshiftResponse.EndOfDayReceipt = _receiptText ?? string.Empty;
         }
         else
