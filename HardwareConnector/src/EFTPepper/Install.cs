@@ -88,12 +88,12 @@ namespace HardwareConnector.EFTPepper
 
                 while (!fileReady)
                 {
-                    var sourceFileStream = new FileStream(tempArchiveFile, FileMode.OpenOrCreate, FileAccess.Write);
+                    var archiveStream = new FileStream(tempArchiveFile, FileMode.OpenOrCreate, FileAccess.Write);
                     try
                     {
                         var fileBase64 = File.ReadAllText(request.InstallRequest.SourceFile);
                         byte[] fileBytes = Convert.FromBase64String(fileBase64);
-                        sourceFileStream.Write(fileBytes);
+                        archiveStream.Write(fileBytes);
                         cancellationTokenSource.Cancel();
                         fileReady = true;
                         fileReadyTimeout = false;
@@ -115,7 +115,7 @@ namespace HardwareConnector.EFTPepper
                     }
                     finally
                     {
-                        sourceFileStream.Close();
+                        archiveStream.Close();
                     }
 
                     if (fileReadyTimeout)
