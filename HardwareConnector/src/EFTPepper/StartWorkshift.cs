@@ -223,8 +223,8 @@ public class StartWorkshift : Workshift
 
         try
         {
-            var outputTicketEvent = new PepperXmlTicket();
-            _openReceipt = outputTicketEvent.ParseXmlData(e.XmlRequest);
+            var ticket = new PepperXmlTicket();
+            _openReceipt = ticket.ParseXmlData(e.XmlRequest);
 
             VerboseLog("Callback [OutputTicketEvent] " + _openReceipt);
         }

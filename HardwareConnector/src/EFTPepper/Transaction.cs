@@ -66,7 +66,7 @@ namespace HardwareConnector.EFTPepper
         public void TellerResponse(RequestEnvelope request)
         {
             var response = PrepareResponse(ResponseTypes.TellerRequestComplete, "TellerResponse");
-            var registerCallback = PepperInstance.Instance.GetPepperCallback();
+            var pepperCallback = PepperInstance.Instance.GetPepperCallback();
 
             var inputSelectionEvent = new InputSelectionCompletedEventArgs()
             {
@@ -83,7 +83,7 @@ namespace HardwareConnector.EFTPepper
 
             try
             {
-                registerCallback.TellerResponse(inputSelectionEvent);
+                pepperCallback.TellerResponse(inputSelectionEvent);
                 response.ResultCode = ResponseCodes.Ok;
             }
             catch (Exception ex)
@@ -167,23 +167,23 @@ namespace HardwareConnector.EFTPepper
 
         private void RegisterCallbacks()
         {
-            var registerCallback = PepperInstance.Instance.GetPepperCallback();
-            if (registerCallback != null)
+            var pepperCallback = PepperInstance.Instance.GetPepperCallback();
+            if (pepperCallback != null)
             {
-                registerCallback.RaiseOutputTicketEvent += Callback_RaiseOutputTicketEvent;
-                registerCallback.RaiseDisplayTextEvent += Callback_RaiseDisplayTextEvent;
-                registerCallback.RaiseInputSelectionEvent += Callback_RaiseInputSelectionEvent;
+                pepperCallback.RaiseOutputTicketEvent += Callback_RaiseOutputTicketEvent;
+                pepperCallback.RaiseDisplayTextEvent += Callback_RaiseDisplayTextEvent;
+                pepperCallback.RaiseInputSelectionEvent += Callback_RaiseInputSelectionEvent;
             }
         }
 
         private void UnregisterCallbacks()
         {
-            var registerCallback = PepperInstance.Instance.GetPepperCallback();
-            if (registerCallback != null)
+            var pepperCallback = PepperInstance.Instance.GetPepperCallback();
+            if (pepperCallback != null)
             {
-                registerCallback.RaiseOutputTicketEvent -= Callback_RaiseOutputTicketEvent;
-                registerCallback.RaiseDisplayTextEvent -= Callback_RaiseDisplayTextEvent;
-                registerCallback.RaiseInputSelectionEvent -= Callback_RaiseInputSelectionEvent;
+                pepperCallback.RaiseOutputTicketEvent -= Callback_RaiseOutputTicketEvent;
+                pepperCallback.RaiseDisplayTextEvent -= Callback_RaiseDisplayTextEvent;
+                pepperCallback.RaiseInputSelectionEvent -= Callback_RaiseInputSelectionEvent;
             }
         }
 
@@ -191,14 +191,14 @@ namespace HardwareConnector.EFTPepper
         {
             try
             {
-                var outputTicketEvent = new PepperXmlTicket();
-                var receipt = outputTicketEvent.ParseXmlData(e.XmlRequest);
-                if (outputTicketEvent.ReceiptType.Equals(PepperEnvironment.ReceiptForClient))
+                var ticket = new PepperXmlTicket();
+                var receipt = ticket.ParseXmlData(e.XmlRequest);
+                if (ticket.ReceiptType.Equals(PepperEnvironment.ReceiptForClient))
                 {
                     _receiptOne = receipt;
                 }
 
-                if (outputTicketEvent.ReceiptType.Equals(PepperEnvironment.ReceiptForMerchant))
+                if (ticket.ReceiptType.Equals(PepperEnvironment.ReceiptForMerchant))
                 {
                     _receiptTwo = receipt;
                 }
@@ -215,8 +215,8 @@ namespace HardwareConnector.EFTPepper
         {
             try
             {
-                var displayTextEvent = new PepperXmlDisplayText();
-                var displayText = displayTextEvent.ParseXmlData(e.XmlRequest);
+                var displayTextXml = new PepperXmlDisplayText();
+                var displayText = displayTextXml.ParseXmlData(e.XmlRequest);
                 VerboseLog("Callback: [DisplayTextEvent] " + displayText);
                 if (displayText.Length != 0)
                 {
