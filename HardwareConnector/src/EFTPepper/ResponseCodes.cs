@@ -20,7 +20,7 @@ namespace HardwareConnector.EFTPepper
             public const int StateMachineError = -50;
         }
 
-        internal static class EftEndOfDate
+        internal static class EftEndOfDay
         {
             public const int Ok = 10;
         }
