@@ -71,7 +71,7 @@ public class Auxiliary
 
         // -994 marks an exception raised here, as distinct from result codes that come from the
         // terminal.
-        response.ResultCode = -994;
+        response.ResultCode = ResponseCodes.FailedWithException;
         response.ResultString = ex.ToString();
         response.Message = ex.Message;
     }
@@ -101,7 +101,7 @@ public class Auxiliary
     {
         if (_pepper == null)
         {
-            response = new ResponseEnvelope { Type = ResponseTypes.AuxiliaryComplete, ResultCode = -999, ResultString = "Terminal must be opened before handling auxiliary operations.", Message = "Terminal must be opened before handling auxiliary operations.", AuxiliaryResponse = new AuxResponse(), LastOperation = "GetPepperInstance" };
+            response = new ResponseEnvelope { Type = ResponseTypes.AuxiliaryComplete, ResultCode = ResponseCodes.PepperIsnull, ResultString = "Terminal must be opened before handling auxiliary operations.", Message = "Terminal must be opened before handling auxiliary operations.", AuxiliaryResponse = new AuxResponse(), LastOperation = "GetPepperInstance" };
             Log.Information($@"Operation [{response.LastOperation}]: returned with result code: {response.ResultCode}");
             return false;
         }

@@ -41,7 +41,7 @@ public class EndWorkshift : Workshift
             Log.Information("Abort request received.");
             // 10 is the success code used throughout; the abort only acknowledges the request and
             // does not stop the running close.
-            response.ResultCode = 10;
+            response.ResultCode = ResponseCodes.Ok;
         }
         catch (Exception ex)
         {
@@ -65,12 +65,12 @@ public class EndWorkshift : Workshift
 
         // Steps are ordered: close, then end of day, then unload; any code other than 10 stops the
         // rest.
-        if (EftClose(ref response) != 10)
+        if (EftClose(ref response) != ResponseCodes.EftClose.Ok)
         {
             return CreateErrorResponse(ref response);
         }
 
-        if (EndOfDay(request, ref response) != 10)
+        if (EndOfDay(request, ref response) != ResponseCodes.EftEndOfDay.Ok)
         {
             return CreateErrorResponse(ref response);
         }
@@ -84,7 +84,7 @@ public class EndWorkshift : Workshift
     {
         if (_pepper == null)
         {
-            response = new ResponseEnvelope { Type = ResponseTypes.EndWorkshiftComplete, ResultCode = -999, ResultString = "Terminal must be opened before it can be closed.", Message = "Terminal must be opened before it can be closed.", EndWorkshiftResponse = new EndWorkshiftResponse { CloseReceipt = string.Empty, EndOfDayReceipt = string.Empty }, LastOperation = "GetPepperInstance" };
+            response = new ResponseEnvelope { Type = ResponseTypes.EndWorkshiftComplete, ResultCode = ResponseCodes.PepperIsnull, ResultString = "Terminal must be opened before it can be closed.", Message = "Terminal must be opened before it can be closed.", EndWorkshiftResponse = new EndWorkshiftResponse { CloseReceipt = string.Empty, EndOfDayReceipt = string.Empty }, LastOperation = "GetPepperInstance" };
             Log.Information($@"Operation [{response.LastOperation}]: returned with result code: {response.ResultCode}");
             
             return false;
@@ -102,8 +102,8 @@ public class EndWorkshift : Workshift
 
         response.ResultCode = closeResult.getResultCode();
         // Since we've already logged off, we don't want to flunk the operation.  The original result code would be -50, and we convert that to 10 - operation succeeded.
-        if (response.ResultCode == -50)
-            response.ResultCode = 10;
+        if (response.ResultCode == ResponseCodes.EftClose.StateMachineError)
+            response.ResultCode = ResponseCodes.EftClose.Ok;
 
         // Whatever receipt text the last ticket callback stored; empty if none came.
         response.EndWorkshiftResponse.CloseReceipt = _receiptText ?? string.Empty;
@@ -127,7 +127,7 @@ public class EndWorkshift : Workshift
         }
         else
         {
-            response.ResultCode = 10;
+            response.ResultCode = ResponseCodes.EftEndOfDay.Ok;
         }
 
         return response.ResultCode;

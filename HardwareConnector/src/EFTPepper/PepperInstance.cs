@@ -182,7 +182,7 @@ namespace HardwareConnector.EFTPepper
             }
 
             // The utility code asks the driver to report its state machine as XML.
-            var eftUtilityParam = new EftUtilityParam(0x73);
+            var eftUtilityParam = new EftUtilityParam((byte)PepperOpCodes.PepperMachineState);
             var eftUtilityResult = _pepper.EftUtility(eftUtilityParam);
             if (!eftUtilityResult.getResultCode().Equals((int)EftResult.ResultCode.eftTrue))
             {
