@@ -25,23 +25,18 @@ namespace HardwareConnector.EFTPepper
             if (xmlString.Equals(""))
                 return new WorkflowStringpad();
 
-            var stringpad = new WorkflowStringpad();
-
             XmlSerializer serializer = new XmlSerializer(typeof(PepperXml.InputCallbackRequest));
             StringReader reader = new StringReader(xmlString);
-            object obj = serializer.Deserialize(reader);
-            PepperXml.InputCallbackRequest inputCallbackRequest = (PepperXml.InputCallbackRequest)obj;
+            PepperXml.InputCallbackRequest inputCallbackRequest = (PepperXml.InputCallbackRequest)serializer.Deserialize(reader);
             reader.Close();
 
-            stringpad = new WorkflowStringpad()
+            return new WorkflowStringpad()
             {
                 Required = !inputCallbackRequest.Cancelable,
                 Min = inputCallbackRequest.SelectionList[0].Min,
                 Max = inputCallbackRequest.SelectionList[0].Max,
                 Caption = $"{ChangeEncoding(inputCallbackRequest.SelectionList[0].Explanation, targetEncodingName)} (min={inputCallbackRequest.SelectionList[0].Min}, max={inputCallbackRequest.SelectionList[0].Max})"
             };
-
-            return stringpad;
         }
 
         // For XML serialization and deserialization

@@ -24,19 +24,16 @@ namespace HardwareConnector.EFTPepper
 
             XmlSerializer serializer = new XmlSerializer(typeof(PepperXml.InputCallbackRequest));
             StringReader reader = new StringReader(xmlString);
-            object obj = serializer.Deserialize(reader);
-            PepperXml.InputCallbackRequest inputCallbackRequest = (PepperXml.InputCallbackRequest)obj;
+            PepperXml.InputCallbackRequest inputCallbackRequest = (PepperXml.InputCallbackRequest)serializer.Deserialize(reader);
             reader.Close();
 
-            var numpad = new WorkflowNumpad()
+            return new WorkflowNumpad()
             {
                 Caption = $"{ChangeEncoding(inputCallbackRequest.SelectionList[0].Explanation, targetEncodingName)} (min={inputCallbackRequest.SelectionList[0].Min}, max={inputCallbackRequest.SelectionList[0].Max})",
                 Required = !inputCallbackRequest.Cancelable,
                 Min = inputCallbackRequest.SelectionList[0].Min,
                 Max = inputCallbackRequest.SelectionList[0].Max
             };
-
-            return numpad;
         }
 
         // For XML serialization and deserialization

@@ -22,8 +22,7 @@ namespace HardwareConnector.EFTPepper
 
             XmlSerializer serializer = new XmlSerializer(typeof(PepperXml.InputCallbackRequest));
             StringReader reader = new StringReader(xmlString);
-            object obj = serializer.Deserialize(reader);
-            PepperXml.InputCallbackRequest inputCallbackRequest = (PepperXml.InputCallbackRequest)obj;
+            PepperXml.InputCallbackRequest inputCallbackRequest = (PepperXml.InputCallbackRequest)serializer.Deserialize(reader);
             reader.Close();
 
             // Assign the caption + the list of options

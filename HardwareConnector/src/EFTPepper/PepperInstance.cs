@@ -174,8 +174,6 @@ namespace HardwareConnector.EFTPepper
         /// </summary>
         public int GetPepperState()
         {
-            int result;
-
             if (_pepper == null)
             {
                 return PepperMachineState.NotInitialized;
@@ -192,8 +190,7 @@ namespace HardwareConnector.EFTPepper
             var stateMachine = eftUtilityResult.getXmlAdditionalParameters();
 
             var checkState = new PepperMachineState();
-            result = checkState.GetPepperState(stateMachine);
-            return result;
+            return checkState.GetPepperState(stateMachine);
         }
     }
 }

@@ -30,8 +30,7 @@ namespace HardwareConnector.EFTPepper
             XmlSerializer serializer = new XmlSerializer(typeof(PepperXml.PepperStateMachineXML));
 
             TextReader reader = new System.IO.StringReader(pepperStateAsXml);
-            object obj = serializer.Deserialize(reader);
-            PepperXml.PepperStateMachineXML machineStateXML = (PepperXml.PepperStateMachineXML)obj;
+            PepperXml.PepperStateMachineXML machineStateXML = (PepperXml.PepperStateMachineXML)serializer.Deserialize(reader);
             reader.Close();
 
             // Return state

@@ -29,8 +29,7 @@ namespace HardwareConnector.EFTPepper
             }
             XmlSerializer serializer = new XmlSerializer(typeof(PepperXml.OutputCallbackRequest));
             TextReader reader = new StringReader(xmlValue);
-            object obj = serializer.Deserialize(reader);
-            PepperXml.OutputCallbackRequest outputCallbackRequest = (PepperXml.OutputCallbackRequest)obj;
+            PepperXml.OutputCallbackRequest outputCallbackRequest = (PepperXml.OutputCallbackRequest)serializer.Deserialize(reader);
             reader.Close();
 
             // The count attribute drives the loop, so fewer Line elements than stated throws.

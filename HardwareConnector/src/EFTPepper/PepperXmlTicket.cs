@@ -38,8 +38,7 @@ namespace HardwareConnector.EFTPepper
             }
             XmlSerializer serializer = new XmlSerializer(typeof(PepperXml.OutputCallbackRequest));
             TextReader reader = new StringReader(xmlString);
-            object obj = serializer.Deserialize(reader);
-            PepperXml.OutputCallbackRequest outputCallbackRequest = (PepperXml.OutputCallbackRequest)obj;
+            PepperXml.OutputCallbackRequest outputCallbackRequest = (PepperXml.OutputCallbackRequest)serializer.Deserialize(reader);
             reader.Close();
 
             ReceiptType = outputCallbackRequest.Ticket[0].Type;
