@@ -117,8 +117,8 @@ public class Auxiliary
 
         EftUtilityResult utilityResult;
         // Throws if XmlAdditionalParameters is null; the catch then reports it as -994.
-        var addSize = request.AuxiliaryRequest.XmlAdditionalParameters.Length;
-        if (addSize == 0)
+        var additionalParametersLength = request.AuxiliaryRequest.XmlAdditionalParameters.Length;
+        if (additionalParametersLength == 0)
         {
             utilityResult = _pepper.EftUtility(new EftUtilityParam(
                 (byte)request.AuxiliaryRequest.Operation

@@ -35,14 +35,14 @@ namespace HardwareConnector.EFTPepper
             // The count attribute drives the loop, so fewer Line elements than stated throws.
             LineCount = outputCallbackRequest.DisplayText[0].LineCount;
 
-            var s = new StringBuilder();
+            var text = new StringBuilder();
             for (int count = 0; count < LineCount; count++)
             {
-                s.Append(outputCallbackRequest.DisplayText[0].DisplayTextLine[count].LineText);
-                s.Append("\r\n");
+                text.Append(outputCallbackRequest.DisplayText[0].DisplayTextLine[count].LineText);
+                text.Append("\r\n");
             }
 
-            return ChangeEncoding(s.ToString(), targetEncodingName);
+            return ChangeEncoding(text.ToString(), targetEncodingName);
         }
 
         public class PepperXml

@@ -46,14 +46,14 @@ namespace HardwareConnector.EFTPepper
             // throws.
             LineCount = outputCallbackRequest.Ticket[0].LineCount;
 
-            var s = new StringBuilder();
+            var text = new StringBuilder();
             for (int count = 0; count < LineCount; count++)
             {
-                s.Append(outputCallbackRequest.Ticket[0].TicketLine[count].LineText);
-                s.Append("\r\n");
+                text.Append(outputCallbackRequest.Ticket[0].TicketLine[count].LineText);
+                text.Append("\r\n");
             }
 
-            return ChangeEncoding(s.ToString(), targetEncodingName);
+            return ChangeEncoding(text.ToString(), targetEncodingName);
         }
 
         public class PepperXml

@@ -210,10 +210,10 @@ public class StartWorkshift : Workshift
         UpdateDisplay(response.LastOperation);
 
         var registerCallback = PepperInstance.Instance.GetPepperCallback();
-        var eftRegisterCallback = _pepper.EftRegisterCallback(new EftRegisterCallbackParam(registerCallback,
+        var registerCallbackResult = _pepper.EftRegisterCallback(new EftRegisterCallbackParam(registerCallback,
             (uint)PepperEventId.OutputTicketEvent | (uint)PepperEventId.DisplayTextEvent,
             0xffffffff));
-        response.ResultCode = eftRegisterCallback.getResultCode();
+        response.ResultCode = registerCallbackResult.getResultCode();
         return response.ResultCode;
     }
 
