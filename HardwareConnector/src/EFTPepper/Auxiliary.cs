@@ -71,7 +71,7 @@ public class Auxiliary
 
         // -994 marks an exception raised here, as distinct from result codes that come from the
         // terminal.
-        response.ResultCode = -994;
+        response.ResultCode = ResponseCodes.FailedWithException;
         response.ResultString = ex.ToString();
         response.Message = ex.Message;
     }
@@ -101,7 +101,7 @@ public class Auxiliary
     {
         if (_pepper == null)
         {
-            response = new ResponseEnvelope { Type = ResponseTypes.AuxiliaryComplete, ResultCode = -999, ResultString = "Terminal must be opened before handling auxiliary operations.", Message = "Terminal must be opened before handling auxiliary operations.", AuxiliaryResponse = new AuxResponse(), LastOperation = "GetPepperInstance" };
+            response = new ResponseEnvelope { Type = ResponseTypes.AuxiliaryComplete, ResultCode = ResponseCodes.PepperIsnull, ResultString = "Terminal must be opened before handling auxiliary operations.", Message = "Terminal must be opened before handling auxiliary operations.", AuxiliaryResponse = new AuxResponse(), LastOperation = "GetPepperInstance" };
             Log.Information($@"Operation [{response.LastOperation}]: returned with result code: {response.ResultCode}");
             return false;
         }
@@ -115,26 +115,26 @@ public class Auxiliary
         // Registered before the utility call so receipts printed during it are captured.
         RegisterCallbacks();
 
-        EftUtilityResult op;
+        EftUtilityResult utilityResult;
         // Throws if XmlAdditionalParameters is null; the catch then reports it as -994.
-        var addSize = request.AuxiliaryRequest.XmlAdditionalParameters.Length;
-        if (addSize == 0)
+        var additionalParametersLength = request.AuxiliaryRequest.XmlAdditionalParameters.Length;
+        if (additionalParametersLength == 0)
         {
-            op = _pepper.EftUtility(new EftUtilityParam(
+            utilityResult = _pepper.EftUtility(new EftUtilityParam(
                 (byte)request.AuxiliaryRequest.Operation
             ));
         }
 
         else
         {
-            op = _pepper.EftUtility(new EftUtilityParam(
+            utilityResult = _pepper.EftUtility(new EftUtilityParam(
                 (byte)request.AuxiliaryRequest.Operation,
                 request.AuxiliaryRequest.XmlAdditionalParameters
             ));
         }
 
-        response.ResultCode = op.getResultCode();
-        response.AuxiliaryResponse.XmlAdditionalParameters = op.getXmlAdditionalParameters() ?? string.Empty;
+        response.ResultCode = utilityResult.getResultCode();
+        response.AuxiliaryResponse.XmlAdditionalParameters = utilityResult.getXmlAdditionalParameters() ?? string.Empty;
         response.AuxiliaryResponse.ReceiptOne = _receiptOne ?? string.Empty;
         response.AuxiliaryResponse.ReceiptTwo = _receiptTwo ?? string.Empty;
 

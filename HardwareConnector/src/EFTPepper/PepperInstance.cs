@@ -174,15 +174,13 @@ namespace HardwareConnector.EFTPepper
         /// </summary>
         public int GetPepperState()
         {
-            int result;
-
             if (_pepper == null)
             {
                 return PepperMachineState.NotInitialized;
             }
 
             // The utility code asks the driver to report its state machine as XML.
-            var eftUtilityParam = new EftUtilityParam(0x73);
+            var eftUtilityParam = new EftUtilityParam((byte)PepperOpCodes.PepperMachineState);
             var eftUtilityResult = _pepper.EftUtility(eftUtilityParam);
             if (!eftUtilityResult.getResultCode().Equals((int)EftResult.ResultCode.eftTrue))
             {
@@ -192,8 +190,7 @@ namespace HardwareConnector.EFTPepper
             var stateMachine = eftUtilityResult.getXmlAdditionalParameters();
 
             var checkState = new PepperMachineState();
-            result = checkState.GetPepperState(stateMachine);
-            return result;
+            return checkState.GetPepperState(stateMachine);
         }
     }
 }

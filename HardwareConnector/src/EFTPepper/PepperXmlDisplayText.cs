@@ -29,21 +29,20 @@ namespace HardwareConnector.EFTPepper
             }
             XmlSerializer serializer = new XmlSerializer(typeof(PepperXml.OutputCallbackRequest));
             TextReader reader = new StringReader(xmlValue);
-            object obj = serializer.Deserialize(reader);
-            PepperXml.OutputCallbackRequest outputCallbackRequest = (PepperXml.OutputCallbackRequest)obj;
+            PepperXml.OutputCallbackRequest outputCallbackRequest = (PepperXml.OutputCallbackRequest)serializer.Deserialize(reader);
             reader.Close();
 
             // The count attribute drives the loop, so fewer Line elements than stated throws.
             LineCount = outputCallbackRequest.DisplayText[0].LineCount;
 
-            var s = new StringBuilder();
+            var text = new StringBuilder();
             for (int count = 0; count < LineCount; count++)
             {
-                s.Append(outputCallbackRequest.DisplayText[0].DisplayTextLine[count].LineText);
-                s.Append("\r\n");
+                text.Append(outputCallbackRequest.DisplayText[0].DisplayTextLine[count].LineText);
+                text.Append("\r\n");
             }
 
-            return ChangeEncoding(s.ToString(), targetEncodingName);
+            return ChangeEncoding(text.ToString(), targetEncodingName);
         }
 
         public class PepperXml

@@ -38,8 +38,7 @@ namespace HardwareConnector.EFTPepper
             }
             XmlSerializer serializer = new XmlSerializer(typeof(PepperXml.OutputCallbackRequest));
             TextReader reader = new StringReader(xmlString);
-            object obj = serializer.Deserialize(reader);
-            PepperXml.OutputCallbackRequest outputCallbackRequest = (PepperXml.OutputCallbackRequest)obj;
+            PepperXml.OutputCallbackRequest outputCallbackRequest = (PepperXml.OutputCallbackRequest)serializer.Deserialize(reader);
             reader.Close();
 
             ReceiptType = outputCallbackRequest.Ticket[0].Type;
@@ -47,14 +46,14 @@ namespace HardwareConnector.EFTPepper
             // throws.
             LineCount = outputCallbackRequest.Ticket[0].LineCount;
 
-            var s = new StringBuilder();
+            var text = new StringBuilder();
             for (int count = 0; count < LineCount; count++)
             {
-                s.Append(outputCallbackRequest.Ticket[0].TicketLine[count].LineText);
-                s.Append("\r\n");
+                text.Append(outputCallbackRequest.Ticket[0].TicketLine[count].LineText);
+                text.Append("\r\n");
             }
 
-            return ChangeEncoding(s.ToString(), targetEncodingName);
+            return ChangeEncoding(text.ToString(), targetEncodingName);
         }
 
         public class PepperXml

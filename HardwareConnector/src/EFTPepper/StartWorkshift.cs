@@ -169,7 +169,7 @@ public class StartWorkshift : Workshift
 
     private int DoInitializeLibrary(uint pepperInstance, string xmlConfiguration, string xmlLicense)
     {
-        var resultCode = 0;
+        var resultCode = ResponseCodes.NoResultCode;
         if (xmlConfiguration.Equals(""))
         {
             var initializeLibraryResult = _pepper.EftInitializeLibrary(new EftInitializeLibraryParam(pepperInstance));
@@ -210,10 +210,10 @@ public class StartWorkshift : Workshift
         UpdateDisplay(response.LastOperation);
 
         var registerCallback = PepperInstance.Instance.GetPepperCallback();
-        var eftRegisterCallback = _pepper.EftRegisterCallback(new EftRegisterCallbackParam(registerCallback,
+        var registerCallbackResult = _pepper.EftRegisterCallback(new EftRegisterCallbackParam(registerCallback,
             (uint)PepperEventId.OutputTicketEvent | (uint)PepperEventId.DisplayTextEvent,
             0xffffffff));
-        response.ResultCode = eftRegisterCallback.getResultCode();
+        response.ResultCode = registerCallbackResult.getResultCode();
         return response.ResultCode;
     }
 
@@ -223,8 +223,8 @@ public class StartWorkshift : Workshift
 
         try
         {
-            var outputTicketEvent = new PepperXmlTicket();
-            _openReceipt = outputTicketEvent.ParseXmlData(e.XmlRequest);
+            var ticket = new PepperXmlTicket();
+            _openReceipt = ticket.ParseXmlData(e.XmlRequest);
 
             VerboseLog("Callback [OutputTicketEvent] " + _openReceipt);
         }
