@@ -46,12 +46,10 @@ namespace HardwareConnector.EFTNetsBaxi
         /// </summary>
         private SendJsonArgs BuildSendJsonArgs(TransactionRequestData req)
         {
-            SendJsonArgs sendJsonArgs = new SendJsonArgs
+            return new SendJsonArgs
             {
                 JsonData = "{\r\n    \"da\": {\r\n        \"ver\": \"1.0\",\r\n        \"type\": 101,\r\n        \"action\": 192,\r\n        \"ra2t\": { \"ver\": \"1.0\", \"query\": [ { \"mode\": 4, \"amount\":\"" + req.Amount1.ToString() + "\",\"txntype\":\"" + req.Type1.ToString("X") + "\" } ] },\r\n        \"ra2dam\": {\r\n            \"ver\": \"2.0\",\r\n            \"requestid\": \"1231231230\",\r\n            \"getasset\": {\r\n                \"asset\": {\r\n                    \"template\": { \"name\": \"storebox\" },\r\n                    \"keys\": [\r\n                        {\r\n                            \"cardref\": \"<cardref.001>\"\r\n                        }\r\n                    ]\r\n                }\r\n            }\r\n        }\r\n    }\r\n}"
             };
-
-            return sendJsonArgs;
         }
 
         private void SubscribeToBaxiInstance()

@@ -96,7 +96,7 @@ namespace HardwareConnector.EFTNetsBaxi
                         // registration request.
                         await Task.Delay(3000);
 
-                        RegisterStoreboxStoreResponseData regResp = await new RegisterStoreboxStoreListener().Execute(_request.OpenParameters, baxi);
+                        await new RegisterStoreboxStoreListener().Execute(_request.OpenParameters, baxi);
                     }
                 }
       

@@ -56,12 +56,10 @@ namespace HardwareConnector.EFTNetsBaxi
         /// </summary>
         private SendJsonArgs BuildSendJsonArgs(OpenRequestData req)
         {
-            SendJsonArgs sendJsonArgs = new SendJsonArgs
+            return new SendJsonArgs
             {
                 JsonData = "{\r\n    \"da\": {\r\n        \"ver\": \"1.0\",\r\n        \"type\": 101,\r\n        \"action\": 114,\r\n        \"ra2dam\": {\r\n            \"ver\": \"2.0\",\r\n            \"requestid\": \"1231231230\",\r\n            \"registerstore\": {\r\n                \"asset\": {\r\n                    \"template\": { \"name\": \"storebox\" },\r\n                    \"attributes\": [\r\n                        {\r\n                            \"token\": \"" + req.StoreboxStoreToken + "\"\r\n                        }\r\n                    ]\r\n                }\r\n            }\r\n        }\r\n    }\r\n}"
             };
-
-            return sendJsonArgs;
         }
 
         private void SubscribeToBaxiInstance()

@@ -46,7 +46,7 @@ namespace HardwareConnector.EFTNetsBaxi
 
         private TransferAmountArgs BuildTransferAmountArgs(TransactionRequestData req)
         {
-            var args = new TransferAmountArgs
+            return new TransferAmountArgs
             {
                 OperID = "0000",
                 Type1 = req.Type1,
@@ -61,8 +61,6 @@ namespace HardwareConnector.EFTNetsBaxi
                 AuthCode = req.PhoneAuthCode,
                 ArticleDetails = "",
             };
-
-            return args;
         }
 
         private void SubscribeToBaxiInstance()

@@ -51,8 +51,7 @@ namespace HardwareConnector.EFTNetsBaxi
 
                 if (!BAXIInstance.IsOpen())
                 {
-                    OpenRequest OpenRequest = new OpenRequest(_request, _socketResponseManager);
-                    await OpenRequest.InvokeTerminal();
+                    await new OpenRequest(_request, _socketResponseManager).InvokeTerminal();
                 }
 
                 // Checked a second time because the open attempt above can return without the
