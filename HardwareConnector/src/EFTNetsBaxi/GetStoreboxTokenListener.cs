@@ -12,7 +12,7 @@ namespace HardwareConnector.EFTNetsBaxi
     /// </summary>
     internal class GetStoreboxTokenListener
     {
-        TaskCompletionSource<GetStoreboxTokenResponseData>? _taskSourceTransaction;
+        TaskCompletionSource<GetStoreboxTokenResponseData>? _taskSource;
 
         /// <summary>
         /// Each call replaces the completion source, so one instance must not run two requests at
@@ -20,12 +20,12 @@ namespace HardwareConnector.EFTNetsBaxi
         /// </summary>
         public Task<GetStoreboxTokenResponseData> Execute(TransactionRequest req, TransactionRequestData reqData, BaxiCtrl baxi)
         {
-            _taskSourceTransaction = new TaskCompletionSource<GetStoreboxTokenResponseData>();
+            _taskSource = new TaskCompletionSource<GetStoreboxTokenResponseData>();
 
             // Subscribe before SendJson so a reply raised during the call is not missed; the
             // continuation unsubscribes once the task ends, whether it succeeds or fails.
             SubscribeToBaxiInstance();
-            _taskSourceTransaction.Task.ContinueWith(_ => DesubscribeFromBaxiInstance());
+            _taskSource.Task.ContinueWith(_ => DesubscribeFromBaxiInstance());
 
             SendJsonArgs sendJsonArgs = BuildSendJsonArgs(reqData);
             LoggerHelper.LogBAXIInvocation(nameof(GetStoreboxTokenListener), nameof(baxi.SendJson), req.ToString());
@@ -34,10 +34,10 @@ namespace HardwareConnector.EFTNetsBaxi
             // reject code and text read from the control.
             if (result != 1)
             {
-                _taskSourceTransaction.TrySetException(new TerminalOperationErrorException($"({baxi.MethodRejectCode}) {baxi.MethodRejectInfo}"));
+                _taskSource.TrySetException(new TerminalOperationErrorException($"({baxi.MethodRejectCode}) {baxi.MethodRejectInfo}"));
             }
 
-            return _taskSourceTransaction.Task;
+            return _taskSource.Task;
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace HardwareConnector.EFTNetsBaxi
                 StoreboxPayload = e.JsonString,
             };
 
-            _taskSourceTransaction!.TrySetResult(response);
+            _taskSource!.TrySetResult(response);
         }
     }
 }

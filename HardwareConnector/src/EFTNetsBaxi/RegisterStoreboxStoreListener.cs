@@ -13,7 +13,7 @@ namespace HardwareConnector.EFTNetsBaxi
     /// </summary>
     internal class RegisterStoreboxStoreListener
     {
-        TaskCompletionSource<RegisterStoreboxStoreResponseData>? _taskSourceTransaction;
+        TaskCompletionSource<RegisterStoreboxStoreResponseData>? _taskSource;
 
         /// <summary>
         /// Each call replaces the completion source, so one instance must run one request at a
@@ -21,7 +21,7 @@ namespace HardwareConnector.EFTNetsBaxi
         /// </summary>
         public Task<RegisterStoreboxStoreResponseData> Execute(OpenRequestData reqData, BaxiCtrl baxi)
         {
-            _taskSourceTransaction = new TaskCompletionSource<RegisterStoreboxStoreResponseData>();
+            _taskSource = new TaskCompletionSource<RegisterStoreboxStoreResponseData>();
             // Timer task for a terminal that never replies: after OpenTimeoutMs it tries to fail the
             // task; if a JSON reply came first, TrySetException does nothing.
             Task.Run(() =>
@@ -29,13 +29,13 @@ namespace HardwareConnector.EFTNetsBaxi
                 Thread.Sleep(reqData.OpenTimeoutMs);
             }).ContinueWith((response) =>
             {
-                _taskSourceTransaction.TrySetException(new TerminalOperationTimeoutException("Timeout"));
+                _taskSource.TrySetException(new TerminalOperationTimeoutException("Timeout"));
             });
 
             // Subscribe before SendJson so a fast reply is caught; the continuation unsubscribes
             // on any outcome.
             SubscribeToBaxiInstance();
-            _taskSourceTransaction.Task.ContinueWith(_ => DesubscribeFromBaxiInstance());
+            _taskSource.Task.ContinueWith(_ => DesubscribeFromBaxiInstance());
 
             SendJsonArgs sendJsonArgs = BuildSendJsonArgs(reqData);
             LoggerHelper.LogBAXIInvocation(nameof(RegisterStoreboxStoreListener), nameof(baxi.SendJson), reqData.ToString());
@@ -44,10 +44,10 @@ namespace HardwareConnector.EFTNetsBaxi
             // reject code and text.
             if (result != 1)
             {
-                _taskSourceTransaction.TrySetException(new TerminalOperationErrorException($"({baxi.MethodRejectCode}) {baxi.MethodRejectInfo}"));
+                _taskSource.TrySetException(new TerminalOperationErrorException($"({baxi.MethodRejectCode}) {baxi.MethodRejectInfo}"));
             }
 
-            return _taskSourceTransaction.Task;
+            return _taskSource.Task;
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace HardwareConnector.EFTNetsBaxi
                 StoreboxResponse = e.JsonString,
             };
 
-            _taskSourceTransaction!.TrySetResult(response);
+            _taskSource!.TrySetResult(response);
         }
     }
 }
