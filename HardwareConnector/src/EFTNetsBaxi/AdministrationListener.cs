@@ -26,7 +26,7 @@ namespace HardwareConnector.EFTNetsBaxi
           Thread.Sleep(req.AdministrationParameters.TimeoutMs);
           return;
         })
-        .ContinueWith(response =>
+        .ContinueWith(_ =>
         {
           _taskSource.TrySetException(new TerminalOperationTimeoutException("Timeout"));
         });

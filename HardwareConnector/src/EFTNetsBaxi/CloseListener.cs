@@ -22,7 +22,7 @@ namespace HardwareConnector.EFTNetsBaxi
             Thread.Sleep(req.TimeoutMs);
             return;
           })
-        .ContinueWith(response => 
+        .ContinueWith(_ => 
         {
           _taskSource.TrySetException(new TerminalOperationTimeoutException("Timeout"));
         });

@@ -24,7 +24,7 @@ namespace HardwareConnector.EFTNetsBaxi
           Thread.Sleep(req.TimeoutMs);
           return;
         })
-        .ContinueWith(response =>
+        .ContinueWith(_ =>
         {
           _taskSource.TrySetException(new TerminalOperationTimeoutException("Timeout"));
         });

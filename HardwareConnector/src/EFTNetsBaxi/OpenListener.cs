@@ -27,7 +27,7 @@ namespace HardwareConnector.EFTNetsBaxi
             Task.Run(() =>
             {
                 Thread.Sleep(req.OpenTimeoutMs);
-            }).ContinueWith((response) =>
+            }).ContinueWith(_ =>
             {
                 _taskSource.TrySetException(new TerminalOperationTimeoutException("Timeout"));
             });
