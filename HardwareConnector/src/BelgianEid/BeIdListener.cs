@@ -45,8 +45,7 @@ namespace HardwareConnector.BelgianEid
                     var req = requestItem.Item1;
                     var rsp = requestItem.Item2;
                     
-                    var beIdRequest = (BeIdRequest)req;
-                    BeIdHandler.log($"Executing Action: {beIdRequest.StrCardAction} from channel");
+                    BeIdHandler.log($"Executing Action: {req.StrCardAction} from channel");
                     
                     // Execute returns the current TaskCompletionSource task, which completes when
                     // the handler calls TrySetResult.
@@ -59,8 +58,8 @@ namespace HardwareConnector.BelgianEid
             }
             catch (Exception ex)
             {
-                // If the failure happens after line 48, the property is null here and this line
-                // throws from inside the catch block.
+                // If the failure happens before Execute sets the property, it is null here and this
+                // line throws from inside the catch block.
                 TaskCompletionSource.TrySetResult();
                 BeIdHandler.log($"Failure in request execution loop: {ex.ToString()}", true);
                 // Restarts by recursion on the same reader, so each failure adds one more stack
@@ -95,25 +94,24 @@ namespace HardwareConnector.BelgianEid
 
             BeIdHandler.log($"Start:Execute: {req.StrCardAction}");
 
-            var beIdRequest = (BeIdRequest)req;
             // Any CardAction value without a case of its own is answered as Unknown, so the source
             // is always completed.
-            switch (beIdRequest.CardAction)
+            switch (req.CardAction)
             {
                 case CardAction.Read:
                     {
-                        ProcessReadCard(beIdRequest, rsp);
+                        ProcessReadCard(req, rsp);
                         break;
                     }
                 case CardAction.RequestCancel:
                     {
-                        ProcessCancelRequest(beIdRequest, rsp);
+                        ProcessCancelRequest(req, rsp);
                         break;
                     }
                 case CardAction.Unknown:
                 default:
                     {
-                        ProcessUnknownRequest(beIdRequest, rsp);
+                        ProcessUnknownRequest(req, rsp);
                         break;
                     }
             }

@@ -154,7 +154,7 @@ namespace HardwareConnector.BelgianEid
                     {
                         Data o = objects[i - 1] as Data;
 
-                        label = ((Storage)o).Label.ToString();
+                        label = o.Label.ToString();
                         if (o.Value.Value != null)
                         {
                             data = Encoding.UTF8.GetString(o.Value.Value);
