@@ -145,19 +145,19 @@ namespace HardwareConnector.BelgianEid
                     ByteArrayAttribute classAttribute = new ByteArrayAttribute(CKA.CLASS);
                     // CKA_CLASS is encoded as a native-endian 32-bit unsigned value.
                     classAttribute.Value = BitConverter.GetBytes((uint)CKO.DATA);
-                    ByteArrayAttribute _label = new ByteArrayAttribute(CKA.LABEL);
-                    _label.Value = Encoding.UTF8.GetBytes(label);
-                    session.FindObjectsInit(new P11Attribute[] { classAttribute, _label });
+                    ByteArrayAttribute labelAttribute = new ByteArrayAttribute(CKA.LABEL);
+                    labelAttribute.Value = Encoding.UTF8.GetBytes(label);
+                    session.FindObjectsInit(new P11Attribute[] { classAttribute, labelAttribute });
                     // At most 50 matches are read.
                     P11Object[] objects = session.FindObjects(50);
                     for (int i = objects.Length; i > 0; i--)
                     {
-                        Data o = objects[i - 1] as Data;
+                        Data dataObject = objects[i - 1] as Data;
 
-                        label = o.Label.ToString();
-                        if (o.Value.Value != null)
+                        label = dataObject.Label.ToString();
+                        if (dataObject.Value.Value != null)
                         {
-                            data = Encoding.UTF8.GetString(o.Value.Value);
+                            data = Encoding.UTF8.GetString(dataObject.Value.Value);
                         }
                         else
                         {
@@ -213,18 +213,18 @@ namespace HardwareConnector.BelgianEid
             {
                 if (session != null)
                 {
-                    ByteArrayAttribute binname = new ByteArrayAttribute(CKA.LABEL);
-                    binname.Value = Encoding.UTF8.GetBytes(filename);
-                    ByteArrayAttribute clazz = new ByteArrayAttribute(CKA.CLASS);
-                    clazz.Value = BitConverter.GetBytes((uint)CKO.DATA);
+                    ByteArrayAttribute labelAttribute = new ByteArrayAttribute(CKA.LABEL);
+                    labelAttribute.Value = Encoding.UTF8.GetBytes(filename);
+                    ByteArrayAttribute classAttribute = new ByteArrayAttribute(CKA.CLASS);
+                    classAttribute.Value = BitConverter.GetBytes((uint)CKO.DATA);
 
-                    session.FindObjectsInit(new P11Attribute[] { binname, clazz });
+                    session.FindObjectsInit(new P11Attribute[] { labelAttribute, classAttribute });
                     P11Object[] objects = session.FindObjects(1);
 
                     if (objects.Length > 0)
                     {
-                        Data o = objects[0] as Data;
-                        data = o.Value.Value;
+                        Data dataObject = objects[0] as Data;
+                        data = dataObject.Value.Value;
                     }
                     else
                     {
