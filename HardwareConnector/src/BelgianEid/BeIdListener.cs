@@ -71,7 +71,7 @@ namespace HardwareConnector.BelgianEid
 
             BeIdHandler.log("End:StartExecutionLoop");
             // Reached only when the channel is completed; it clears the wait-thread reference.
-            Dispose();
+            StopCardWait();
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace HardwareConnector.BelgianEid
 
             // Clears the thread reference, which ends the polling thread at its next check; it
             // waits for a card read in progress, so no card data follows the cancel message.
-            Dispose();
+            StopCardWait();
 
             SendCancelResponse(req, rsp);
 
@@ -203,7 +203,7 @@ namespace HardwareConnector.BelgianEid
 
             SendUnknownResponse(req, rsp);
 
-            Dispose();
+            StopCardWait();
 
             TaskCompletionSource.TrySetResult();
         }
@@ -384,7 +384,7 @@ namespace HardwareConnector.BelgianEid
             rsp.InvokeSocket(JObject.FromObject(data));
         }
 
-        private static void Dispose()
+        private static void StopCardWait()
         {
             lock (s_cardreaderLock)
             {
