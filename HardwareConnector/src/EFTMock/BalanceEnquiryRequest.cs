@@ -16,8 +16,7 @@ namespace HardwareConnector.EFTMock
 
             try
             {
-                var amount = Terminal.BalanceEnquiry();
-                response.AmountOut = amount;
+                response.AmountOut = Terminal.BalanceEnquiry();
                 response.Success = true;
                 // Only set on success; on an exception the response goes out without an external
                 // result.

@@ -75,9 +75,8 @@ namespace HardwareConnector.EFTMock
                 if (!success)
                 {
                     UpdateDisplay(request.Captions.TimeoutReached);
-                    var abortSuccess = await RequestAbort(context);
                     // This result is not used further; SendResult runs either way.
-                    success = abortSuccess;
+                    success = await RequestAbort(context);
                 }
             }
             catch (Exception ex)
@@ -172,7 +171,7 @@ namespace HardwareConnector.EFTMock
             }
 
             // Runs on the thread pool because the completion wait blocks.
-            var success = await Task.Run<bool>(() =>
+            return await Task.Run<bool>(() =>
             {
                 // Try to abort transaction
                 if (Terminal.RequestCancelTransaction())
@@ -188,8 +187,6 @@ namespace HardwareConnector.EFTMock
 
                 return false;
             });
-
-            return success;
         }
 
         /// <summary>
