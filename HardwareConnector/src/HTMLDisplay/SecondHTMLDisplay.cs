@@ -15,9 +15,9 @@ namespace HardwareConnector.HTMLDisplay
         private System.ComponentModel.IContainer components;
         private Microsoft.Web.WebView2.WinForms.WebView2 webView;
 
-        public SecondHTMLDisplay(TaskCompletionSource<bool> startedSrc, int windowPosition)
+        public SecondHTMLDisplay(TaskCompletionSource<bool> startedSrc, int windowScreenNo)
         {
-            this.Load += (obj, arg) => { SetScreen(windowPosition); startedSrc.SetResult(true); };
+            this.Load += (obj, arg) => { SetScreen(windowScreenNo); startedSrc.SetResult(true); };
             InitializeComponent();
         }
         delegate Task<bool> _dOpen(int screenNr);
