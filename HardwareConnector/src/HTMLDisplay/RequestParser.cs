@@ -22,7 +22,7 @@ namespace HardwareConnector.HTMLDisplay
             SocketMessage socketMessage = null;
 
             HTMLDisplay.Model.UnifiedRequest parsedRequest = null;
-            ISocketResponseManager resp = null;
+            ISocketResponseManager responseManager = null;
 
             try
             {
@@ -33,7 +33,7 @@ namespace HardwareConnector.HTMLDisplay
                     cancelSrc = new CancellationTokenSource();
 
                     socketMessage = item.Item1;
-                    resp = item.Item2;
+                    responseManager = item.Item2;
                     parsedRequest = null;
 
                     parsedRequest = ParseRequest(socketMessage);
@@ -44,21 +44,21 @@ namespace HardwareConnector.HTMLDisplay
                         HTMLDisplayHandler.log("Action failed with: " + response.ErrorMessage, true);
                     }
 
-                    SendResponse(parsedRequest, response, resp);
+                    SendResponse(parsedRequest, response, responseManager);
                 }
             }
             catch (OperationCanceledException e)
             {
                 await Execute(UnifiedRequest.ReloadProfileRequest());
 
-                if (resp != null)
+                if (responseManager != null)
                 {
                     var responseUni = new Handlers.Built_in.HTMLDisplay.Model.UnifiedResponse()
                     {
                         Successful = false,
                         ErrorMessage = "Cancel"
                     };
-                    SendResponse(parsedRequest, responseUni, resp);
+                    SendResponse(parsedRequest, responseUni, responseManager);
                 }
                 HTMLDisplayHandler.log("Request was canceled.", true);
 
@@ -66,14 +66,14 @@ namespace HardwareConnector.HTMLDisplay
             }
             catch (Exception e)
             {
-                if (resp != null)
+                if (responseManager != null)
                 {
                     var responseUni = new Handlers.Built_in.HTMLDisplay.Model.UnifiedResponse()
                     {
                         Successful = false,
                         ErrorMessage = e.Message
                     };
-                    SendResponse(parsedRequest, responseUni, resp);
+                    SendResponse(parsedRequest, responseUni, responseManager);
                 }
                 HTMLDisplayHandler.log("Failure in request execution loop: " + e.ToString(), true);
 
@@ -84,18 +84,18 @@ namespace HardwareConnector.HTMLDisplay
             HTMLDisplayHandler.log("Stopped reading from channel - closing Display");
         }
 
-        private static void SendResponse(UnifiedRequest request, Handlers.Built_in.HTMLDisplay.Model.UnifiedResponse response, ISocketResponseManager resp)
+        private static void SendResponse(UnifiedRequest request, Handlers.Built_in.HTMLDisplay.Model.UnifiedResponse response, ISocketResponseManager responseManager)
         {
             switch (request?.RequestVersion)
             {
                 case 0:
-                    resp.InvokeSocket(JObject.FromObject(response.ToV0()));
+                    responseManager.InvokeSocket(JObject.FromObject(response.ToV0()));
                     break;
                 case 1:
-                    resp.InvokeSocket(JObject.FromObject(response.ToV1()));
+                    responseManager.InvokeSocket(JObject.FromObject(response.ToV1()));
                     break;
                 default:
-                    resp.InvokeSocket(JObject.FromObject(response.ToV1()));
+                    responseManager.InvokeSocket(JObject.FromObject(response.ToV1()));
                     break;
             }
         }
