@@ -24,29 +24,25 @@ namespace HardwareConnector.HTMLDisplay
 
         public async Task<string> ThreadSafeSendParameterToJs(string jsParameter)
         {
-            var resT = await (Task<string>)Invoke(new _dToJsParam(SendParametersToJs), jsParameter);
-            return resT;
+            return await (Task<string>)Invoke(new _dToJsParam(SendParametersToJs), jsParameter);
         }
         delegate Task<string> _dToJsParam(string content);
 
         public async Task<string> ThreadSafeExecuteJs(string jsScript, bool awaitMessageReceivedEvent)
         {
-            var resT = await (Task<string>)Invoke(new _dExecuteJs(ExecuteScriptAsync), jsScript, awaitMessageReceivedEvent);
-            return resT;
+            return await (Task<string>)Invoke(new _dExecuteJs(ExecuteScriptAsync), jsScript, awaitMessageReceivedEvent);
         }
         delegate Task<string> _dExecuteJs(string content, bool awaitmessagereceived);
 
         public async Task<bool> ThreadSafeClose()
         {
-            var res = await (Task<bool>)Invoke(new _dClose(CloseDisplay));
-            return res;
+            return await (Task<bool>)Invoke(new _dClose(CloseDisplay));
         }
         delegate Task<bool> _dClose();
 
         public async Task<bool> ThreadSafeLoadUri(Uri uri)
         {
-            var res = await (Task<bool>)Invoke(new _dLoad(LoadUri), uri);
-            return res;
+            return await (Task<bool>)Invoke(new _dLoad(LoadUri), uri);
         }
         delegate Task<bool> _dLoad(Uri uri);
 
@@ -89,8 +85,7 @@ namespace HardwareConnector.HTMLDisplay
         private async Task<string> SendParametersToJs(string jsParameter)
         {
             // Call JS Method from backend
-            var resContent = await ExecuteScriptAsync($"NpHWCEntry({jsParameter});", true);
-            return resContent;
+            return await ExecuteScriptAsync($"NpHWCEntry({jsParameter});", true);
         }
 
         private async Task<string> ExecuteScriptAsync(string jsScript, bool awaitMessageReceivedEvent)

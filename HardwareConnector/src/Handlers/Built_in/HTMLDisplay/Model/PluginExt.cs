@@ -27,17 +27,13 @@ namespace HardwareConnector.Handlers.Built_in.HTMLDisplay.Model
         /// </summary>
         static string ReadResource(string resourceName)
         {
-            string txtOut = "";
-
             var assembly = Assembly.GetExecutingAssembly();
-            var _ = assembly.GetManifestResourceNames();
 
             using (Stream stream = assembly.GetManifestResourceStream(resourceName))
             using (StreamReader reader = new StreamReader(stream))
             {
-                txtOut = reader.ReadToEnd();
+                return reader.ReadToEnd();
             }
-            return txtOut;
         }
     }
 }
