@@ -68,7 +68,7 @@ namespace HardwareConnector.HTMLDisplay
             }
         }
 
-        private static bool s_debug = Debugger.IsAttached ? true : false;
+        private static bool s_debug = Debugger.IsAttached;
         public static void log(string message, bool isError = false)
         {
             if (!isError)
