@@ -169,7 +169,7 @@ public class StartWorkshift : Workshift
 
     private int DoInitializeLibrary(uint pepperInstance, string xmlConfiguration, string xmlLicense)
     {
-        var resultCode = ResponseCodes.NoResultCode;
+        var resultCode = 0;
         if (xmlConfiguration.Equals(""))
         {
             var initializeLibraryResult = _pepper.EftInitializeLibrary(new EftInitializeLibraryParam(pepperInstance));
