@@ -10,6 +10,10 @@ namespace HardwareConnector.EFTPepper;
 /// </summary>
 public abstract class Workshift
 {
+    /// <summary>
+    /// Both sub-responses are always created, so serializers and clients never see them as
+    /// null, whichever operation ran.
+    /// </summary>
     public static ResponseEnvelope PrepareResponse(ResponseTypes type, string operationName)
     {
         return new ResponseEnvelope()
@@ -21,6 +25,10 @@ public abstract class Workshift
         };
     }
 
+    /// <summary>
+    /// The response is serialized twice, once for the log and once for the socket. The socket
+    /// manager is not null-checked here, unlike in UpdateDisplay.
+    /// </summary>
     protected void SendOperationResponse(string context, ResponseEnvelope response)
     {
         VerboseLog($"{context}: {JObject.FromObject(response).ToString(Newtonsoft.Json.Formatting.None)}");
@@ -29,6 +37,9 @@ public abstract class Workshift
 
     protected void SendOperationResponse(ResponseEnvelope response) => SendOperationResponse("", response);
 
+    /// <summary>
+    /// Only logs when the level is Verbose; any other level drops the message.
+    /// </summary>
     protected void VerboseLog(string message)
     {
         if (_logLevel == LogLevel.Verbose)
@@ -36,6 +47,11 @@ public abstract class Workshift
             Log.Information(message);
         }
     }
+
+    /// <summary>
+    /// Returns the result code unchanged, so a caller can return it directly after building the
+    /// message.
+    /// </summary>
     public static int CreateErrorResponse(ref ResponseEnvelope response)
     {
         response.StartWorkshiftResponse ??= new StartWorkshiftResponse();
@@ -44,6 +60,10 @@ public abstract class Workshift
         return response.ResultCode;
     }
 
+    /// <summary>
+    /// Overwrites any earlier result code with -994 and puts the full exception text, including
+    /// the stack, into ResultString.
+    /// </summary>
     public static void SetErrorResponse(
         RequestEnvelope request,
         ref ResponseEnvelope response,
@@ -63,6 +83,8 @@ public abstract class Workshift
         var display = new Display() { Message = message };
         VerboseLog(
             $"Update: {JObject.FromObject(display).ToString(Newtonsoft.Json.Formatting.None)}");
+        // The null-conditional call lets display updates be dropped silently before a socket
+        // manager is assigned.
         _socketResponseManager?.InvokeSocket(JObject.FromObject(display));
     }
     /// <summary>
